@@ -821,7 +821,7 @@ namespace DeviceTorravo
                 // selected is hidden.
                 showInbox = true;
                 toggle.SetOn(true);
-                foreach (DriverPackage p in all) if (p.Inbox) p.Selected = true;
+                foreach (DriverPackage q in all) if (q.Inbox) q.Selected = true;
             }
             FillGrid();
             SelectionChanged();

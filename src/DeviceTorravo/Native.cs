@@ -922,8 +922,9 @@ namespace DeviceTorravo
             why = "";
             try
             {
-                // 4 leading bytes plus 256 UTF-16 characters: 4 + 256 * 2 = 516 bytes.
-                byte[] buffer = new byte[ProviderNameChars * 2 + 4];
+                // 4 leading bytes, then a 256-character name and a 256-character version in
+                // UTF-16: 4 + 256 * 2 + 256 * 2 = 1028 bytes.
+                byte[] buffer = new byte[ProviderNameChars * 2 * 2 + 4];
                 uint returned;
                 int err = call(folder, CF_SYNC_ROOT_INFO_PROVIDER, buffer, (uint)buffer.Length,
                     out returned);

@@ -137,8 +137,6 @@ namespace DeviceTorravo
             return unchecked((int)0x80070005);          // E_ACCESSDENIED
         }
 
-        private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
-
         private static List<string> givenNames = new List<string>();
 
         private static readonly string[] ManifestHead = new string[]

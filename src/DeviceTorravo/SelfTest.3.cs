@@ -160,7 +160,7 @@ namespace DeviceTorravo
             // spellings of the USB ID collapse to one, giving two entries.
             bool normalizeHandlingOk = PnpIds.Normalize(" pci\\ven_8086&dev_7d55 ") == "PCI\\VEN_8086&DEV_7D55"
                 && PnpIds.Normalize(null).Length == 0
-                && string.Join("|", PnpIds.NormalizeAll("usb\\vid_17ef&pid_a387", "", "USB\\VID_17EF&PID_A387", "USB\\Class_FF").ToArray())
+                && string.Join("|", PnpIds.NormalizeAll(new[] { "usb\\vid_17ef&pid_a387", "", "USB\\VID_17EF&PID_A387", "USB\\Class_FF" }).ToArray())
                     == "USB\\VID_17EF&PID_A387|USB\\CLASS_FF";
             bool problemTextsOk = true;
             // Each of these codes needs a non-empty text. Code 45 is the one required for absent

@@ -214,10 +214,11 @@ namespace DeviceTorravo
         {
             // Every queried path is recorded in asked, and every call returns the same answer and
             // provider name, so a test can check which paths were queried.
-            return new Native.SyncRootProbe(delegate(string p, out string name)
+            return new Native.SyncRootProbe(delegate(string p, out string name, out string why)
             {
                 asked.Add(p);
                 name = provider;
+                why = answer < 0 ? "gestellt" : "";
                 return answer;
             });
         }

@@ -70,12 +70,12 @@ namespace DeviceTorravo
             // wirft die Abfrage, wo sie nicht gestellt wird, darf das die Entscheidung nicht verändern
             rows.Add(new object[] { "unter %OneDriveCommercial%, Cloud-Files wirft (nicht gefragt)", desktop + @"\Device-TorraVo", o.commercial, throwing, "variable", "OneDriveCommercial", null, false });
             // ohne cldapi.dll
-            Native.SyncRootCall noDll = (string path, int infoClass, IntPtr buffer, uint length, out uint returned) =>
+            Native.SyncRootCall noDll = (string path, int infoClass, byte[] buffer, uint length, out uint returned) =>
             {
                 throw new DllNotFoundException("cldapi.dll");
             };
             // ohne Einsprung in der cldapi.dll
-            Native.SyncRootCall noEntry = (string path, int infoClass, IntPtr buffer, uint length, out uint returned) =>
+            Native.SyncRootCall noEntry = (string path, int infoClass, byte[] buffer, uint length, out uint returned) =>
             {
                 throw new EntryPointNotFoundException("CfGetSyncRootInfoByPath");
             };
@@ -130,7 +130,7 @@ namespace DeviceTorravo
             int lacks = Native.SyncRootProvider(noEntry, odLib, out fprov, out fwhy);
             steps.Add("ohne Einsprung " + lacks.ToString(Inv) + " (" + fwhy + ")");
             bool entryGone = lacks == -1 && fwhy == "CfGetSyncRootInfoByPath fehlt";
-            Native.SyncRootCall none = (string path, int infoClass, IntPtr buffer, uint length, out uint returned) =>
+            Native.SyncRootCall none = (string path, int infoClass, byte[] buffer, uint length, out uint returned) =>
             {
                 returned = 0;
                 return unchecked((int)0x80070186);
@@ -139,21 +139,20 @@ namespace DeviceTorravo
             steps.Add("kein Synchronisierungsstamm " + ignored.ToString(Inv));
             bool unsyncd = ignored == 0 && fprov.Length == 0;
             int askedClass = -1; uint askedLength = 0;
-            Native.SyncRootCall answers = (string path, int infoClass, IntPtr buffer, uint length, out uint returned) =>
+            Native.SyncRootCall answers = (string path, int infoClass, byte[] buffer, uint length, out uint returned) =>
             {
                 askedClass = infoClass;
                 askedLength = length;
                 const string providerName = "OneDrive - Business";
-                Marshal.WriteInt32(buffer, 0, 0);
-                for (int c = 0; c < providerName.Length; c++) Marshal.WriteInt16(buffer, 4 + 2 * c, providerName[c]);
-                Marshal.WriteInt16(buffer, 4 + 2 * providerName.Length, 0);
+                Array.Clear(buffer, 0, 4);
+                Encoding.Unicode.GetBytes(providerName + "\0", 0, providerName.Length + 1, buffer, 4);
                 returned = length;
                 return 0;
             };
             int found = Native.SyncRootProvider(answers, odLib, out fprov, out fwhy);
             steps.Add("Anbieter „" + fprov + "“ (Klasse " + askedClass.ToString(Inv) + ", " + askedLength.ToString(Inv) + " Bytes)");
             bool rightCall = found == 1 && fprov == "OneDrive - Business" && askedClass == 2 && askedLength == 1024 + 4;
-            Native.SyncRootCall denied = (string path, int infoClass, IntPtr buffer, uint length, out uint returned) =>
+            Native.SyncRootCall denied = (string path, int infoClass, byte[] buffer, uint length, out uint returned) =>
             {
                 returned = 0;
                 return unchecked((int)0x80070005);

@@ -142,7 +142,7 @@ namespace DeviceTorravo
     public readonly ZenlaLia.TextField Box;
     public readonly ZenlaLia.GlyphButton Copy;
     public string CopyValue;   // when set, the copy-to-clipboard action uses this instead of the displayed text
-    public Field(Control parent, string caption, bool withCopy, Action<string, string> copied)
+    public Field(Control parent, string caption, bool withCopy, Action<string, string> copied = null)
     {
       Caption = ZenlaLia.Ui.NewLabel(caption, "muted", 13, false, false, false);
       parent.Controls.Add(Caption);

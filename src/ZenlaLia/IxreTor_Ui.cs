@@ -753,9 +753,7 @@ namespace ZenlaLia
             {
                 // The result is false when the notification is not delivered. The MSAA system
                 // alert is then raised as a fallback.
-                ok = AccessibilityObject.RaiseAutomationNotification(
-                    AutomationNotificationKind.Other,
-                    AutomationNotificationProcessing.ImportantMostRecent, Text);
+                ok = Notify();
             }
             catch { }
             if (!ok)
@@ -763,6 +761,15 @@ namespace ZenlaLia
                 try { AccessibilityNotifyClients(AccessibleEvents.SystemAlert, -1); }
                 catch { }
             }
+        }
+
+        // Its own method, so a runtime without these automation types (Mono) fails inside the
+        // try above when this is compiled, not when the caller is.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        bool Notify()
+        {
+            return AccessibilityObject.RaiseAutomationNotification(AutomationNotificationKind.Other,
+                AutomationNotificationProcessing.ImportantMostRecent, Text);
         }
 
         protected override void OnTextChanged(EventArgs e)
