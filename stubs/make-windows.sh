@@ -33,7 +33,7 @@ NOTE="Stand-in for a Windows computer's driver store, for running under Mono (st
 
 # ---- driver packages -------------------------------------------------------------------------------
 
-# inf NAME: writes the INF text from stdin with CRLF line ends, as Windows ships them.
+# The INF text from stdin with CRLF line ends, as Windows ships them.
 inf_text() { sed 's/$/\r/'; }
 
 # package FOLDER INFNAME PUBLISHED: the INF from stdin goes into the package folder and, unchanged, to

@@ -177,7 +177,7 @@ namespace DeviceTorravo
             // The check column, then the device, class, provider and version of the package, its
             // state on this computer and what installing it would do.
             grid.Define(new string[] { "", Lang.T("Gerät"), Lang.T("Klasse"), Lang.T("Anbieter"), Lang.T("Version"), Lang.T("Auf diesem Rechner"), Lang.T("Einspielen") },
-                new int[] { 30, 0, 126, 140, 124, 190, 230 }, -1);
+                new int[] { 30, 0, 110, 120, 110, 220, 200 }, -1);
             grid.DotColumn = 5;
             grid.AccessibleName = Lang.T("Treiberpakete der Sicherung");
             grid.EmptyText = Lang.T("Keine Sicherung geöffnet.");
@@ -327,8 +327,11 @@ namespace DeviceTorravo
         {
             if (o.Content == null)
             {
-                // Locate's message says what is wrong with the path: none, several, not there.
-                ShowOutcome(4, Lang.T("Nicht geöffnet"), new List<string> { o.Error }, 1, o.Path, "", true);
+                // Locate's message says what is wrong with the path: none, several, not there. The
+                // path goes in front where the message does not name it.
+                List<string> parts = new List<string> { o.Error };
+                if (o.Error.IndexOf(o.Path, StringComparison.OrdinalIgnoreCase) < 0) parts.Insert(0, o.Path);
+                ShowOutcome(4, Lang.T("Nicht geöffnet"), parts, parts.Count, o.Path, "", true);
                 return;
             }
             content = o.Content;
@@ -463,6 +466,8 @@ namespace DeviceTorravo
                     row.Dot = Dot(item);
                     row.Cells = new string[] { "", item.Package.DeviceName, item.Package.ClassDisplay.Length > 0 ? item.Package.ClassDisplay : item.Package.ClassName,
                         item.Package.Provider, item.Package.Version, item.StateText, item.Effect };
+                    // The columns cut long names and effects; the tip has them whole.
+                    row.Tip = item.Package.DeviceName + "\n" + item.StateText + " – " + item.Effect;
                     if (item.Package.Firmware) row.Badges = new string[] { Lang.T("Firmware") };
                     rows.Add(row);
                 }
@@ -500,8 +505,9 @@ namespace DeviceTorravo
             else if (search != null && search.Path.Length > 0)
             {
                 kind = 2;
-                lead = search.Session ? Lang.T("Die Sicherung von eben: ") : Lang.T("Gefunden: ");
-                text = search.Path;
+                // The text follows the bold lead directly.
+                lead = search.Session ? Lang.T("Die Sicherung von eben:") : Lang.T("Gefunden:");
+                text = " " + search.Path;
                 suggest = true;
             }
             else if (search != null)

@@ -92,8 +92,9 @@ namespace DeviceTorravo
             }
             if (!profileDone)
             {
-                // ProfileChecks runs the sample and posed checks last; without it they run here.
-                Line(sb, "  Beispieldaten und gestellte Fälle ohne den Computer-Steckbrief dieses Rechners:");
+                // ProfileChecks runs the sample and posed checks last; when it did not get there
+                // they run here, all but its own block on the sample profile.
+                Line(sb, "  Beispieldaten und gestellte Fälle ohne den Computer-Steckbrief dieses Rechners (nicht geprüft: „Beispieldaten: … Fassung ohne Hardware-Hash“, das steht nur in ProfileChecks):");
                 check("Wechselmedien der Beispieldaten (SampleMediaChecks)", delegate { SampleMediaChecks(folder, sb, failures); });
                 check("Geräte-Identität der Beispieldaten (SampleIdentityChecks)", delegate { SampleIdentityChecks(sb, failures); });
                 check("Regeln der Geräte-Identität (IdentityRuleChecks)", delegate { IdentityRuleChecks(sb, failures); });
@@ -163,29 +164,29 @@ namespace DeviceTorravo
                 string outside = Path.Combine(folder, "steckbrief.json");
 
                 check("Sicherung mit Computer-Steckbrief (ProfileBackupChecks)", delegate { ProfileBackupChecks(folder, two, inv, facts, values, sb, failures); });
+                if (backup != null) check("Befehlsdatei (CommandFileChecks)", delegate { CommandFileChecks(backup, sb, failures); });
+                Line(sb, "");
+                Line(sb, "[Wiederherstellen]");
                 if (backup != null)
                 {
-                    check("Befehlsdatei (CommandFileChecks)", delegate { CommandFileChecks(backup, sb, failures); });
-                    Line(sb, "");
-                    Line(sb, "[Wiederherstellen]");
                     check("Öffnen einer Sicherung (OpenChecks)", delegate { OpenChecks(folder, backup, zipBackup, sb, failures); });
                     check("Altes Schema (OldSchemaChecks)", delegate { OldSchemaChecks(folder, backup, inv, facts, sb, failures); });
                     check("Gegenprobe der Prüfsummen (CounterChecks)", delegate { CounterChecks(backup, outside, sb, failures); });
-                    foreach (string opened in new[] { backup, zipBackup })
-                    {
-                        if (opened == null) continue;
-                        string kind = opened == backup ? "Ordner" : "ZIP-Datei";
-                        check("Vergleich mit diesem Rechner, " + kind + " (CompareChecks)", delegate
-                        {
-                            BackupContent c = BackupContent.Open(opened);
-                            if (c.Checksums == 0) c.Verify();
-                            c.Compare(inv, facts, true);
-                            DriverPackage written = two.Find(p => p.Published == c.Items[0].Package.Published) ?? two[0];
-                            CompareChecks(c, written, inv, facts, kind, sb, failures);
-                        });
-                    }
                 }
-                else Line(sb, "  Ohne Sicherung als Ordner nicht geprüft: Befehlsdatei, Öffnen, altes Schema, Gegenprobe der Prüfsummen, Vergleich");
+                else Line(sb, "  Ohne Sicherung als Ordner nicht geprüft: Befehlsdatei, Öffnen einer Sicherung, altes Schema, Gegenprobe der Prüfsummen");
+                foreach (string opened in new[] { backup, zipBackup })
+                {
+                    if (opened == null) continue;
+                    string kind = opened == backup ? "Ordner" : "ZIP-Datei";
+                    check("Vergleich mit diesem Rechner, " + kind + " (CompareChecks)", delegate
+                    {
+                        BackupContent c = BackupContent.Open(opened);
+                        if (c.Checksums == 0) c.Verify();
+                        c.Compare(inv, facts, true);
+                        DriverPackage written = two.Find(p => p.Published == c.Items[0].Package.Published) ?? two[0];
+                        CompareChecks(c, written, inv, facts, kind, sb, failures);
+                    });
+                }
                 check("Ablage (StoreChecks)", delegate { StoreChecks(folder, two, facts, sb, failures); });
             }
 

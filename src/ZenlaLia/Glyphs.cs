@@ -35,11 +35,12 @@ namespace ZenlaLia
         }
 
         /// <summary>A chevron pointing down, or up when <paramref name="up"/> is set.</summary>
-        public static void Chevron(Graphics g, RectangleF r, Color c, float w, bool up)
+        // down: the expanded disclosure chevron (UiButton glyph 5); otherwise it points right.
+        public static void Chevron(Graphics g, RectangleF r, Color c, float w, bool down)
         {
-            float a = up ? 0.64f : 0.36f, b = up ? 0.36f : 0.64f;
             using (Pen p = RoundPen(c, w))
-                g.DrawLines(p, new[] { P(r, 0.18f, a), P(r, 0.5f, b), P(r, 0.82f, a) });
+                if (down) g.DrawLines(p, new[] { P(r, 0.18f, 0.36f), P(r, 0.5f, 0.64f), P(r, 0.82f, 0.36f) });
+                else g.DrawLines(p, new[] { P(r, 0.36f, 0.18f), P(r, 0.64f, 0.5f), P(r, 0.36f, 0.82f) });
         }
 
         public static void Sun(Graphics g, RectangleF r, Color c, float w)

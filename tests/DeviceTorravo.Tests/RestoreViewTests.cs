@@ -8,12 +8,20 @@ using Xunit;
 
 namespace DeviceTorravo.Tests
 {
-    public class RestoreViewTests
+    public class RestoreViewTests : IDisposable
     {
-        static string NewFolder()
+        readonly List<string> made = new List<string>();
+
+        public void Dispose()
+        {
+            foreach (string d in made) try { Directory.Delete(d, true); } catch { }
+        }
+
+        string NewFolder()
         {
             string d = Path.Combine(Path.GetTempPath(), "rv-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(d);
+            made.Add(d);
             return d;
         }
 
