@@ -37,14 +37,15 @@ NOTE="Stand-in for a Windows computer's driver store, for running under Mono (st
 inf_text() { sed 's/$/\r/'; }
 
 # package FOLDER INFNAME PUBLISHED: the INF from stdin goes into the package folder and, unchanged, to
-# INF\PUBLISHED (Windows publishes a byte-equal copy); a placeholder catalogue and driver file beside it.
+# INF\PUBLISHED (Windows publishes a byte-equal copy); a placeholder catalogue beside it and a placeholder
+# driver file in the subfolder amd64, as many packages have one.
 package() {
     local dir="$REPO/$1" base=${2%.inf}
-    mkdir -p "$dir"
+    mkdir -p "$dir/amd64"
     inf_text > "$dir/$2"
     cp "$dir/$2" "$WIN/INF/$3"
     printf '; %s: placeholder catalogue, not signed\r\n' "$NOTE" > "$dir/$base.cat"
-    { printf '; %s: placeholder driver file\r\n' "$NOTE"; head -c 2048 /dev/zero | tr '\0' 'M'; } > "$dir/$base.sys"
+    { printf '; %s: placeholder driver file\r\n' "$NOTE"; head -c 2048 /dev/zero | tr '\0' 'M'; } > "$dir/amd64/$base.sys"
 }
 
 NET=standinnet.inf_amd64_3f2a9c1d7b6e4a50
@@ -82,7 +83,7 @@ StandInNet_Files = 13
 1 = %DiskName%
 
 [SourceDisksFiles]
-standinnet.sys = 1
+standinnet.sys = 1,amd64
 
 [Strings]
 ProviderName       = "Contoso Ltd."
@@ -121,7 +122,7 @@ StandInAudio_Files = 13
 1 = %DiskName%
 
 [SourceDisksFiles]
-standinaudio.sys = 1
+standinaudio.sys = 1,amd64
 
 [Strings]
 ProviderName        = "Fabrikam, Inc."
@@ -160,7 +161,7 @@ StandInSystem_Files = 13
 1 = %DiskName%
 
 [SourceDisksFiles]
-standinsystem.sys = 1
+standinsystem.sys = 1,amd64
 
 [Strings]
 ProviderName       = "Litware, Inc."

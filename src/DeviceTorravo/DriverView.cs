@@ -814,14 +814,14 @@ namespace DeviceTorravo
             else if (what == "keine")
                 foreach (DriverPackage p in all) p.Selected = false;
             else if (what == "umkehren")
-                foreach (DriverPackage p in all) if (!p.Inbox) p.Selected = !p.Selected;
+                { foreach (DriverPackage p in all) if (!p.Inbox) p.Selected = !p.Selected; }
             else if (what == "windows")
             {
                 // Adds the inbox packages to the current selection and shows them, so nothing
                 // selected is hidden.
                 showInbox = true;
                 toggle.SetOn(true);
-                foreach (DriverPackage q in all) if (q.Inbox) q.Selected = true;
+                foreach (DriverPackage p in all) if (p.Inbox) p.Selected = true;
             }
             FillGrid();
             SelectionChanged();
