@@ -293,7 +293,7 @@ namespace DeviceTorravo
             return h;
         }
 
-        private static void Replace(string path, byte[] data)
+        internal static void Replace(string path, byte[] data)
         {
             string full = Path.GetFullPath(path);
             // The helper file sits next to the target, so File.Replace and File.Move stay on one

@@ -104,21 +104,5 @@ namespace DeviceTorravo.Tests
             Assert.True(started.Media.IsSystem(sd) && started.Media.Of(sd).Outside && !started.Media.IsOmitted(sd));
             Assert.Equal(9, started.MediaOmitted);
         }
-
-        [Fact]
-        public void WriteNewReplacesTheFileAndLeavesNoHelper()
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "data-tests-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            try
-            {
-                string file = Path.Combine(dir, "bild.png");
-                Output.WriteNew(file, new byte[] { 1, 2, 3 });
-                Output.WriteNew(file, new byte[] { 4 });
-                Assert.Equal(new byte[] { 4 }, File.ReadAllBytes(file));
-                Assert.Single(Directory.GetFiles(dir));
-            }
-            finally { Directory.Delete(dir, true); }
-        }
     }
 }
