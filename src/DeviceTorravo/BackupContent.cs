@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Text;
@@ -20,7 +19,6 @@ namespace DeviceTorravo
         private const string ProfileFile = "steckbrief.json";
 
         public string Source = "";
-        public bool Zip;
         public int SchemaVersion;
         public string SavedAt = "";
         public string Origin = "";
@@ -35,28 +33,16 @@ namespace DeviceTorravo
         public int BadFiles;
         private int listed;
 
+        private bool zip;
         private string modelKey = "";
-        private string manufacturer = "";
-        private string model = "";
 
         /// <summary>
-        /// Firmware outside the inbox tree, the part the generated script installs. Counted on
-        /// each call, so a changed class is seen at once.
+        /// The firmware packages of the backup. Counted on each call, so a changed class is seen
+        /// at once.
         /// </summary>
         public int FirmwareCount
         {
-            get
-            {
-                int n = 0;
-                foreach (BackupItem i in Items)
-                {
-                    if (i.Package.Firmware && !i.Package.Inbox)
-                    {
-                        n++;
-                    }
-                }
-                return n;
-            }
+            get { return Items.FindAll(delegate(BackupItem i) { return i.Package.Firmware; }).Count; }
         }
 
         public string ChecksumText
@@ -91,8 +77,8 @@ namespace DeviceTorravo
         /// </summary>
         public static string SavedAtText(string harvestedAtLocal)
         {
-            Match m = Regex.Match(harvestedAtLocal ?? "", @"^(\d{4}-\d\d-\d\d)T(\d\d:\d\d)");
-            return m.Success ? m.Groups[1].Value + " " + m.Groups[2].Value : (harvestedAtLocal ?? "");
+            Match m = Regex.Match(harvestedAtLocal, @"^(\d{4}-\d\d-\d\d)T(\d\d:\d\d)");
+            return m.Success ? m.Groups[1].Value + " " + m.Groups[2].Value : harvestedAtLocal;
         }
 
         /// <summary>
@@ -101,7 +87,7 @@ namespace DeviceTorravo
         /// </summary>
         public static string ProfileComputerName(string json)
         {
-            Dictionary<string, object> d = Json.Parse(json ?? "");
+            Dictionary<string, object> d = Json.Parse(json);
             object software = null;
             if (d != null)
             {
@@ -193,14 +179,6 @@ namespace DeviceTorravo
             {
                 return false;
             }
-            catch (IOException)
-            {
-                return false;
-            }
-            catch (UnauthorizedAccessException)
-            {
-                return false;
-            }
         }
 
         /// <summary>
@@ -211,8 +189,8 @@ namespace DeviceTorravo
         {
             var c = new BackupContent();
             c.Source = Locate(path);
-            c.Zip = File.Exists(c.Source);
-            Dictionary<string, object> manifest = Json.Parse(c.Text(ManifestName) ?? "");
+            c.zip = File.Exists(c.Source);
+            Dictionary<string, object> manifest = Json.Parse(c.Text(ManifestName));
             if (manifest == null)
             {
                 throw new IOException(Lang.T("manifest.json ist nicht lesbar: {0}", c.Source));
@@ -231,8 +209,6 @@ namespace DeviceTorravo
                 throw new IOException(Lang.T("Unbekanntes Format der Treibersicherung: „{0}“", schema));
             }
             c.modelKey = Json.Str(manifest, "modelKey");
-            c.manufacturer = Json.Str(manifest, "manufacturer");
-            c.model = Json.Str(manifest, "model");
             c.SavedAt = SavedAtText(Json.Str(manifest, "harvestedAtLocal"));
 
             // The profile is only the one beside the manifest. A schema /1 manifest also held a
@@ -240,7 +216,7 @@ namespace DeviceTorravo
             string profile = c.Text(ProfileFile);
             c.HasProfile = profile != null;
             c.ProfileName = c.HasProfile ? ProfileComputerName(profile) : "";
-            string origin = (c.manufacturer + " " + c.model).Trim();
+            string origin = (Json.Str(manifest, "manufacturer") + " " + Json.Str(manifest, "model")).Trim();
             if (origin.Length == 0)
             {
                 origin = Lang.T("Hersteller und Modell unbekannt");
@@ -253,49 +229,36 @@ namespace DeviceTorravo
 
             foreach (object o in Json.Array(manifest, "drivers"))
             {
-                var d = o as Dictionary<string, object>;
-                if (d == null)
-                {
-                    continue;
-                }
+                var d = (Dictionary<string, object>)o;
                 var p = new DriverPackage();
                 p.Published = Json.Str(d, "published");
                 p.OriginalInf = Json.Str(d, "originalInf");
                 p.ClassName = Json.Str(d, "class");
                 p.Provider = Json.Str(d, "provider");
                 p.Version = Json.Str(d, "version");
-                p.Date = Json.Str(d, "date");
-                p.BootCritical = Json.Flag(d, "bootCritical");
                 p.DeviceName = Json.Str(d, "deviceName");
-                p.Manufacturer = Json.Str(d, "manufacturer");
                 p.ClassDisplay = Json.Str(d, "classDisplay");
                 p.Inbox = Json.Flag(d, "inbox");
-                p.BackupFolder = Json.Str(d, "folder").Replace('/', '\\');
-                p.SizeBytes = Json.Number(d, "sizeBytes");
-                p.Signer = Json.Str(d, "signer");
                 p.Architecture = Json.Str(d, "architecture");
                 p.InfSha256 = Json.Str(d, "infSha256");
                 foreach (object id in Json.Array(d, "hardwareIds"))
                 {
-                    if (id is string)
-                    {
-                        p.HardwareIds.Add((string)id);
-                    }
+                    p.HardwareIds.Add((string)id);
                 }
                 c.Items.Add(new BackupItem { Package = p });
             }
             return c;
         }
 
-        /// <summary>The bytes of a top-level file of the backup; null when it is absent.</summary>
-        private byte[] Bytes(string name)
+        /// <summary>The bytes of a top-level file of a backup folder or ZIP file; null when it is absent.</summary>
+        internal static byte[] Bytes(string source, bool zip, string name)
         {
-            if (!Zip)
+            if (!zip)
             {
-                string file = Path.Combine(Source, name);
+                string file = Path.Combine(source, name);
                 return File.Exists(file) ? File.ReadAllBytes(file) : null;
             }
-            using (ZipArchive archive = ZipFile.OpenRead(Source))
+            using (ZipArchive archive = ZipFile.OpenRead(source))
             {
                 ZipArchiveEntry entry = archive.GetEntry(name);
                 if (entry == null)
@@ -314,7 +277,7 @@ namespace DeviceTorravo
         /// <summary>UTF-8 text of a top-level file, a byte-order mark dropped; null when absent.</summary>
         private string Text(string name)
         {
-            byte[] b = Bytes(name);
+            byte[] b = Bytes(Source, zip, name);
             if (b == null)
             {
                 return null;
@@ -326,9 +289,9 @@ namespace DeviceTorravo
         }
 
         /// <summary>
-        /// Checks every file against MANIFEST.sha256 with the rules of the backup's own check.
-        /// A line that is no "hash  path" line, or whose path is absolute or climbs out with "..",
-        /// counts as one deviation without being looked up.
+        /// Checks every file against MANIFEST.sha256 with the backup's own check
+        /// (Backup.VerifyAgainst), which counts a path outside the backup as missing. A line that
+        /// is no "hash  path" line as Backup writes it counts as one deviation.
         /// </summary>
         public void Verify()
         {
@@ -342,31 +305,23 @@ namespace DeviceTorravo
             }
             int bad = 0;
             var expected = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            foreach (string raw in list.Split('\n'))
+            foreach (string line in list.Split('\n'))
             {
-                string line = raw.TrimEnd('\r');
                 if (line.Length == 0)
                 {
                     continue;
                 }
-                // sha256sum form: 64 hex digits, a space, a space or '*' (binary mode), the path.
-                Match m = Regex.Match(line, "^([0-9a-fA-F]{64}) [ *](.+)$");
+                // Lowercase hash, two spaces, the path with forward slashes.
+                Match m = Regex.Match(line, "^([0-9a-f]{64})  (.+)$");
                 if (!m.Success)
                 {
                     bad++;
                     continue;
                 }
-                string key = m.Groups[2].Value.Replace('\\', '/');
-                if (key.StartsWith("/", StringComparison.Ordinal) || key.IndexOf(':') >= 0
-                    || Array.IndexOf(key.Split('/'), "..") >= 0)
-                {
-                    bad++;
-                    continue;
-                }
-                expected[key] = m.Groups[1].Value.ToLowerInvariant();
+                expected[m.Groups[2].Value] = m.Groups[1].Value;
             }
             listed = expected.Count;
-            bad += Backup.VerifyAgainst(Source, Zip, expected, null);
+            bad += Backup.VerifyAgainst(Source, zip, expected, null);
             BadFiles = bad;
             Checksums = bad == 0 ? 1 : 2;
         }
@@ -404,20 +359,7 @@ namespace DeviceTorravo
                     i.Selected = !p.Firmware && !p.Inbox && (i.Missing || i.State == "older");
                 }
             }
-            if (facts == null)
-            {
-                SameModel = false;
-            }
-            else if (modelKey.Length > 0)
-            {
-                SameModel = string.Equals(modelKey, facts.ModelKey, StringComparison.OrdinalIgnoreCase);
-            }
-            else
-            {
-                SameModel = manufacturer.Length > 0
-                    && string.Equals(manufacturer.Trim(), facts.Manufacturer.Trim(), StringComparison.OrdinalIgnoreCase)
-                    && string.Equals(model.Trim(), facts.Model.Trim(), StringComparison.OrdinalIgnoreCase);
-            }
+            SameModel = facts != null && string.Equals(modelKey, facts.ModelKey, StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>

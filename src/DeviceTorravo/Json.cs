@@ -7,20 +7,18 @@ using System.Text;
 namespace DeviceTorravo
 {
     /// <summary>
-    /// A JSON object under construction. Members keep the order in which they were first set.
+    /// A JSON object under construction. Members keep the order in which they were set.
     /// </summary>
     internal sealed class JsonObject
     {
         internal readonly List<KeyValuePair<string, object>> Members = new List<KeyValuePair<string, object>>();
 
         /// <summary>
-        /// Setting a key again replaces its value in place. Returns this object for chaining.
+        /// Adds a member; each key is set once. Returns this object for chaining.
         /// </summary>
         public JsonObject Set(string key, object value)
         {
-            int i = Members.FindIndex(delegate(KeyValuePair<string, object> m) { return m.Key == key; });
-            if (i >= 0) Members[i] = new KeyValuePair<string, object>(key, value);
-            else Members.Add(new KeyValuePair<string, object>(key, value));
+            Members.Add(new KeyValuePair<string, object>(key, value));
             return this;
         }
     }
@@ -128,13 +126,11 @@ namespace DeviceTorravo
             try
             {
                 int pos = 0;
-                Skip(text, ref pos);
-                if (pos >= text.Length || text[pos] != '{') return null;
                 object v = Read(text, ref pos);
                 Skip(text, ref pos);
                 return pos == text.Length ? (Dictionary<string, object>)v : null;
             }
-            // A bad character, a bad number or text ending too early.
+            // A bad character, a bad number, text ending too early or no object at the top.
             catch (Exception) { return null; }
         }
 

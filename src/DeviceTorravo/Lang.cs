@@ -17,7 +17,6 @@ namespace DeviceTorravo
 
         public static string T(string text, params object[] args)
         {
-            if (args.Length == 0) return text;
             return string.Format(text, args);
         }
     }

@@ -56,9 +56,8 @@ namespace DeviceTorravo
         }
 
         // A cell with ';', a quote or a line break goes in quotes, inner quotes doubled.
-        private static string Cell(string value)
+        private static string Cell(string v)
         {
-            string v = value ?? "";
             if (v.IndexOfAny(new char[] { ';', '"', '\r', '\n' }) < 0) return v;
             return "\"" + v.Replace("\"", "\"\"") + "\"";
         }

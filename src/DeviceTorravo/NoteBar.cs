@@ -14,30 +14,29 @@ namespace DeviceTorravo
     /// </summary>
     internal class NoteBar : Control
     {
-        private int kind;
-        private string lead = "";
         private readonly List<UiButton> buttons = new List<UiButton>();
         // Buttons hidden through ShowButton. Visible itself reads false while the bar is hidden,
         // so it cannot tell what the bar will show.
         private readonly List<UiButton> hidden = new List<UiButton>();
 
-        /// <summary>The kind of a Note: 1 working, 2 ok, 3 warn, 4 error, 5 info, 0 plain.</summary>
-        public int Kind { get { return kind; } set { if (kind != value) { kind = value; Recolor(); } } }
-        public string Lead { get { return lead; } set { lead = value ?? ""; Invalidate(); } }
+        /// <summary>
+        /// The kind of a Note: 1 working, 2 ok, 3 warn, 4 error, 5 info, 0 plain. The callers
+        /// recolour the bar after setting it or its text.
+        /// </summary>
+        public int Kind;
+        public string Lead = "";
 
         public NoteBar()
         {
             SetStyle(ControlStyles.OptimizedDoubleBuffer | ControlStyles.AllPaintingInWmPaint
                 | ControlStyles.ResizeRedraw | ControlStyles.UserPaint, true);
             SetStyle(ControlStyles.Selectable, false);
-            TabStop = false;
             Font = Theme.GetFont(13);
-            BackColor = Fill;
         }
 
         private Color Fill
         {
-            get { return kind == 2 ? Theme.OkTint : kind == 3 ? Theme.WarnTint : kind == 4 ? Theme.ErrorTint : Theme.CardSurface; }
+            get { return Kind == 2 ? Theme.OkTint : Kind == 3 ? Theme.WarnTint : Kind == 4 ? Theme.ErrorTint : Theme.CardSurface; }
         }
 
         public UiButton AddButton(string text, EventHandler click)
@@ -47,7 +46,6 @@ namespace DeviceTorravo
             b.Click += click;
             buttons.Add(b);
             Controls.Add(b);
-            Arrange();
             return b;
         }
 
@@ -74,7 +72,7 @@ namespace DeviceTorravo
             return w == 0 ? Theme.S(12) : w + Theme.S(10);
         }
 
-        private int TextLeft { get { return kind > 0 ? Theme.S(40) : Theme.S(14); } }
+        private int TextLeft { get { return Kind > 0 ? Theme.S(40) : Theme.S(14); } }
 
         private int TextWidth(int width)
         {
@@ -89,7 +87,7 @@ namespace DeviceTorravo
         /// </summary>
         public int HeightFor(int width)
         {
-            if (lead.Length > 0 || string.IsNullOrEmpty(Text)) return Theme.S(32);
+            if (Lead.Length > 0) return Theme.S(32);
             Size sz = TextRenderer.MeasureText(Text, Font, new Size(TextWidth(width), int.MaxValue), Wrap);
             return Math.Max(Theme.S(32), sz.Height + Theme.S(14));
         }
@@ -107,7 +105,6 @@ namespace DeviceTorravo
                 b.SetBounds(x, (Height - h) / 2, w, h);
                 x -= Theme.S(6);
             }
-            Invalidate();
         }
 
         public void Recolor()
@@ -117,34 +114,32 @@ namespace DeviceTorravo
             Invalidate(true);
         }
 
-        protected override void OnTextChanged(EventArgs e) { base.OnTextChanged(e); Invalidate(); }
-
         protected override void OnPaint(PaintEventArgs e)
         {
             Graphics g = e.Graphics;
             int w = Width, h = Height;
             using (SolidBrush b = new SolidBrush(Theme.Background(this))) g.FillRectangle(b, 0, 0, w, h);
             Color fill = Fill;
-            Color edge = kind >= 2 ? Theme.Mix(fill, Theme.StateColor(kind), 0.45f) : Theme.Separator;
+            Color edge = Kind >= 2 ? Theme.Mix(fill, Theme.StateColor(Kind), 0.45f) : Theme.Separator;
             g.SmoothingMode = SmoothingMode.AntiAlias;
             RectangleF rc = new RectangleF(0.5f, 0.5f, w - 1, h - 1);
             Theme.Fill(g, rc, Theme.F(6), fill);
             Theme.Outline(g, rc, Theme.F(6), edge);
-            if (kind > 0)
+            if (Kind > 0)
             {
                 float iz = Theme.F(16);
-                Glyphs.StatusDot(g, new RectangleF(Theme.S(14), (h - iz) / 2, iz, iz), kind);
+                Glyphs.StatusDot(g, new RectangleF(Theme.S(14), (h - iz) / 2, iz, iz), Kind);
             }
             g.SmoothingMode = SmoothingMode.None;
 
             int x = TextLeft, tw = TextWidth(w);
-            string s = Text ?? "";
-            if (lead.Length > 0)
+            string s = Text;
+            if (Lead.Length > 0)
             {
                 Font bold = Theme.GetFont(13, true);
-                int lw = Math.Min(tw, Theme.MeasureWidth(lead, bold));
-                Theme.DrawText(g, lead, bold, new Rectangle(x, 0, lw, h), Theme.Text);
-                if (tw - lw > 0) Theme.DrawText(g, s, Font, new Rectangle(x + lw, 0, tw - lw, h), Theme.Text);
+                int lw = Math.Min(tw, Theme.MeasureWidth(Lead, bold));
+                Theme.DrawText(g, Lead, bold, new Rectangle(x, 0, lw, h), Theme.Text);
+                Theme.DrawText(g, s, Font, new Rectangle(x + lw, 0, tw - lw, h), Theme.Text);
                 return;
             }
             Size sz = TextRenderer.MeasureText(s, Font, new Size(tw, int.MaxValue), Wrap);

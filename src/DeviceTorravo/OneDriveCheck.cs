@@ -46,14 +46,13 @@ namespace DeviceTorravo
         // Decided once per store folder; later calls get the same answer.
         public static OneDriveCheck ForStore(string store)
         {
-            string key = store ?? "";
             lock (stores)
             {
                 OneDriveCheck check;
-                if (!stores.TryGetValue(key, out check))
+                if (!stores.TryGetValue(store, out check))
                 {
-                    check = DecideInTime(key, StoreWait);
-                    stores[key] = check;
+                    check = DecideInTime(store, StoreWait);
+                    stores[store] = check;
                 }
                 return check;
             }
@@ -69,11 +68,11 @@ namespace DeviceTorravo
             worker.IsBackground = true;
             worker.Name = "OneDriveCheck";
             worker.Start();
-            if (worker.Join(wait) && result != null)
+            if (worker.Join(wait))
                 return result;
             return new OneDriveCheck
             {
-                Store = store ?? "",
+                Store = store,
                 Failed = true,
                 Milliseconds = watch.ElapsedMilliseconds,
                 Detail = "keine Antwort in " + wait.ToString(CultureInfo.InvariantCulture) + " ms – kein Hinweis",
@@ -88,9 +87,8 @@ namespace DeviceTorravo
             List<string> notes = new List<string>();
             try
             {
-                string given = (store ?? "").Trim();
-                check.Store = given;
-                string full = StoreCheck.LongFull(given);
+                check.Store = store;
+                string full = StoreCheck.LongFull(store);
                 if (full.Length == 0)
                 {
                     notes.Add("kein voller Pfad");
@@ -99,13 +97,13 @@ namespace DeviceTorravo
 
                 // The variables are read as text: the store lies under one when its folder is a
                 // prefix, in the long form of both, so 8.3 names and case do not matter.
-                for (int i = 0; values != null && names != null && i < values.Length && i < names.Length; i++)
+                for (int i = 0; values != null && i < values.Length; i++)
                 {
                     string v = (values[i] ?? "").Trim();
-                    if (!Options.FullPath(v)) continue;
                     // A bare drive root would hold every path of its drive, and a folder on a share
                     // is no OneDrive folder (and is not touched over the network).
                     if (v.TrimEnd('\\', '/').Length < 3 || Native.RemoteRoot(Native.RootOf(v))) continue;
+                    // LongFull gives "" for a value that is no full path.
                     string root = StoreCheck.LongFull(v);
                     // Within compares at '\'; under Mono LongFull keeps the '/' of a real path.
                     if (root.Length > 0 && StoreCheck.Within(full.Replace('/', '\\'), root.Replace('/', '\\')))
@@ -119,8 +117,8 @@ namespace DeviceTorravo
                 notes.Add("unter keiner OneDrive-Variablen");
 
                 // Where .NET sees no root (a share under Mono), the text itself is tested.
-                string storeRoot = Native.RootOf(given);
-                if (Native.RemoteRoot(storeRoot.Length > 0 ? storeRoot : given))
+                string storeRoot = Native.RootOf(store);
+                if (Native.RemoteRoot(storeRoot.Length > 0 ? storeRoot : store))
                 {
                     notes.Add("Freigabe: Cloud-Files nicht gefragt");
                     return check;
@@ -132,8 +130,8 @@ namespace DeviceTorravo
                 }
                 // Cloud-Files is asked about the nearest folder that exists; where none on the way
                 // does, about the path itself.
-                string existing = Native.ExistingFolder(given);
-                if (existing.Length == 0) existing = given;
+                string existing = Native.ExistingFolder(store);
+                if (existing.Length == 0) existing = store;
 
                 string provider, why;
                 check.Asked = true;
@@ -157,8 +155,6 @@ namespace DeviceTorravo
             catch (Exception ex)
             {
                 // A failing check gives no hint; Failed tells that the answer is missing.
-                check.Kind = "";
-                check.Provider = "";
                 check.Failed = true;
                 notes.Add("Prüfung gescheitert: " + ex.GetType().Name);
             }
@@ -181,15 +177,15 @@ namespace DeviceTorravo
         // No check made, for the reason given.
         public static OneDriveCheck NotAsked(string place, string why)
         {
-            return new OneDriveCheck { Store = place ?? "", Detail = why ?? "" };
+            return new OneDriveCheck { Store = place, Detail = why };
         }
 
         // The state a check image poses (-OneDrive), in the example folder of its kind.
         public static OneDriveCheck Posed(string kind)
         {
             OneDriveCheck check = new OneDriveCheck();
-            check.Kind = kind == "synchronisiert" ? "synchronisiert" : "variable";
-            if (check.Kind == "variable") check.Variable = VariableNames[0];
+            check.Kind = kind;
+            if (kind == "variable") check.Variable = VariableNames[0];
             else check.Provider = "OneDrive - Business";
             check.Store = MainWindow.StoreIn(SampleBase(check.Kind));
             check.Detail = "gestellt (-OneDrive " + check.Kind + ")";
@@ -207,7 +203,7 @@ namespace DeviceTorravo
         public static OneDriveCheck HandedOn(string storeOneDrive, OneDriveCheck check)
         {
             OneDriveCheck handed = new OneDriveCheck();
-            handed.Kind = storeOneDrive ?? "";
+            handed.Kind = storeOneDrive;
             handed.Handed = true;
             handed.Store = check.Store;
             handed.Asked = check.Asked;

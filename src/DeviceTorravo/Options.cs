@@ -49,9 +49,9 @@ namespace DeviceTorravo
             Options o = new Options();
             for (int i = 0; i < args.Length; i++)
             {
-                string name = (args[i] ?? "").Trim().ToLowerInvariant();
+                string name = args[i].ToLowerInvariant();
                 // A switch that needs a value takes the next argument; at the end it stays "".
-                string value = i + 1 < args.Length ? (args[i + 1] ?? "").Trim() : "";
+                string value = i + 1 < args.Length ? args[i + 1] : "";
                 switch (name)
                 {
                     case "-beispiel": o.Sample = true; break;
@@ -98,7 +98,7 @@ namespace DeviceTorravo
 
         private static string OneDriveKind(string value)
         {
-            string kind = (value ?? "").Trim().ToLowerInvariant();
+            string kind = value.ToLowerInvariant();
             return kind == "variable" || kind == "synchronisiert" ? kind : "";
         }
 

@@ -30,7 +30,7 @@ namespace DeviceTorravo
         public event Action<int> SortRequested;
 
         /// <summary>Painted in the middle of the grid while it has no row.</summary>
-        public string EmptyText { get { return emptyText; } set { emptyText = value ?? ""; Invalidate(); } }
+        public string EmptyText { get { return emptyText; } set { emptyText = value; Invalidate(); } }
 
         public PackageGrid()
         {
@@ -44,15 +44,12 @@ namespace DeviceTorravo
             AllowUserToDeleteRows = false;
             AllowUserToResizeRows = false;
             AllowUserToResizeColumns = false;
-            AllowUserToOrderColumns = false;
             ReadOnly = true;
             MultiSelect = false;
             SelectionMode = DataGridViewSelectionMode.FullRowSelect;
             StandardTab = true;
-            ShowCellToolTips = true;
             ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.DisableResizing;
             ColumnHeadersHeight = Theme.S((float)HeaderHeight);
-            RowTemplate.Height = Theme.S((float)RowHeight);
             Font = Theme.GetFont(13);
             Recolor();
         }
@@ -124,35 +121,33 @@ namespace DeviceTorravo
                 r.Height = Theme.S((float)RowHeight);
                 // The values carry the text for screen readers and the cut-off tips; the look
                 // is painted.
-                for (int c = 0; c < r.Cells.Count && c < row.Cells.Length; c++)
+                for (int c = 0; c < row.Cells.Length; c++)
                 {
                     r.Cells[c].Value = row.Cells[c];
                     r.Cells[c].ToolTipText = row.Tip;
                 }
                 r.Tag = row;
                 made[i] = r;
-                if (current < 0 && currentTag != null && Equals(row.Tag, currentTag)) current = i;
+                if (Equals(row.Tag, currentTag)) current = i;
             }
             Rows.AddRange(made);
             if (first >= 0 && Rows.Count > 0) FirstDisplayedScrollingRowIndex = Math.Min(first, Rows.Count - 1);
             HorizontalScrollingOffset = offset;
             // Setting the current cell scrolls it into view when the new order moved it away.
-            if (current >= 0) CurrentCell = Rows[current].Cells[Math.Max(0, NameColumn)];
+            if (current >= 0) CurrentCell = Rows[current].Cells[NameColumn];
             else { CurrentCell = null; ClearSelection(); }
-            Invalidate();
         }
 
-        public GridRow CurrentGridRow { get { return CurrentRow == null ? null : CurrentRow.Tag as GridRow; } }
+        public GridRow CurrentGridRow { get { return CurrentRow == null ? null : (GridRow)CurrentRow.Tag; } }
 
         public GridRow RowAt(int i)
         {
-            return i >= 0 && i < Rows.Count ? Rows[i].Tag as GridRow : null;
+            return (GridRow)Rows[i].Tag;
         }
 
         private void Toggle(int index)
         {
             GridRow row = RowAt(index);
-            if (row == null) return;
             row.Checked = !row.Checked;
             InvalidateRow(index);
             if (CheckChanged != null) CheckChanged(row);
@@ -182,18 +177,10 @@ namespace DeviceTorravo
             if (e.Button == MouseButtons.Left && SortRequested != null) SortRequested(e.ColumnIndex);
         }
 
+        /// <summary>Cells and headers paint themselves; only the ground below the rows is a colour.</summary>
         public void Recolor()
         {
             BackgroundColor = Theme.Field;
-            GridColor = Theme.Separator;
-            DefaultCellStyle.BackColor = Theme.Field;
-            DefaultCellStyle.ForeColor = Theme.Text;
-            DefaultCellStyle.SelectionBackColor = Theme.Band;
-            DefaultCellStyle.SelectionForeColor = Theme.Text;
-            ColumnHeadersDefaultCellStyle.BackColor = Theme.Field;
-            ColumnHeadersDefaultCellStyle.ForeColor = Theme.Text2;
-            ColumnHeadersDefaultCellStyle.SelectionBackColor = Theme.Field;
-            if (IsHandleCreated) NativeUi.ThemeScrollBars(Handle, Theme.Dark);
             Invalidate();
         }
 
@@ -211,7 +198,6 @@ namespace DeviceTorravo
         protected override void OnCellPainting(DataGridViewCellPaintingEventArgs e)
         {
             base.OnCellPainting(e);
-            if (e.ColumnIndex < 0) return;
             Graphics g = e.Graphics;
             Rectangle r = e.CellBounds;
             Region clip = g.Clip;
@@ -230,15 +216,14 @@ namespace DeviceTorravo
         {
             using (SolidBrush b = new SolidBrush(Theme.Field)) g.FillRectangle(b, r);
             using (Pen p = new Pen(Theme.FieldBorder)) g.DrawLine(p, r.Left, r.Bottom - 1, r.Right, r.Bottom - 1);
-            string s = Columns[column].HeaderText ?? "";
-            if (s.Length == 0) return;
+            string s = Columns[column].HeaderText;
             Font f = Theme.GetFont(12.5f, true);
             SortOrder order = Columns[column].HeaderCell.SortGlyphDirection;
             int mark = order == SortOrder.None ? 0 : Theme.S(14);
             bool right = column == rightColumn;
             int tw = Math.Min(Theme.MeasureWidth(s, f), Math.Max(1, r.Width - 2 * pad - mark));
             int x = right ? r.Right - pad - tw : r.X + pad;
-            Theme.DrawText(g, s, f, new Rectangle(x, r.Y, tw, r.Height), Theme.Text2, right, false);
+            Theme.DrawText(g, s, f, new Rectangle(x, r.Y, tw, r.Height), Theme.Text2);
             if (mark == 0) return;
             // A small triangle behind the text (in front of it when right-aligned): up ascending.
             float w = Theme.F(7), h = Theme.F(4);
@@ -257,14 +242,13 @@ namespace DeviceTorravo
             GridRow row = RowAt(index);
             using (SolidBrush b = new SolidBrush(selected ? Theme.Band : Theme.Field)) g.FillRectangle(b, r);
             using (Pen p = new Pen(Theme.Separator)) g.DrawLine(p, r.Left, r.Bottom - 1, r.Right, r.Bottom - 1);
-            if (row == null) return;
             if (column == 0)
             {
                 float box = Theme.F(16);
                 CheckLabel.PaintBox(g, new RectangleF(r.X + (r.Width - box) / 2f, r.Y + (r.Height - box) / 2f, box, box), row.Checked, Enabled);
                 return;
             }
-            string s = column < row.Cells.Length ? row.Cells[column] ?? "" : "";
+            string s = row.Cells[column];
             Color ink = row.Dim ? Theme.Text3 : column == NameColumn ? Theme.Text : Theme.Text2;
             int x = r.X + pad, room = r.Width - 2 * pad;
             if (column == DotColumn)
@@ -299,14 +283,14 @@ namespace DeviceTorravo
                 }
                 return;
             }
-            Theme.DrawText(g, s, Font, new Rectangle(x, r.Y, Math.Max(1, room), r.Height), ink, column == rightColumn, false);
+            Theme.DrawText(g, s, Font, new Rectangle(x, r.Y, room, r.Height), ink, column == rightColumn);
         }
 
         protected override void OnPaint(PaintEventArgs e)
         {
             base.OnPaint(e);
             if (Rows.Count > 0 || emptyText.Length == 0) return;
-            int top = ColumnHeadersVisible ? ColumnHeadersHeight : 0;
+            int top = ColumnHeadersHeight;
             Theme.DrawText(e.Graphics, emptyText, Font,
                 new Rectangle(Theme.S(8), top, Math.Max(1, Width - Theme.S(16)), Math.Max(1, Height - top)), Theme.Text2, false, true);
         }

@@ -257,7 +257,7 @@ namespace DeviceTorravo
         {
             if (opening != null) return;
             Opening o = new Opening();
-            o.Path = path ?? "";
+            o.Path = path;
             opening = o;
             ClearOutcome();
             Thread t = new Thread(delegate()
@@ -265,7 +265,7 @@ namespace DeviceTorravo
                 try
                 {
                     BackupContent c = BackupContent.Open(o.Path);
-                    if (c.Checksums == 0) c.Verify();
+                    c.Verify();
                     o.Content = c;
                 }
                 catch (Exception ex) { o.Error = ex.Message; }
@@ -284,16 +284,11 @@ namespace DeviceTorravo
         /// </summary>
         public void OpenSample()
         {
-            DeviceFacts facts = Win.Facts ?? DeviceFacts.CreateSample(false);
+            DeviceFacts facts = Win.Facts;
             BackupContent c = new BackupContent();
             c.Source = BackupContent.SamplePathIn(Win.DriversFolder);
-            c.Zip = true;
-            c.SchemaVersion = 2;
             c.SavedAt = "2026-12-05 09:41";
-            c.HasProfile = true;
-            c.ProfileName = facts.ComputerName;
             c.Origin = (facts.Manufacturer + " " + facts.Model).Trim() + Lang.T(" · mit Computer-Steckbrief von {0}", facts.ComputerName);
-            c.SameModel = true;
             c.Checksums = 1;
             foreach (DriverPackage p in DriverStore.CreateSample().Packages)
             {
@@ -389,7 +384,7 @@ namespace DeviceTorravo
             s.Store = Win.DriversFolder;
             s.Key = facts.ModelKey;
             s.Exe = MainWindow.ExeFolder;
-            try { s.Root = Path.GetPathRoot(s.Exe) ?? ""; } catch { }
+            s.Root = Native.RootOf(s.Exe);
             s.Profile = MainWindow.ProfileFolder;
             s.Documents = MainWindow.DocumentsFolder;
             s.Last = last;
@@ -427,9 +422,9 @@ namespace DeviceTorravo
                 fSource.Set(content.Source, false);
                 fOrigin.Set(content.Origin, false);
                 fSaved.Set(content.SavedAt, false);
-                fChecksums.Set(ChecksumLine, content.Checksums == 0);
+                fChecksums.Set(ChecksumLine, false);
                 int missing = content.Items.FindAll(delegate(BackupItem i) { return i.Missing; }).Count;
-                int firmware = content.Items.FindAll(delegate(BackupItem i) { return i.Package.Firmware; }).Count;
+                int firmware = content.FirmwareCount;
                 subtitle.Text = Lang.T("{0} Treiberpakete · {1} fehlen auf diesem Rechner", content.Items.Count, missing)
                     + (firmware > 0 ? " · " + Lang.T("darunter {0} Firmware, nie vorgewählt", firmware) : "");
                 grid.EmptyText = Lang.T("Die Sicherung enthält keine Treiberpakete.");

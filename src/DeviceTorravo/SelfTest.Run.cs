@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -29,7 +28,6 @@ namespace DeviceTorravo
             var failures = new List<string>();
             folder = Path.GetFullPath(folder);
             Directory.CreateDirectory(folder);
-            givenNames.Clear();
             Line(sb, "Selbsttest Device-TorraVo " + MainWindow.VersionNumber() + " · " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", Inv));
             Line(sb, "Prüfordner: " + Masked(folder, MainWindow.ProfileFolder));
 
@@ -181,9 +179,8 @@ namespace DeviceTorravo
                     check("Vergleich mit diesem Rechner, " + kind + " (CompareChecks)", delegate
                     {
                         BackupContent c = BackupContent.Open(opened);
-                        if (c.Checksums == 0) c.Verify();
                         c.Compare(inv, facts, true);
-                        DriverPackage written = two.Find(p => p.Published == c.Items[0].Package.Published) ?? two[0];
+                        DriverPackage written = two.Find(p => p.Published == c.Items[0].Package.Published);
                         CompareChecks(c, written, inv, facts, kind, sb, failures);
                     });
                 }
@@ -224,14 +221,13 @@ namespace DeviceTorravo
         }
 
         /// <summary>
-        /// The distinct keys whose value occurs in text, ignoring case. Empty values never match.
+        /// The keys whose value occurs in text, ignoring case.
         /// </summary>
         static List<string> Leaks(string text, List<KeyValuePair<string, string>> values)
         {
             var keys = new List<string>();
             foreach (var kv in values)
             {
-                if (string.IsNullOrEmpty(kv.Value) || keys.Contains(kv.Key)) continue;
                 if (text.IndexOf(kv.Value, StringComparison.OrdinalIgnoreCase) >= 0) keys.Add(kv.Key);
             }
             return keys;
@@ -286,11 +282,11 @@ namespace DeviceTorravo
         {
             var names = new List<string>(givenNames);
             names.Sort(delegate (string a, string b) { return b.Length.CompareTo(a.Length); });
-            string result = text ?? "";
+            string result = text;
             foreach (string name in names)
             {
                 int at;
-                while (name.Length > 0 && (at = result.IndexOf(name, StringComparison.OrdinalIgnoreCase)) >= 0)
+                while ((at = result.IndexOf(name, StringComparison.OrdinalIgnoreCase)) >= 0)
                     result = result.Substring(0, at) + "<verdeckt>" + result.Substring(at + name.Length);
             }
             return result;
@@ -301,22 +297,7 @@ namespace DeviceTorravo
         /// </summary>
         static byte[] BackupFile(string backup, bool zip, string name)
         {
-            if (!zip)
-            {
-                string path = Path.Combine(backup, name);
-                return File.Exists(path) ? File.ReadAllBytes(path) : null;
-            }
-            using (ZipArchive archive = ZipFile.OpenRead(backup))
-            {
-                ZipArchiveEntry entry = archive.GetEntry(name);
-                if (entry == null) return null;
-                using (Stream s = entry.Open())
-                using (var copy = new MemoryStream())
-                {
-                    s.CopyTo(copy);
-                    return copy.ToArray();
-                }
-            }
+            return BackupContent.Bytes(backup, zip, name);
         }
 
         // UTF-8 ohne ein Byte-Order-Mark am Anfang; null ergibt "".

@@ -32,11 +32,8 @@ namespace DeviceTorravo
             design.Tips = new[] { Lang.T("Wie Windows für Apps eingestellt ist"), Lang.T("Hell"), Lang.T("Dunkel") };
             design.AccessibleName = Lang.T("Design");
             // Preselected before the handler is attached, so opening changes nothing.
-            design.SelectedIndex = Math.Max(0, Array.IndexOf(Choices, win.ThemeChoice));
-            design.SelectedIndexChanged += delegate
-            {
-                if (design.SelectedIndex >= 0) win.ChooseTheme(Choices[design.SelectedIndex]);
-            };
+            design.SelectedIndex = Array.IndexOf(Choices, win.ThemeChoice);
+            design.SelectedIndexChanged += delegate { win.ChooseTheme(Choices[design.SelectedIndex]); };
             Controls.Add(design);
             Ui.Place(design, 120, y, 10, 28); design.Width = design.PreferredWidth();
             y += 40;

@@ -20,21 +20,17 @@ namespace DeviceTorravo
         /// </summary>
         public static void Set(Form f, ref Icon small, ref Icon large)
         {
-            Icon s = null, l;
+            Icon s, l;
             try
             {
                 s = LogoMark.CreateIcon(Theme.S(16), Theme.Accent);
                 l = LogoMark.CreateIcon(Theme.S(32), Theme.Accent);
             }
-            catch
-            {
-                if (s != null) s.Dispose();
-                return;
-            }
+            catch { return; }
             f.Icon = l;
             // The form derives its small icon from the large one; the one drawn on the small
             // pixel grid stays sharp. 0x80 is WM_SETICON, 0 ICON_SMALL.
-            try { SendMessage(f.Handle, 0x80, IntPtr.Zero, s.Handle); } catch { }
+            SendMessage(f.Handle, 0x80, IntPtr.Zero, s.Handle);
             // The old icons go only after the window holds the new ones.
             Drop(ref small, ref large);
             small = s;

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
@@ -34,8 +33,10 @@ namespace ZenlaLia
                 g.DrawLines(p, new[] { P(r, 0.24f, 0.52f), P(r, 0.42f, 0.70f), P(r, 0.77f, 0.32f) });
         }
 
-        /// <summary>A chevron pointing down, or up when <paramref name="up"/> is set.</summary>
-        // down: the expanded disclosure chevron (UiButton glyph 5); otherwise it points right.
+        /// <summary>
+        /// A chevron pointing right, or down when <paramref name="down"/> is set (the expanded
+        /// disclosure chevron, UiButton glyph 5).
+        /// </summary>
         public static void Chevron(Graphics g, RectangleF r, Color c, float w, bool down)
         {
             using (Pen p = RoundPen(c, w))
@@ -164,36 +165,29 @@ namespace ZenlaLia
     /// </summary>
     public static class SystemGlyphs
     {
-        static string family;
-        static bool? available;
-        static readonly Dictionary<int, Font> fonts = new Dictionary<int, Font>();
+        // The installed family, or null.
+        static readonly string family = Find();
 
-        public static bool Available
+        static string Find()
         {
-            get
+            foreach (string n in new[] { "Segoe Fluent Icons", "Segoe MDL2 Assets" })
             {
-                if (available == null)
-                {
-                    available = false;
-                    foreach (string n in new[] { "Segoe Fluent Icons", "Segoe MDL2 Assets" })
-                    {
-                        // Windows throws for a missing family; Mono substitutes another one.
-                        try { using (FontFamily f = new FontFamily(n)) if (f.Name == n) { family = n; available = true; break; } }
-                        catch (ArgumentException) { }
-                    }
-                }
-                return available.Value;
+                // Windows throws for a missing family; Mono substitutes another one.
+                try { using (FontFamily f = new FontFamily(n)) if (f.Name == n) return n; }
+                catch (ArgumentException) { }
             }
+            return null;
         }
+
+        public static bool Available { get { return family != null; } }
 
         /// <summary>Draws <paramref name="glyph"/> at <paramref name="px"/> pixels, centred in <paramref name="area"/>.</summary>
         public static void Draw(Graphics g, char glyph, Rectangle area, Color c, int px)
         {
             if (!Available) return;
-            Font f;
-            if (!fonts.TryGetValue(px, out f)) fonts[px] = f = new Font(family, px, GraphicsUnit.Pixel);
-            TextRenderer.DrawText(g, glyph.ToString(), f, area, c, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter
-                | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix);
+            using (Font f = new Font(family, px, GraphicsUnit.Pixel))
+                TextRenderer.DrawText(g, glyph.ToString(), f, area, c, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter
+                    | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix);
         }
     }
 
@@ -202,9 +196,8 @@ namespace ZenlaLia
     {
         public static void Draw(Graphics g, Rectangle r)
         {
-            // The icon picks its image nearest the size; without it, the pictogram stands in.
-            try { using (Icon ic = new Icon(SystemIcons.Shield, r.Size)) g.DrawIcon(ic, r); }
-            catch { Pictogram.Draw(g, "shield", r, Theme.Accent, Math.Max(1f, r.Width / 10f)); }
+            // The icon picks its image nearest the size.
+            using (Icon ic = new Icon(SystemIcons.Shield, r.Size)) g.DrawIcon(ic, r);
         }
     }
 }

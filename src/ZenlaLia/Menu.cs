@@ -15,22 +15,10 @@ namespace ZenlaLia
     }
 
     /// <summary>
-    /// The colours for what the base renderer still draws itself (arrows, scroll buttons, image
-    /// margin); read from the theme on every get, so a scheme change needs no new table.
+    /// The colour table MenuRenderer hands to its base. MenuRenderer paints the ground, border,
+    /// image margin, items and separators itself, so the base reads no colour from it.
     /// </summary>
     public class MenuColors : ProfessionalColorTable
     {
-        public MenuColors() { UseSystemColors = false; }
-
-        public override Color ToolStripDropDownBackground { get { return Theme.Field; } }
-        public override Color ImageMarginGradientBegin { get { return Theme.Field; } }
-        public override Color ImageMarginGradientMiddle { get { return Theme.Field; } }
-        public override Color ImageMarginGradientEnd { get { return Theme.Field; } }
-        public override Color MenuBorder { get { return Theme.FieldBorderStrong; } }
-        public override Color MenuItemBorder { get { return Theme.FieldHover; } }
-        public override Color MenuItemSelected { get { return Theme.FieldHover; } }
-        public override Color MenuItemSelectedGradientBegin { get { return Theme.FieldHover; } }
-        public override Color MenuItemSelectedGradientEnd { get { return Theme.FieldHover; } }
-        public override Color SeparatorDark { get { return Theme.Separator; } }
     }
 }

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -9,8 +8,8 @@ namespace ZenlaLia
 {
     /// <summary>
     /// The few Windows calls the controls make (user32, dwmapi, uxtheme). Elsewhere, for example
-    /// under Mono, the calls are skipped and the wrappers answer with a harmless fallback; a
-    /// wrapper never throws into its caller for a missing DLL or entry point.
+    /// under Mono, whose user32 lacks them, the calls are skipped and the wrappers answer with a
+    /// harmless fallback.
     /// </summary>
     public static class NativeUi
     {
@@ -32,28 +31,23 @@ namespace ZenlaLia
         /// <summary>Sets a 4-byte DWM attribute; the HRESULT, or -1 where there is no DWM.</summary>
         internal static int Dwm(IntPtr h, int attr, int value)
         {
-            if (!IsWindows) return -1;
-            try { return DwmSetWindowAttribute(h, attr, ref value, 4); }
-            catch (DllNotFoundException) { return -1; }
-            catch (EntryPointNotFoundException) { return -1; }
+            return IsWindows ? DwmSetWindowAttribute(h, attr, ref value, 4) : -1;
         }
 
-        public static bool SetWindowPos(IntPtr h, IntPtr after, int x, int y, int cx, int cy, int flags)
+        public static void SetWindowPos(IntPtr h, IntPtr after, int x, int y, int cx, int cy, int flags)
         {
-            return IsWindows && SetWindowPosW(h, after, x, y, cx, cy, flags);
+            if (IsWindows) SetWindowPosW(h, after, x, y, cx, cy, flags);
         }
 
         /// <summary>Elsewhere the control is invalidated instead (its client only).</summary>
-        public static bool RedrawWindow(IntPtr h, IntPtr rc, IntPtr rgn, int flags)
+        public static void RedrawWindow(IntPtr h, IntPtr rc, IntPtr rgn, int flags)
         {
-            if (IsWindows) return RedrawWindowW(h, rc, rgn, flags);
-            Control c = Control.FromHandle(h);
-            if (c != null) c.Invalidate();
-            return c != null;
+            if (IsWindows) RedrawWindowW(h, rc, rgn, flags);
+            else Control.FromHandle(h).Invalidate();
         }
 
-        // Mono: the DCs handed out by GetWindowDC, with the Graphics that owns each.
-        static readonly Dictionary<IntPtr, Graphics> lent = new Dictionary<IntPtr, Graphics>();
+        // Mono: the Graphics behind the DC GetWindowDC handed out; ReleaseDC follows at once.
+        static Graphics lent;
         static readonly Bitmap nowhere = new Bitmap(1, 1);
 
         /// <summary>
@@ -63,48 +57,36 @@ namespace ZenlaLia
         public static IntPtr GetWindowDC(IntPtr h)
         {
             if (IsWindows) return GetWindowDCW(h);
-            Graphics g;
             try
             {
                 Type hwnd = typeof(Control).Assembly.GetType("System.Windows.Forms.Hwnd");
                 object o = hwnd.GetMethod("ObjectFromHandle", BindingFlags.Public | BindingFlags.Static).Invoke(null, new object[] { h });
-                g = Graphics.FromHwnd((IntPtr)hwnd.GetProperty("WholeWindow").GetValue(o, null));
+                lent = Graphics.FromHwnd((IntPtr)hwnd.GetProperty("WholeWindow").GetValue(o, null));
             }
-            catch { g = Graphics.FromImage(nowhere); }
-            IntPtr dc = g.GetHdc();
-            lent[dc] = g;
-            return dc;
+            catch { lent = Graphics.FromImage(nowhere); }
+            return lent.GetHdc();
         }
 
-        public static int ReleaseDC(IntPtr h, IntPtr dc)
+        public static void ReleaseDC(IntPtr h, IntPtr dc)
         {
-            Graphics g;
-            if (!lent.TryGetValue(dc, out g)) return IsWindows ? ReleaseDCW(h, dc) : 0;
-            lent.Remove(dc);
-            g.ReleaseHdc(dc);
-            g.Dispose();
-            return 1;
+            if (IsWindows) { ReleaseDCW(h, dc); return; }
+            lent.ReleaseHdc(dc);
+            lent.Dispose();
         }
 
-        /// <summary>The system DPI; 96 away from Windows.</summary>
+        /// <summary>
+        /// The system DPI; 96 away from Windows. Before Windows 10 1607 the entry point is
+        /// missing and the exception reaches the caller.
+        /// </summary>
         public static int SystemDpi()
         {
-            if (!IsWindows) return 96;
-            try { return GetDpiForSystem(); }
-            catch (EntryPointNotFoundException)
-            {
-                // Before Windows 10 1607: the screen's DPI as GDI reports it.
-                using (Graphics g = Graphics.FromHwnd(IntPtr.Zero)) return (int)g.DpiX;
-            }
+            return IsWindows ? GetDpiForSystem() : 96;
         }
 
         /// <summary>Native scroll bars in the dark or light Explorer style.</summary>
         public static void ThemeScrollBars(IntPtr h, bool dark)
         {
-            if (!IsWindows) return;
-            try { SetWindowTheme(h, dark ? "DarkMode_Explorer" : "Explorer", null); }
-            catch (DllNotFoundException) { }
-            catch (EntryPointNotFoundException) { }
+            if (IsWindows) SetWindowTheme(h, dark ? "DarkMode_Explorer" : "Explorer", null);
         }
 
         /// <summary>
@@ -122,14 +104,9 @@ namespace ZenlaLia
         /// <summary>Draws on the edit's client: on <paramref name="hdc"/>, or a Graphics of its own when zero.</summary>
         static void OnEdit(IntPtr hwnd, IntPtr hdc, Action<TextBoxBase, Graphics> draw)
         {
-            TextBoxBase box = Control.FromHandle(hwnd) as TextBoxBase;
-            if (box == null) return;
-            try
-            {
-                using (Graphics g = hdc != IntPtr.Zero ? Graphics.FromHdc(hdc) : box.CreateGraphics())
-                    draw(box, g);
-            }
-            catch { }   // cosmetic: a failed paint must not escape the window procedure
+            TextBoxBase box = (TextBoxBase)Control.FromHandle(hwnd);
+            using (Graphics g = hdc != IntPtr.Zero ? Graphics.FromHdc(hdc) : box.CreateGraphics())
+                draw(box, g);
         }
 
         const TextFormatFlags OneLine = TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine

@@ -53,13 +53,12 @@ namespace ZenlaLia
             }
         }
 
-        /// <summary>A themed text field; a multiline one may get both scroll bars.</summary>
+        /// <summary>A themed text field; a multiline one may get both scroll bars. Callers set the font.</summary>
         public static TextField NewField(bool multiline, bool scrollBars)
         {
             TextField f = new TextField();
             f.Multiline = multiline;
             if (scrollBars) f.ScrollBars = ScrollBars.Both;
-            f.Font = Theme.GetFont(13);
             f.ApplyColors();
             return f;
         }
