@@ -8,13 +8,13 @@ namespace DeviceTorravo
         // Zahlen und Dezimalkomma wie im Deutschen.
         public static readonly CultureInfo Numbers = CultureInfo.GetCultureInfo("de-DE");
 
-        /// <summary>
-        /// Returns the text with its {0}, {1} … placeholders filled as string.Format does. Without
-        /// arguments the text is returned as is, so literal braces need no escaping there.
-        /// </summary>
-        // Die Form mit einem Argument dient DropDown.Translate als Func<string, string>.
+        // Ohne Argumente bleibt der Text, wie er ist, geschweifte Klammern brauchen dort kein
+        // Escape. Diese Form dient auch DropDown.Translate als Func<string, string>.
         public static string T(string text) { return text; }
 
+        /// <summary>
+        /// Returns the text with its {0}, {1} … placeholders filled as string.Format does.
+        /// </summary>
         public static string T(string text, params object[] args)
         {
             return string.Format(text, args);
