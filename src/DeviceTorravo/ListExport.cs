@@ -47,9 +47,12 @@ namespace DeviceTorravo
             List<object> drivers = new List<object>();
             foreach (DriverPackage p in packages)
             {
-                // Each driver by its key: the INF's checksum, the architecture and the hardware IDs.
-                drivers.Add(new JsonObject().Set("infSha256", DriverStore.InfSha256(p))
-                    .Set("architecture", p.Architecture).Set("hardwareIds", PnpIds.NormalizeAll(p.HardwareIds)));
+                // What the CSV row holds, under the manifest's names, then the key: the INF's checksum and the hardware IDs.
+                drivers.Add(new JsonObject().Set("published", p.Published).Set("originalInf", p.OriginalInf)
+                    .Set("deviceName", p.DeviceName).Set("class", p.ClassName).Set("classDisplay", p.ClassDisplay)
+                    .Set("provider", p.Provider).Set("version", p.Version).Set("date", p.Date).Set("usage", p.UsageCode)
+                    .Set("inbox", p.Inbox).Set("sizeBytes", p.SizeBytes).Set("architecture", p.Architecture)
+                    .Set("infSha256", DriverStore.InfSha256(p)).Set("hardwareIds", PnpIds.NormalizeAll(p.HardwareIds)));
             }
             root.Set("drivers", drivers);
             Output.WriteNew(JsonPath(csv), new UTF8Encoding(false).GetBytes(Json.Write(root)));

@@ -166,6 +166,8 @@ namespace DeviceTorravo.Tests
                 var first = (Dictionary<string, object>)drivers[0];
                 Assert.Equal(packages[0].HardwareIds[0].ToUpperInvariant(), (string)Json.Array(first, "hardwareIds")[0]);
                 Assert.True(first.ContainsKey("architecture") && first.ContainsKey("infSha256"));
+                Assert.NotEqual("", packages[0].DeviceName);
+                Assert.Equal(packages[0].DeviceName + " " + packages[0].Version, Json.Str(first, "deviceName") + " " + Json.Str(first, "version"));
             }
             finally { Directory.Delete(folder, true); }
         }
