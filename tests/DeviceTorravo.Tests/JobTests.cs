@@ -13,23 +13,8 @@ namespace DeviceTorravo.Tests
     // The jobs as a user starts them: a MainWindow made as Program makes it, driven through its views.
     // MainWindow sets the global Theme, hence the UI collection.
     [Collection("UI")]
-    public class JobTests : IDisposable
+    public class JobTests : TempFolders
     {
-        readonly List<string> made = new List<string>();
-
-        public void Dispose()
-        {
-            foreach (string d in made) try { Directory.Delete(d, true); } catch { }
-        }
-
-        string NewFolder()
-        {
-            string d = Path.Combine(Path.GetTempPath(), "job-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(d);
-            made.Add(d);
-            return d;
-        }
-
         // Shown, so OnLoad captures (sample data is built at once) and the views count as visible.
         static MainWindow Open(params string[] args)
         {

@@ -8,23 +8,8 @@ using Xunit;
 
 namespace DeviceTorravo.Tests
 {
-    public class RestoreViewTests : IDisposable
+    public class RestoreViewTests : TempFolders
     {
-        readonly List<string> made = new List<string>();
-
-        public void Dispose()
-        {
-            foreach (string d in made) try { Directory.Delete(d, true); } catch { }
-        }
-
-        string NewFolder()
-        {
-            string d = Path.Combine(Path.GetTempPath(), "rv-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(d);
-            made.Add(d);
-            return d;
-        }
-
         static string Zip(string folder, string name, int minutes)
         {
             Directory.CreateDirectory(folder);
