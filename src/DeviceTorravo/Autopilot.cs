@@ -25,12 +25,12 @@ namespace DeviceTorravo
         private static Encoding Ansi { get { return Encoding.GetEncoding(1252); } }
 
         /// <summary>
-        /// Adds up to three "=" until the text decodes as Base64. For example, 10 characters become
-        /// 12 with "==". If it still fails, the hash is refused.
+        /// Drops all white space, then adds up to three "=" until the text decodes as Base64. For
+        /// example, 10 characters become 12 with "==". If it still fails, the hash is refused.
         /// </summary>
         public static string PadHash(string hash)
         {
-            string h = (hash ?? "").Trim();
+            string h = Regex.Replace(hash ?? "", @"\s", "");
             for (int n = 0; n < 4; n++)
             {
                 try
@@ -198,6 +198,8 @@ namespace DeviceTorravo
             if (serial.Trim().Length == 0)
                 throw new InvalidDataException(Lang.T("Ohne Seriennummer lässt sich das Gerät nicht eintragen."));
             string line = HashLine(serial, PadHash(hash), groupTag, user);
+            if (!Writable(line))
+                throw new InvalidDataException(Lang.T("Die Zeile enthält Zeichen, die eine Datei in Codepage 1252 nicht aufnehmen kann."));
             List<string> keep = new List<string>();
             if (append && File.Exists(path))
             {
@@ -252,7 +254,10 @@ namespace DeviceTorravo
                 foreach (string l in old)
                     if (!SameDevice(l, manufacturer, model, serial)) keep.Add(l);
             }
-            keep.Add(CorporateLine(manufacturer, model, serial));
+            string line = CorporateLine(manufacturer, model, serial);
+            if (!Writable(line))
+                throw new InvalidDataException(Lang.T("Die Zeile enthält Zeichen, die eine Datei in Codepage 1252 nicht aufnehmen kann."));
+            keep.Add(line);
             if (keep.Count > MaxCorporate)
                 throw new InvalidDataException(Lang.T("Die Datei enthielte {0} Zeilen; Intune nimmt höchstens {1} je Datei.", keep.Count, MaxCorporate));
             StringBuilder b = new StringBuilder();

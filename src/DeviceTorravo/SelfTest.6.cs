@@ -236,10 +236,9 @@ namespace DeviceTorravo
             if (!Options.FullPath(f)) { bases.Add(new string[] { name, "" }); return; }
             foreach (string[] existing in bases)
             {
-                // A folder already listed is merged into the first entry's label. Substring(3)
-                // drops the first three characters, e.g. "im Benutzerprofil" becomes
-                // "Benutzerprofil".
-                if (existing[1].Length > 0 && MainWindow.SameFolder(existing[1], f)) { existing[0] += " (= " + name.Substring(3) + ")"; return; }
+                // A folder already listed is merged into the first entry's label, without the
+                // name's first word, e.g. "im Benutzerprofil" becomes "Benutzerprofil".
+                if (existing[1].Length > 0 && MainWindow.SameFolder(existing[1], f)) { existing[0] += " (= " + name.Substring(name.IndexOf(' ') + 1) + ")"; return; }
             }
             bases.Add(new string[] { name, f });
         }

@@ -122,7 +122,7 @@ namespace DeviceTorravo
       PaintBox(g, new RectangleF(0, (Height - b) / 2f, b, b), isChecked, Enabled);
       // Same offset as the first two terms of WishWidth.
       int tx = ZenlaLia.Theme.S(16) + ZenlaLia.Theme.S(8);
-      Color tc = !Enabled ? ZenlaLia.Theme.Text3 : (over ? ZenlaLia.Theme.Text : ZenlaLia.Theme.Text);
+      Color tc = !Enabled ? ZenlaLia.Theme.Text3 : (over ? ZenlaLia.Theme.Text : ZenlaLia.Theme.Text2);
       ZenlaLia.Theme.DrawText(g, Text ?? "", Font, new Rectangle(tx, 0, Math.Max(1, Width - tx), Height), tc);
       // Focus ring only when focus cues are shown (keyboard use).
       if (Focused && ShowFocusCues)

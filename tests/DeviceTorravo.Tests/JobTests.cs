@@ -166,6 +166,22 @@ namespace DeviceTorravo.Tests
                 Assert.False(dialog.SavedHash);
                 Assert.Equal(new[] { "LENOVO,21ML0031GE,PF4XK2A9" }, File.ReadAllLines(corporate));
             }
+            // A hash wrapped over lines is saved as one line; a user outside code page 1252 is refused, nothing written.
+            using (MainWindow win = Open("-BeispielAdmin"))
+            {
+                string hash = win.Facts.Hash, wrapped = Path.Combine(dir, "umbrochen.csv"), cyrillic = Path.Combine(dir, "kyrillisch.csv");
+                win.Facts.Hash = hash.Substring(0, 40) + "\r\n " + hash.Substring(40);
+                using (AutopilotDialog dialog = new AutopilotDialog(win.Facts, wrapped, ""))
+                    Call(dialog, typeof(AutopilotDialog), "Save");
+                Assert.Equal(new[] { Autopilot.Header, Autopilot.HashLine("PF4XK2A9", Autopilot.PadHash(hash), "", "") }, File.ReadAllLines(wrapped));
+                using (AutopilotDialog dialog = new AutopilotDialog(win.Facts, cyrillic, ""))
+                {
+                    ((Control)Member(dialog, "txtUser")).Text = "иван@contoso.de";
+                    Call(dialog, typeof(AutopilotDialog), "Save");
+                    Assert.Equal(0, dialog.SavedCount);
+                }
+                Assert.False(File.Exists(cyrillic));
+            }
         }
 
         [Fact]
