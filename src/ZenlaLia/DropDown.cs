@@ -158,9 +158,9 @@ public class DropDown : Segments
         m.ForeColor = Theme.Text;
         int pad = Theme.S(4f);                                      // the breathing frame between border and entries
         // Items has at least one entry here because of the check on entry, so the first and last
-        // rows exist. Their margins form the top and bottom frame.
+        // rows exist. Their margins form the top and bottom frame; a single row carries both.
         m.Items[0].Margin = new Padding(0, pad, 0, 0);
-        m.Items[m.Items.Count - 1].Margin = new Padding(0, 0, 0, pad);
+        m.Items[m.Items.Count - 1].Margin = new Padding(0, m.Items.Count == 1 ? pad : 0, 0, pad);
         int h = 2;                                                  // the border line, outside the content
         foreach (ToolStripItem tsi in m.Items)
         {

@@ -148,6 +148,12 @@ namespace ZenlaLia
             if (e.Button == MouseButtons.Left && clickable) Focus();
         }
 
+        // A link that is not clickable raises no Click, by mouse or by key.
+        protected override void OnClick(EventArgs e)
+        {
+            if (clickable) base.OnClick(e);
+        }
+
         protected override bool IsInputKey(Keys k)
         {
             // Enter and Space are the link's own activation keys.
