@@ -40,23 +40,23 @@ namespace DeviceTorravo
           if (enumRoot == null) return l;
           // Caches published inf to original inf across all devices, so each oem package's
           // database keys are read once per capture.
-          Dictionary<string, string> original = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+          Dictionary<string, string> originalInfs = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
           foreach (string enumerator in enumRoot.GetSubKeyNames()) {
             // Each level swallows its own failure, counts it once and goes on with the next
             // sibling. A failing enumerator key therefore counts as one, however many instances it
             // hides.
             try {
-              using (RegistryKey enumerators = enumRoot.OpenSubKey(enumerator)) {
-                if (enumerators == null) continue;
-                foreach (string id in enumerators.GetSubKeyNames()) {
+              using (RegistryKey enumeratorKey = enumRoot.OpenSubKey(enumerator)) {
+                if (enumeratorKey == null) continue;
+                foreach (string id in enumeratorKey.GetSubKeyNames()) {
                   try {
-                    using (RegistryKey devices = enumerators.OpenSubKey(id)) {
-                      if (devices == null) continue;
-                      foreach (string instance in devices.GetSubKeyNames()) {
+                    using (RegistryKey deviceKey = enumeratorKey.OpenSubKey(id)) {
+                      if (deviceKey == null) continue;
+                      foreach (string instance in deviceKey.GetSubKeyNames()) {
                         try {
                           // The instance id is the three key names joined by backslashes, e.g.
                           // USB\VID_0781&PID_5581\4C530001220528115405.
-                          using (RegistryKey k = devices.OpenSubKey(instance)) if (k != null) l.Add(Read(k, enumerator + @"\" + id + @"\" + instance, root, classRoot, original));
+                          using (RegistryKey k = deviceKey.OpenSubKey(instance)) if (k != null) l.Add(Read(k, enumerator + @"\" + id + @"\" + instance, root, classRoot, originalInfs));
                         } catch { unreadable++; }
                       }
                     }
@@ -84,7 +84,7 @@ namespace DeviceTorravo
     /// Name falls back in turn from FriendlyName to DeviceDesc, then to the driver's description,
     /// and last to the instance id, so it is never left empty.
     /// </summary>
-    static PnpDevice Read(RegistryKey instanceKey, string id, RegistryKey hklm, RegistryKey classRoot, Dictionary<string, string> original) {
+    static PnpDevice Read(RegistryKey instanceKey, string id, RegistryKey hklm, RegistryKey classRoot, Dictionary<string, string> originalInfs) {
       PnpDevice d = new PnpDevice();
       d.InstanceId = id;
       d.Software = DriverStore.SoftwareDevice(id);
@@ -98,9 +98,9 @@ namespace DeviceTorravo
       d.CompatibleIds = PnpIds.NormalizeAll(instanceKey.GetValue("CompatibleIDs") as string[]);
       // ClassOf receives the GUID as read, while the record keeps an upper-case copy for
       // comparisons.
-      string cls = (instanceKey.GetValue("ClassGUID") as string ?? "").Trim();
-      d.ClassGuid = cls.ToUpperInvariant();
-      d.ClassName = DriverStore.ClassOf(classRoot, cls);
+      string classGuid = (instanceKey.GetValue("ClassGUID") as string ?? "").Trim();
+      d.ClassGuid = classGuid.ToUpperInvariant();
+      d.ClassName = DriverStore.ClassOf(classRoot, classGuid);
       string driver = instanceKey.GetValue("Driver") as string;
       if (!string.IsNullOrEmpty(driver)) {
         DriverKey dk = ReadDriverKey(classRoot, driver, id);
@@ -119,7 +119,7 @@ namespace DeviceTorravo
           // the inf for this.
           p.Inbox = !System.Text.RegularExpressions.Regex.IsMatch(dk.Inf, @"^oem\d+\.inf$");
           // An inbox inf is its own original, so only oem packages go to the driver database.
-          p.OriginalInf = p.Inbox ? dk.Inf : OriginalInf(hklm, dk.Inf, original);
+          p.OriginalInf = p.Inbox ? dk.Inf : OriginalInf(hklm, dk.Inf, originalInfs);
           d.Driver = p;
         }
       }
@@ -198,12 +198,12 @@ namespace DeviceTorravo
       foreach (string database in new[] { @"DRIVERS\DriverDatabase", @"SYSTEM\DriverDatabase" }) {
         try {
           string active = "";
-          using (RegistryKey root = hklm.OpenSubKey(database + @"\DriverInfFiles\" + inf)) {
-            if (root == null) continue;
-            active = Str(root, "Active");
+          using (RegistryKey infKey = hklm.OpenSubKey(database + @"\DriverInfFiles\" + inf)) {
+            if (infKey == null) continue;
+            active = Str(infKey, "Active");
             if (active.Length == 0) {
               // With no Active value, the first entry of the key's default value is used.
-              string[] packages = root.GetValue("") as string[];
+              string[] packages = infKey.GetValue("") as string[];
               if (packages != null && packages.Length > 0) active = packages[0];
             }
           }
@@ -303,7 +303,7 @@ namespace DeviceTorravo
     public static void AppendTable(System.Text.StringBuilder sb, List<PnpDevice> devices) {
       string[] head = { "Klasse", "Name", "Erste Hardware-ID", "Treiber (INF, Version)", "Zustand" };
       int[] width = { 22, 44, 58, 40, 60 };
-      int[] w = new int[head.Length];
+      int[] widest = new int[head.Length];
       List<string[]> rows = new List<string[]>();
       rows.Add(head);
       foreach (PnpDevice d in devices)
@@ -318,17 +318,17 @@ namespace DeviceTorravo
       foreach (string[] r in rows)
         for (int i = 0; i < r.Length; i++) {
           r[i] = Cut(r[i], width[i]);
-          if (r[i].Length > w[i]) w[i] = r[i].Length;
+          if (r[i].Length > widest[i]) widest[i] = r[i].Length;
         }
       for (int i = 0; i < rows.Count; i++) {
         System.Text.StringBuilder row = new System.Text.StringBuilder("  ");
         // The last column is not padded, and TrimEnd drops the trailing spaces of short rows.
-        for (int j = 0; j < head.Length; j++) row.Append(j + 1 < head.Length ? rows[i][j].PadRight(w[j] + 2) : rows[i][j]);
+        for (int j = 0; j < head.Length; j++) row.Append(j + 1 < head.Length ? rows[i][j].PadRight(widest[j] + 2) : rows[i][j]);
         sb.Append(row.ToString().TrimEnd()).Append("\r\n");
         // The dash line follows the header only, sized to the measured column widths.
         if (i == 0) {
           row = new System.Text.StringBuilder("  ");
-          for (int j = 0; j < head.Length; j++) row.Append(new string('-', w[j])).Append(j + 1 < head.Length ? "  " : "");
+          for (int j = 0; j < head.Length; j++) row.Append(new string('-', widest[j])).Append(j + 1 < head.Length ? "  " : "");
           sb.Append(row).Append("\r\n");
         }
       }
@@ -391,8 +391,8 @@ namespace DeviceTorravo
     // devices, plus the records of the media profile.
     public static List<PnpDevice> CreateSample(int known, int present) {
       List<PnpDevice> l = new List<PnpDevice>();
-      // down counts the present records added so far, which the filler loop compares with present.
-      int number = 0, down = 0;
+      // presentAdded counts the present records added so far, which the filler loop compares with present.
+      int number = 0, presentAdded = 0;
       foreach (DriverPackage p in DriverStore.CreateSample().Packages) {
         // Only extension-free packages with a hardware id, in use, absent or inbox, become
         // devices. Absent ones are added as not present.
@@ -401,19 +401,19 @@ namespace DeviceTorravo
         bool up = p.Usage != Usage.Absent;
         l.Add(Sample(p.ClassName, p.DeviceName, p.Manufacturer, p.HardwareIds[0], p.HardwareIds[0], "",
           number++, up, p.Published, p.OriginalInf, p.Provider, p.Version, p.Date));
-        if (up) down++;
+        if (up) presentAdded++;
       }
       // A GPU without a driver and without a setup class.
-      PnpDevice intel = Sample("", "NVIDIA-Grafik", "", @"PCI\VEN_10DE&DEV_25B8", @"PCI\VEN_10DE&DEV_25B8&SUBSYS_231D17AA&REV_A1",
+      PnpDevice gpu = Sample("", "NVIDIA-Grafik", "", @"PCI\VEN_10DE&DEV_25B8", @"PCI\VEN_10DE&DEV_25B8&SUBSYS_231D17AA&REV_A1",
         @"PCI\VEN_10DE&CC_030000", number++, true, "", "", "", "", "");
       // After the specific id, a shorter one is added, so both lists hold more than one id.
-      intel.HardwareIds.Add(@"PCI\VEN_10DE&DEV_25B8");
-      intel.CompatibleIds.Add(@"PCI\CC_030000");
+      gpu.HardwareIds.Add(@"PCI\VEN_10DE&DEV_25B8");
+      gpu.CompatibleIds.Add(@"PCI\CC_030000");
       // Set after Sample, which starts every present device at 0. The device stays present with
       // code 28.
-      intel.Problem = 28;
-      l.Add(intel);
-      down++;
+      gpu.Problem = 28;
+      l.Add(gpu);
+      presentAdded++;
       // The loopback controller whose child is the media profile's virtual disk.
       PnpDevice controller = SampleEntry("SCSIAdapter", "Microsoft VHD Loopback Controller", "Microsoft",
         SampleVhdController, "MS_VHDHBA", "", true, "vhdmp", "", "vhdmp.inf");
@@ -423,9 +423,9 @@ namespace DeviceTorravo
       l.Add(controller);
       // Keeps number advancing, so filler ids stay in step although the controller has a fixed id.
       number++;
-      down++;
+      presentAdded++;
       // Fillers for present devices.
-      string[][] normals = {
+      string[][] presentFillers = {
         new[] { "System", "ACPI-Wärmezone", "(Standardsystemgeräte)", @"ACPI\THERMALZONE", @"ACPI\THERMALZONE", "", "machine.inf", "10.0.26100.1", "2006-06-21" },
         new[] { "HIDClass", "HID-konformes, vom Hersteller definiertes Gerät", "(Standardsystemgeräte)", @"HID\VEN_ELAN&DEV_0688&COL02", @"HID\VEN_ELAN&DEV_0688&COL02", "HID_DEVICE", "input.inf", "10.0.26100.1", "2006-06-21" },
         new[] { "Processor", "Intel(R) Core(TM) Ultra 7 155U", "Intel", @"ACPI\GENUINEINTEL_-_INTEL64_FAMILY_6_MODEL_170", @"ACPI\GENUINEINTEL_-_INTEL64_FAMILY_6_MODEL_170", @"ACPI\PROCESSOR", "cpu.inf", "10.0.26100.1", "2009-04-21" },
@@ -437,22 +437,22 @@ namespace DeviceTorravo
         new[] { "Battery", "Microsoft-ACPI-Kontrollmethodenkompatibler Akku", "Microsoft", @"ACPI\PNP0C0A", @"ACPI\PNP0C0A", @"*PNP0C0A", "cmbatt.inf", "10.0.26100.1", "2006-06-21" },
       };
       // Fillers for devices that are not plugged in.
-      string[][] more = {
+      string[][] absentFillers = {
         new[] { "AudioEndpoint", "Kopfhörer (Jabra Evolve2 65)", "Microsoft", @"SWD\MMDEVAPI", @"MMDEVAPI\AUDIOENDPOINTS", "", "audioendpoint.inf", "10.0.26100.1", "2006-06-21" },
         new[] { "HIDClass", "USB-Eingabegerät", "(Standardsystemgeräte)", @"USB\VID_046D&PID_C52B&MI_00", @"USB\VID_046D&PID_C52B&REV_2411&MI_00", @"USB\CLASS_03&SUBCLASS_01&PROT_01", "input.inf", "10.0.26100.1", "2006-06-21" },
         new[] { "Monitor", "PnP-Monitor (Standard)", "(Standardmonitortypen)", @"DISPLAY\DEL41B0", @"MONITOR\DEL41B0", @"*PNP09FF", "monitor.inf", "10.0.26100.1", "2006-06-21" },
       };
-      // Present fillers are added until down reaches present, then absent ones until the list
+      // Present fillers are added until presentAdded reaches present, then absent ones until the list
       // holds known records. If known is already reached, none are added. The media records come
       // on top, so the result is larger than known.
       for (int i = 0; l.Count < known; i++) {
-        bool one = down < present;
-        string[] s = one ? normals[i % normals.Length] : more[i % more.Length];
-        l.Add(Sample(s[0], s[1], s[2], s[3], s[4], s[5], number++, one, s[6], s[6], "Microsoft", s[7], s[8]));
-        if (one) down++;
+        bool addPresent = presentAdded < present;
+        string[] s = addPresent ? presentFillers[i % presentFillers.Length] : absentFillers[i % absentFillers.Length];
+        l.Add(Sample(s[0], s[1], s[2], s[3], s[4], s[5], number++, addPresent, s[6], s[6], "Microsoft", s[7], s[8]));
+        if (addPresent) presentAdded++;
       }
       // Set before the media records are added, so those keep their own containers.
-      foreach (PnpDevice d in l) d.ContainerId = "{00000000-0000-0000-FFFF-FFFFFFFFFFFF}";
+      foreach (PnpDevice d in l) d.ContainerId = RemovableMedia.MachineContainer;
       l.AddRange(SampleMedia());
       Sort(l);
       return l;
@@ -482,14 +482,14 @@ namespace DeviceTorravo
       // The volume and WPD ids embed the disk id with backslashes turned into '#', e.g.
       // _??_USBSTOR#DISK&...#4C530001220528115405&0#{...}. SampleFillerVolume relies on this
       // "_??_" form.
-      string selection = "_??_" + diskId.Replace('\\', '#') + "#{53F56307-B6BF-11D0-94F2-00A0C91EFB8B}";
+      string diskInterface = "_??_" + diskId.Replace('\\', '#') + "#{53F56307-B6BF-11D0-94F2-00A0C91EFB8B}";
       // The hardware id is the USB id without its serial plus a revision, e.g.
       // USB\VID_0781&PID_5581&REV_0100.
       l.Add(SampleEntry("USB", "USB-Massenspeichergerät", "Kompatibles USB-Speichergerät", usbId,
         usbId.Substring(0, usbId.LastIndexOf('\\')) + "&REV_0100", @"USB\CLASS_08&SUBCLASS_06&PROT_50", present, "USBSTOR", container, "usbstor.inf"));
       l.Add(SampleEntry("DiskDrive", model, "(Standardlaufwerke)", diskId, hardwareId, @"USBSTOR\DISK", present, "disk", container, "disk.inf"));
-      l.Add(SampleEntry("Volume", "Volume", "Microsoft", @"STORAGE\VOLUME\" + selection, @"STORAGE\VOLUME", "", present, "volume", container, "volume.inf"));
-      l.Add(SampleEntry("WPD", label, "Microsoft", @"SWD\WPDBUSENUM\" + selection, @"WPDBUSENUM\FS", @"SWD\GENERIC", present, "WUDFWpdFs", container, "wpdfs.inf"));
+      l.Add(SampleEntry("Volume", "Volume", "Microsoft", @"STORAGE\VOLUME\" + diskInterface, @"STORAGE\VOLUME", "", present, "volume", container, "volume.inf"));
+      l.Add(SampleEntry("WPD", label, "Microsoft", @"SWD\WPDBUSENUM\" + diskInterface, @"WPDBUSENUM\FS", @"SWD\GENERIC", present, "WUDFWpdFs", container, "wpdfs.inf"));
     }
 
     // The media-streaming profile: two sticks side by side – one present, one not – and
@@ -504,7 +504,7 @@ namespace DeviceTorravo
         "Kingston DataTraveler 3.0 USB Device", "ANGEBOTE", "{A4C9E1D2-7B3F-5A68-8E21-0D5F6B7C9A13}", false);
       l.Add(SampleEntry("DiskDrive", "Microsoft Virtual Disk", "(Standardlaufwerke)",
         @"SCSI\DISK&VEN_MSFT&PROD_VIRTUAL_DISK\2&1F4ADFFE&0&000001", @"SCSI\DISKMSFT____VIRTUAL_DISK____1.0_",
-        @"SCSI\DISK", false, "disk", "{00000000-0000-0000-FFFF-FFFFFFFFFFFF}", "disk.inf"));
+        @"SCSI\DISK", false, "disk", RemovableMedia.MachineContainer, "disk.inf"));
       return l;
     }
 

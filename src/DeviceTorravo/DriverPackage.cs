@@ -120,7 +120,7 @@ namespace DeviceTorravo
                 // Without an explicit MoreIds, every id after the first counts as extra, so 4 ids
                 // give "+ 3".
                 int more = MoreIds >= 0 ? MoreIds : HardwareIds.Count - 1;
-                return HardwareIds[0] + (more > 0 ? " · + " + more.ToString(CultureInfo.InvariantCulture) + (more == 1 ? " weitere, die das Paket unterstützt" : " weitere, die das Paket unterstützt") : "");
+                return HardwareIds[0] + (more > 0 ? " · + " + more.ToString(CultureInfo.InvariantCulture) + " weitere, die das Paket unterstützt" : "");
             }
         }
 

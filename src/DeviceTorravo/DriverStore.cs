@@ -22,7 +22,7 @@ namespace DeviceTorravo
     internal static class DriverStore
     {
         // Signer score Windows records for its own inbox signature, 0x0D000003.
-        private const int InboxSignerScore = 218103811;
+        private const int InboxSignerScore = 0x0D000003;
         internal static bool PoseUnreadableBindings=false;  // Selbsttest spielt den Sperrfall vor
 
         private class Database
@@ -179,9 +179,9 @@ namespace DeviceTorravo
         {
             // Example: "iigd_dch.inf_amd64_0123abcd" gives "amd64". The part after the last
             // underscore must be hex, otherwise the result is "".
-            var m = System.Text.RegularExpressions.Regex.Match(
+            var m = Regex.Match(
                 packageName ?? "", @"\.inf_([^_]+)_[0-9a-f]+$",
-                System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                RegexOptions.IgnoreCase);
             if (!m.Success)
                 return "";
             return m.Groups[1].Value.ToLowerInvariant();
@@ -546,12 +546,12 @@ namespace DeviceTorravo
             {
                 // The first database containing the package supplies the entry.
                 var dbs = new List<Database>();
-                Database telemetry = without >= 1 ? null : Database.Open(hklm, @"DRIVERS\DriverDatabase");
+                Database driversHive = without >= 1 ? null : Database.Open(hklm, @"DRIVERS\DriverDatabase");
                 Database system    = without >= 2 ? null : Database.Open(hklm, @"SYSTEM\DriverDatabase");
-                if (telemetry != null) dbs.Add(telemetry);
+                if (driversHive != null) dbs.Add(driversHive);
                 if (system != null)    dbs.Add(system);
                 // Records only whether the DRIVERS hive database could be opened.
-                inv.DriversHive = telemetry != null;
+                inv.DriversHive = driversHive != null;
 
                 var bootClasses = BootCriticalClasses(classRoot);
                 var signerWatch = new Stopwatch();   // catalogue and inbox signature checks
@@ -649,7 +649,7 @@ namespace DeviceTorravo
 
                 // Installed devices from the registry enum tree.
                 List<LocalDevice> devices = ReadDevices(hklm, classRoot, inv);
-                var deviceClasses = new Dictionary<string, List<LocalDevice>>(StringComparer.OrdinalIgnoreCase);
+                var devicesByInboxInf = new Dictionary<string, List<LocalDevice>>(StringComparer.OrdinalIgnoreCase);
                 foreach (LocalDevice ld in devices)
                 {
                     if (ld.Present)
@@ -674,10 +674,10 @@ namespace DeviceTorravo
                     {
                         // real hardware driven by an inf that is not a published oem package
                         List<LocalDevice> list;
-                        if (!deviceClasses.TryGetValue(ld.Inf, out list))
+                        if (!devicesByInboxInf.TryGetValue(ld.Inf, out list))
                         {
                             list = new List<LocalDevice>();
-                            deviceClasses[ld.Inf] = list;
+                            devicesByInboxInf[ld.Inf] = list;
                         }
                         list.Add(ld);
                     }
@@ -752,7 +752,7 @@ namespace DeviceTorravo
                     // Inbox entries are added after the usage, naming and older passes. They keep
                     // Usage.Inbox and never take part in the version comparison.
                     string[] allFolders = null;
-                    foreach (var pair in deviceClasses)
+                    foreach (var pair in devicesByInboxInf)
                     {
                         Found found = Lookup(dbs, pair.Key, repo);
                         var p = new DriverPackage();
@@ -888,7 +888,7 @@ namespace DeviceTorravo
                 int c = ((int)a.Usage).CompareTo((int)b.Usage);
                 if (c == 0) c = string.Compare(a.ClassDisplay, b.ClassDisplay, true, Lang.Numbers);
                 if (c == 0) c = string.Compare(a.DeviceName, b.DeviceName, true, Lang.Numbers);
-                if (c == 0) c = DriverStore.CompareVersions(b.Version, a.Version);   // newest version first
+                if (c == 0) c = CompareVersions(b.Version, a.Version);   // newest version first
                 return c;
             });
         }
@@ -898,13 +898,13 @@ namespace DeviceTorravo
         private static void Name(DriverPackage p)
         {
             // This is the package's own description, read before DeviceName is overwritten below.
-            string sample = p.DeviceName;
+            string own = p.DeviceName;
             bool bound = p.UsedBy.Count > 0 || p.AbsentDevices.Count > 0;
-            FillModels(p, sample);
+            FillModels(p, own);
             // Order of preference: the first used device, then the first absent device, then the
             // package's own description.
-            p.DeviceName = Shown(p, p.UsedBy.Count > 0 ? p.UsedBy[0] : p.AbsentDevices.Count > 0 ? p.AbsentDevices[0] : sample, bound);
-            p.ModelName = Shown(p, p.UsedModels.Count > 0 ? p.UsedModels[0] : p.AbsentModels.Count > 0 ? p.AbsentModels[0] : sample, bound);
+            p.DeviceName = Shown(p, p.UsedBy.Count > 0 ? p.UsedBy[0] : p.AbsentDevices.Count > 0 ? p.AbsentDevices[0] : own, bound);
+            p.ModelName = Shown(p, p.UsedModels.Count > 0 ? p.UsedModels[0] : p.AbsentModels.Count > 0 ? p.AbsentModels[0] : own, bound);
         }
 
         /// <summary>
@@ -945,17 +945,17 @@ namespace DeviceTorravo
         {
             try
             {
-                InfFile i = InfFile.Read(file);
-                p.Provider      = i.Provider;
-                p.Version       = i.Version;
-                p.Date          = i.Date;
-                p.Catalog       = i.Catalog;
-                p.Manufacturer  = i.Manufacturer;
+                InfFile inf = InfFile.Read(file);
+                p.Provider      = inf.Provider;
+                p.Version       = inf.Version;
+                p.Date          = inf.Date;
+                p.Catalog       = inf.Catalog;
+                p.Manufacturer  = inf.Manufacturer;
                 // The class GUID is used only when the inf names no class.
-                p.ClassName     = i.ClassName.Length > 0 ? i.ClassName : ClassOf(classRoot, i.ClassGuid);
-                p.HardwareIds.AddRange(i.HardwareIds);
-                p.DeviceName    = i.FirstDescription;
-                p.Primitive     = i.HasVersion && !i.Models;   // no device lists: only generic class drivers
+                p.ClassName     = inf.ClassName.Length > 0 ? inf.ClassName : ClassOf(classRoot, inf.ClassGuid);
+                p.HardwareIds.AddRange(inf.HardwareIds);
+                p.DeviceName    = inf.FirstDescription;
+                p.Primitive     = inf.HasVersion && !inf.HasModels;   // no device lists: only generic class drivers
                 p.Source        = "INF-Datei";
             }
             catch (Exception ex)
@@ -970,11 +970,11 @@ namespace DeviceTorravo
         {
             try
             {
-                InfFile i = InfFile.Read(infPath);
-                p.HardwareIds.AddRange(i.HardwareIds);
-                if (p.DeviceName.Length == 0 && !NoName(i.FirstDescription))
-                    p.DeviceName = i.FirstDescription.Trim();   // the registry's resolved text wins over a %Token%
-                if (p.Manufacturer.Length == 0 && !NoName(i.Manufacturer)) p.Manufacturer = i.Manufacturer.Trim();
+                InfFile inf = InfFile.Read(infPath);
+                p.HardwareIds.AddRange(inf.HardwareIds);
+                if (p.DeviceName.Length == 0 && !NoName(inf.FirstDescription))
+                    p.DeviceName = inf.FirstDescription.Trim();   // the registry's resolved text wins over a %Token%
+                if (p.Manufacturer.Length == 0 && !NoName(inf.Manufacturer)) p.Manufacturer = inf.Manufacturer.Trim();
             }
             catch
             {
@@ -1182,17 +1182,17 @@ namespace DeviceTorravo
             {
                 int semi = s.IndexOf(';');
                 s = semi >= 0 ? s.Substring(semi + 1) : "";
-                string s2 = s.TrimEnd(Array.Empty<char>());
+                string trimmed = s.TrimEnd();
                 // Templated form: "Port %1 on %2;(COM3,Hub)" gives "Port COM3 on Hub". %1 to %99
                 // index the comma-separated arguments. An index beyond them becomes "". Everything
                 // from "%0" on is cut from the template.
-                int at = s2.LastIndexOf(";(", StringComparison.Ordinal);
-                if (at >= 0 && s2.EndsWith(")", StringComparison.Ordinal))
+                int at = trimmed.LastIndexOf(";(", StringComparison.Ordinal);
+                if (at >= 0 && trimmed.EndsWith(")", StringComparison.Ordinal))
                 {
-                    string[] arg = s2.Substring(at + 2, s2.Length - at - 3).Split(',');
-                    string tmpl = s2.Substring(0, at);
-                    int plus = tmpl.IndexOf("%0", StringComparison.Ordinal);
-                    if (plus >= 0) tmpl = tmpl.Substring(0, plus);
+                    string[] arg = trimmed.Substring(at + 2, trimmed.Length - at - 3).Split(',');
+                    string tmpl = trimmed.Substring(0, at);
+                    int cut = tmpl.IndexOf("%0", StringComparison.Ordinal);
+                    if (cut >= 0) tmpl = tmpl.Substring(0, cut);
                     // i is at least 1, because the pattern forbids a leading zero, so arg[i - 1]
                     // stays in range whenever i <= arg.Length.
                     s = Regex.Replace(tmpl, @"%([1-9]\d?)", delegate(Match m) { int i = int.Parse(m.Groups[1].Value, Inv); return i <= arg.Length ? arg[i - 1].Trim() : ""; });
@@ -1323,7 +1323,7 @@ namespace DeviceTorravo
         private static int ReadPrinters(RegistryKey hklm, List<DriverPackage> packages)
         {
             int unreadable = 0;
-            var byOemInf = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            var folderByDriver = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             const string env = @"SYSTEM\CurrentControlSet\Control\Print\Environments";
             foreach (string[] e in SubKeys(hklm, env, ref unreadable))
             {
@@ -1340,7 +1340,7 @@ namespace DeviceTorravo
                                 // "...\FileRepository\hpcu310u.inf_amd64_ab12\hpcu310u.inf" gives
                                 // "hpcu310u.inf_amd64_ab12". A driver name seen in several
                                 // environments keeps the last mapping.
-                                if (inf.Length > 0) byOemInf[d[1]] = Path.GetFileName(Path.GetDirectoryName(inf) ?? "");
+                                if (inf.Length > 0) folderByDriver[d[1]] = Path.GetFileName(Path.GetDirectoryName(inf) ?? "");
                             }
                         }
                         catch { unreadable++; }
@@ -1348,19 +1348,19 @@ namespace DeviceTorravo
                 }
             }
             // Printer queues of the machine and the driver each one uses.
-            foreach (string[] f in SubKeys(hklm, @"SYSTEM\CurrentControlSet\Control\Print\Printers", ref unreadable))
+            foreach (string[] queue in SubKeys(hklm, @"SYSTEM\CurrentControlSet\Control\Print\Printers", ref unreadable))
             {
                 try
                 {
-                    using (RegistryKey pk = Open(hklm, f[0]))
+                    using (RegistryKey pk = Open(hklm, queue[0]))
                     {
                         if (pk == null) continue;
-                        string name;
+                        string folder;
                         string driver = Str(pk, "Printer Driver");
-                        if (!byOemInf.TryGetValue(driver, out name)) continue;
+                        if (!folderByDriver.TryGetValue(driver, out folder)) continue;
                         foreach (DriverPackage p in packages)
-                            if (string.Equals(p.PackageName, name, StringComparison.OrdinalIgnoreCase))
-                                p.AddDevice("Drucker " + Regex.Replace(f[1], @",\d+$", ""), "Drucker " + driver, true);
+                            if (string.Equals(p.PackageName, folder, StringComparison.OrdinalIgnoreCase))
+                                p.AddDevice("Drucker " + Regex.Replace(queue[1], @",\d+$", ""), "Drucker " + driver, true);
                     }
                 }
                 catch { unreadable++; }

@@ -20,7 +20,7 @@ namespace DeviceTorravo
         public string FirstDescription = "";
         public bool HasVersion;
         // True when the inf lists at least one device in a model section.
-        public bool Models;
+        public bool HasModels;
 
         // Each section is a list of lines, and each line its key ("" for none) and its values.
         private readonly Dictionary<string, List<KeyValuePair<string, string[]>>> sections =
@@ -89,8 +89,8 @@ namespace DeviceTorravo
                         foreach (KeyValuePair<string, string[]> model in models)
                         {
                             if (model.Value.Length < 2) continue;
-                            if (!inf.Models) inf.FirstDescription = inf.Resolve(model.Key);
-                            inf.Models = true;
+                            if (!inf.HasModels) inf.FirstDescription = inf.Resolve(model.Key);
+                            inf.HasModels = true;
                             for (int i = 1; i < model.Value.Length; i++)
                             {
                                 string id = inf.Resolve(model.Value[i]);

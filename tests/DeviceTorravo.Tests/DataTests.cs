@@ -71,7 +71,7 @@ namespace DeviceTorravo.Tests
                 Assert.Equal("{4d36e972-e325-11ce-bfc1-08002be10318}", i.ClassGuid);
                 Assert.Equal(new[] { "PCI\\VEN_8086&DEV_7E40&SUBSYS_00948086", "PCI\\VEN_8086&DEV_7E40" }, i.HardwareIds);
                 Assert.Equal("Wi-Fi 6E AX211", i.FirstDescription);
-                Assert.True(i.HasVersion && i.Models);
+                Assert.True(i.HasVersion && i.HasModels);
 
                 // ANSI without device lists: a class driver; an unknown token stays visible.
                 string ansi = Path.Combine(dir, "klasse.inf");
@@ -79,7 +79,7 @@ namespace DeviceTorravo.Tests
                 i = InfFile.Read(ansi);
                 Assert.Equal("Müller", i.Provider);
                 Assert.Equal("%Cls%", i.ClassName);
-                Assert.True(i.HasVersion && !i.Models);
+                Assert.True(i.HasVersion && !i.HasModels);
                 Assert.Equal("", i.ClassGuid);
             }
             finally { Directory.Delete(dir, true); }
