@@ -89,14 +89,14 @@ internal class DeviceFacts {
 		// misses the deadline only fills an object nobody reads.
 		var tpm = new DeviceFacts();
 		var enc = new DeviceFacts();
-		var haf = new DeviceFacts();
+		var hash = new DeviceFacts();
 		DeviceIdentity[] ident = new DeviceIdentity[1];
 		// Copied into a local so the delegate does not read a field of f from another thread.
 		bool elevated = f.Admin;
 		Thread[] work = {
 			Start("TPM", tpm.ReadTpm, f),
 			Start("Verschlüsselung", enc.ReadEncryption, f),
-			Start("Hardware-Hash", haf.ReadHash, f),
+			Start("Hardware-Hash", hash.ReadHash, f),
 			Start("Geräte-Identität", delegate { ident[0] = DeviceIdentity.Capture(elevated); }, f),
 		};
 
@@ -116,12 +116,12 @@ internal class DeviceFacts {
 		// The budget counts from the start of Capture, including the foreground steps. If those
 		// took 12 s, the first join waits at most 18 s and later joins get what remains. After 30
 		// s each join only checks, with a timeout of 0.
-		for (int i = 0; i < work.Length; i++) joined[i] = work[i].Join((int)Math.Max(0L, 30000L - total.ElapsedMilliseconds));
+		for (int i = 0; i < work.Length; i++) joined[i] = work[i].Join((int)Math.Max(0L, SlowSeconds * 1000L - total.ElapsedMilliseconds));
 		// Setting closed under the same lock that Step uses means a background thread finishing
 		// later adds nothing to Errors or Timings once they are final.
 		lock (f.Timings) {
 			f.closed = true;
-			for (int i = 0; i < work.Length; i++) if (!joined[i]) f.Errors.Add(work[i].Name + ": keine Antwort");
+			for (int i = 0; i < work.Length; i++) if (!joined[i]) f.Errors.Add(work[i].Name + ": " + NoAnswer);
 		}
 		// joined[0..3] follow the order of the work array: TPM, encryption, hash, identity.
 		// Without an answer only the detail text changes, and the other fields keep their
@@ -136,7 +136,7 @@ internal class DeviceFacts {
 		}
 		else f.EncryptionInfo = NoAnswer;
 		if (joined[2]) {
-			f.Hash = haf.Hash; f.HashInfo = haf.HashInfo; f.HashDenied = haf.HashDenied;
+			f.Hash = hash.Hash; f.HashInfo = hash.HashInfo; f.HashDenied = hash.HashDenied;
 		}
 		else f.HashInfo = NoAnswer;
 		// The identity can be null even after a join, because Step swallows an exception from
@@ -297,10 +297,10 @@ internal class DeviceFacts {
 		LastBoot = D(os, "LastBootUpTime");
 		// CurrentUICulture: die Sprache, in der Windows seine Meldungen zeigt – nicht die eines zufällig
 		// installierten oder als Standard genutzten Sprachpakets.
-		try { OsLanguage = System.Globalization.CultureInfo.CurrentUICulture.Name; } catch {}
+		try { OsLanguage = CultureInfo.CurrentUICulture.Name; } catch {}
 		OsLanguages.AddRange(A(os, "MUILanguages"));
 		if (OsLanguage.Length == 0 && OsLanguages.Count > 0) OsLanguage = OsLanguages[0];
-		if (OsLanguage.Length == 0) try { OsLanguage = System.Globalization.CultureInfo.GetCultureInfo((int)N(os, "OSLanguage")).Name; } catch {}
+		if (OsLanguage.Length == 0) try { OsLanguage = CultureInfo.GetCultureInfo((int)N(os, "OSLanguage")).Name; } catch {}
 
 		using (RegistryKey r = Machine())
 		using (RegistryKey nt = r.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion")) {
@@ -330,14 +330,14 @@ internal class DeviceFacts {
 		BiosVersion = S(bios, "SMBIOSBIOSVersion");
 		DateTime bd = D(bios, "ReleaseDate");
 		if (bd != DateTime.MinValue) BiosDate = bd.ToString("yyyy-MM-dd", Inv);
-		long ma = N(bios, "SystemBiosMajorVersion"), mi = N(bios, "SystemBiosMinorVersion");
+		long biosMajor = N(bios, "SystemBiosMajorVersion"), biosMinor = N(bios, "SystemBiosMinorVersion");
 		// 255 is excluded because SMBIOS uses 0xFF for a release it does not report.
-		if (ma >= 0 && ma < 255) BiosRelease = ma.ToString(Inv) + "." + mi.ToString(Inv);
-		long ea = N(bios, "EmbeddedControllerMajorVersion"), em = N(bios, "EmbeddedControllerMinorVersion");
+		if (biosMajor >= 0 && biosMajor < 255) BiosRelease = biosMajor.ToString(Inv) + "." + biosMinor.ToString(Inv);
+		long ecMajor = N(bios, "EmbeddedControllerMajorVersion"), ecMinor = N(bios, "EmbeddedControllerMinorVersion");
 		// The explicit presence check keeps a missing property from showing as "0.0", since N
 		// returns 0 for it.
 		if (bios.ContainsKey("EmbeddedControllerMajorVersion") && bios["EmbeddedControllerMajorVersion"] != null
-			&& ea >= 0 && ea < 255) EcVersion = ea.ToString(Inv) + "." + em.ToString(Inv);
+			&& ecMajor >= 0 && ecMajor < 255) EcVersion = ecMajor.ToString(Inv) + "." + ecMinor.ToString(Inv);
 
 		// These three are optional. A failure leaves the field empty and adds no error line.
 		try { BaseBoard = S(First(@"root\cimv2", "SELECT Product FROM Win32_BaseBoard"), "Product"); } catch {}
@@ -572,11 +572,11 @@ internal class DeviceFacts {
 		}
 	}
 
-	static string KindByName(string d) {
+	static string KindByName(string description) {
 		// Order matters: "Wireless LAN" would also match \bLAN\b, so WLAN is checked first.
-		if (Regex.IsMatch(d, "Wi-?Fi|Wireless|WLAN", RegexOptions.IgnoreCase)) return "wlan";
-		if (Regex.IsMatch(d, "Bluetooth", RegexOptions.IgnoreCase))            return "bluetooth";
-		if (Regex.IsMatch(d, "Ethernet|GbE|\\bLAN\\b", RegexOptions.IgnoreCase)) return "lan";
+		if (Regex.IsMatch(description, "Wi-?Fi|Wireless|WLAN", RegexOptions.IgnoreCase)) return "wlan";
+		if (Regex.IsMatch(description, "Bluetooth", RegexOptions.IgnoreCase))            return "bluetooth";
+		if (Regex.IsMatch(description, "Ethernet|GbE|\\bLAN\\b", RegexOptions.IgnoreCase)) return "lan";
 		return "sonstig";
 	}
 
@@ -730,7 +730,7 @@ internal class DeviceFacts {
 		List<ManagementObject> opened = new List<ManagementObject>();
 		try {
 			ManagementScope scope = new ManagementScope(@"\\.\root\cimv2\Security\MicrosoftVolumeEncryption");
-			ObjectGetOptions gop = new ObjectGetOptions(null,TimeSpan.FromSeconds(20),false);
+			ObjectGetOptions gop = new ObjectGetOptions(null,TimeSpan.FromSeconds(QuerySeconds),false);
 			ManagementObject system = null;
 			VolumeEncryption sv = null;
 			// Drives are visited in sorted order, so the first encryptable one becomes "system"
@@ -996,7 +996,7 @@ internal class DeviceFacts {
 			object self = folder.GetType().InvokeMember("Self", System.Reflection.BindingFlags.GetProperty, null, folder, null);
 			object v = self.GetType().InvokeMember("ExtendedProperty", System.Reflection.BindingFlags.InvokeMethod, null, self, new object[] { "System.Volume.BitLockerProtection" });
 			return v != null ? Convert.ToInt32(v, Inv) : 0;
-		} finally { try { System.Runtime.InteropServices.Marshal.FinalReleaseComObject(app); } catch {} }
+		} finally { try { Marshal.FinalReleaseComObject(app); } catch {} }
 	}
 
 	void ReadHash() {
@@ -1158,9 +1158,9 @@ internal class DeviceFacts {
 		get {
 			Disk sys = Disks.Find(delegate (Disk d) { return d.RemovableBoot; });
 			if (sys != null) return "Start von " + RemovableMedia.BusText(sys) + ": " + Dash(sys.Model) + " · " + SizeText(sys.Bytes) + More(Disks.Count - 1);
-			List<Disk> fixd = Disks.FindAll(delegate (Disk d) { return d.Bus != "USB"; });
-			if (fixd.Count == 0) return Disks.Count > 0 ? Disks[0].Model + " · " + SizeText(Disks[0].Bytes) + " · " + Disks[0].Bus : "–";
-			return fixd[0].Model + " · " + SizeText(fixd[0].Bytes) + (fixd[0].Bus.Length > 0 ? " · " + fixd[0].Bus : "") + More(fixd.Count - 1);
+			List<Disk> fixedDisks = Disks.FindAll(delegate (Disk d) { return d.Bus != "USB"; });
+			if (fixedDisks.Count == 0) return Disks.Count > 0 ? Disks[0].Model + " · " + SizeText(Disks[0].Bytes) + " · " + Disks[0].Bus : "–";
+			return fixedDisks[0].Model + " · " + SizeText(fixedDisks[0].Bytes) + (fixedDisks[0].Bus.Length > 0 ? " · " + fixedDisks[0].Bus : "") + More(fixedDisks.Count - 1);
 		}
 	}
 	string NicText(string kind) {
@@ -1310,19 +1310,19 @@ internal class DeviceFacts {
 	/// </summary>
 	public JsonObject BuildJson(bool withHash, bool withDevices) { return BuildJson(withHash, withDevices, withHash); }
 	JsonObject BuildJson(bool withHash, bool withDevices, bool withIdentity) {
-		JsonObject out_ = new JsonObject();
+		JsonObject root = new JsonObject();
 		// Key names, including "steckplatz" and "fehler", belong to the schema named in Schema.
 		// Renaming them changes the format for readers.
-		out_.Set("schema", Schema).Set("source", "device-torravo").Set("toolVersion", MainWindow.VersionNumber());
-		out_.Set("capturedAtUtc", CapturedUtc.ToString("yyyy-MM-ddTHH:mm:ssZ", Inv)).Set("capturedAtLocal", CapturedUtc.ToLocalTime().ToString("yyyy-MM-ddTHH:mm:sszzz", Inv));
-		out_.Set("adminRights", Admin);
+		root.Set("schema", Schema).Set("source", "device-torravo").Set("toolVersion", MainWindow.VersionNumber());
+		root.Set("capturedAtUtc", CapturedUtc.ToString("yyyy-MM-ddTHH:mm:ssZ", Inv)).Set("capturedAtLocal", CapturedUtc.ToLocalTime().ToString("yyyy-MM-ddTHH:mm:sszzz", Inv));
+		root.Set("adminRights", Admin);
 		List<object> missing = new List<object>();
 		if (TpmMissing) missing.Add("TPM");
 		if (EncryptionMissing) missing.Add("Verschlüsselung");
 		if (Hash.Length == 0) missing.Add("Autopilot-4K-Hash");
 		if (DevicesFailed) missing.Add("Geräteliste");
 		if (Identity == null) missing.Add("Geräte-Identität");
-		out_.Set("captureMissing", missing);
+		root.Set("captureMissing", missing);
 
 		JsonObject hw = new JsonObject();
 		hw.Set("manufacturer", Manufacturer).Set("model", Model).Set("systemFamily", SystemFamily).Set("systemSku", SystemSku);
@@ -1354,10 +1354,10 @@ internal class DeviceFacts {
 		hw.Set("macs", macs).Set("nics", nics);
 		hw.Set("tpm", new JsonObject().Set("present", TpmPresent).Set("specVersion", TpmSpec).Set("detail", TpmDetail));
 		hw.Set("deviceCount", DeviceCount);
-		List<object> missing2 = new List<object>();
+		List<object> missingDrivers = new List<object>();
 		foreach (MissingDriver m in WithoutDriver)
-			missing2.Add(new JsonObject().Set("hardwareId", PnpIds.Normalize(m.HardwareId)).Set("cc", m.ClassCode).Set("fehler", m.Problem).Set("name", m.Name));
-		hw.Set("devicesWithoutDriver", missing2);
+			missingDrivers.Add(new JsonObject().Set("hardwareId", PnpIds.Normalize(m.HardwareId)).Set("cc", m.ClassCode).Set("fehler", m.Problem).Set("name", m.Name));
+		hw.Set("devicesWithoutDriver", missingDrivers);
 		// null means "not determinable", which is different from 0 omitted.
 		hw.Set("removableMediaOmitted", Media.Read ? (object)MediaOmitted : null);   // null: nicht bestimmbar
 		if (withDevices) {
@@ -1367,7 +1367,7 @@ internal class DeviceFacts {
 			hw.Set("devices", devs);
 		}
 		hw.Set("autopilotHash4k", withHash ? Hash : "").Set("autopilotHash4kInfo", !withHash && Hash.Length > 0 ? "in dieser Fassung weggelassen" : HashInfo);
-		out_.Set("hardware", hw);
+		root.Set("hardware", hw);
 
 		JsonObject software = new JsonObject();
 		software.Set("osCaption", OsCaption).Set("osEdition", OsEdition).Set("osDisplayVersion", OsDisplayVersion).Set("osVersion", OsVersion);
@@ -1381,9 +1381,9 @@ internal class DeviceFacts {
 		List<object> vols = new List<object>();
 		foreach (VolumeEncryption v in Volumes) vols.Add(new JsonObject().Set("drive", v.Drive).Set("encryption", v.State).Set("text", v.Text).Set("info", v.Info));
 		software.Set("encryptionVolumes", vols);
-		out_.Set("software", software);
-		if (withIdentity && Identity != null) out_.Set("identity", Identity.ToJson());
-		return out_;
+		root.Set("software", software);
+		if (withIdentity && Identity != null) root.Set("identity", Identity.ToJson());
+		return root;
 	}
 
 	public string ToJson() { return ToJson(true); }
@@ -1593,7 +1593,7 @@ internal class DeviceFacts {
 		// Die Geräte der Karte ersetzen ebenso viele Füllvolumes der Erprobung.
 		List<PnpDevice> all = new List<PnpDevice>(Devices);
 		all.AddRange(Media.Omitted);
-		List<PnpDevice> sd = DeviceList.SampleSdCard(emmc ? "{00000000-0000-0000-FFFF-FFFFFFFFFFFF}" : "{3F7B9C2E-8D41-5B16-A0E3-7C2D9F4B1E58}", emmc);
+		List<PnpDevice> sd = DeviceList.SampleSdCard(emmc ? RemovableMedia.MachineContainer : "{3F7B9C2E-8D41-5B16-A0E3-7C2D9F4B1E58}", emmc);
 		int drop = 0;
 		// Removes as many filler volumes as the card brings, from the end. With fewer fillers,
 		// drop stays smaller and DeviceCount grows by the difference: 3 card devices and 3 fillers
@@ -1613,11 +1613,11 @@ internal class DeviceFacts {
 		if (emmc) {
 			card.Model = "SanDisk DA4064"; card.Bytes = 62537072640L; card.Bus = "MMC"; card.Serial = "0x6F1A2B3C";
 			card.Firmware = "0.1"; card.BusCode = 13; card.MediaType = "Fixed hard disk media";
-			card.PnpId = "SD\\DISK&GENERIC&DA4064&0.1\\5&2B9C8E1&0&1";
+			card.PnpId = DeviceList.SampleEmmcDisk;
 		} else {
 			card.Model = "SanDisk SN64G"; card.Bytes = 63864569856L; card.Bus = "SD"; card.Serial = "0xB2C8E4F1";
 			card.Firmware = "8.0"; card.BusCode = 12; card.MediaType = "Removable Media";
-			card.PnpId = "SD\\DISK&GENERIC&SN64G&8.0\\5&2B9C8E1&0&1";
+			card.PnpId = DeviceList.SampleSdDisk;
 		}
 		Disks.Insert(0, card);
 		DeviceCount += sd.Count - drop;

@@ -354,8 +354,8 @@ namespace DeviceTorravo
         private static bool OmittedTag(string tag, string serial, Dictionary<string, bool> tagOmitted,
                                        List<string[]> optical, OmittedMedia media)
         {
-            bool bekannt;
-            if (tagOmitted.TryGetValue(tag, out bekannt)) return bekannt;
+            bool omitted;
+            if (tagOmitted.TryGetValue(tag, out omitted)) return omitted;
             if (media == null) return false;
             Match disk = Regex.Match(tag, @"PHYSICALDRIVE(\d+)$", RegexOptions.IgnoreCase);
             if (disk.Success)
@@ -385,7 +385,7 @@ namespace DeviceTorravo
                     if (media.DeviceOmitted != null && media.DeviceOmitted(lw[1])) return true;
                 }
             }
-            return kenntLW ? false : media.Optical;
+            return !kenntLW && media.Optical;
         }
 
         public JsonObject ToJson()
