@@ -108,17 +108,17 @@ public class DropDown : Segments
 
         // left where the text reads, minus the entries' own padding;
         // at least the field's width.
-        int ix = Theme.S(8f) - Theme.S(14f);
-        // ix is negative (-6 at scale 1), so the popin starts left of the field and the entry text
+        int popinX = Theme.S(8f) - Theme.S(14f);
+        // popinX is negative (-6 at scale 1), so the popin starts left of the field and the entry text
         // lines up with the label. w therefore starts as the field's width plus that overhang.
-        int w = Width - ix;
+        int w = Width - popinX;
         for (int i = 0; i < Items.Count; i++)
         {
             ToolStripMenuItem tsi = new ToolStripMenuItem(Convert.ToString(Items[i]).Replace("&", "&&"));   // no mnemonics
             // A for loop shares one variable across iterations, so without this copy every entry
             // would select Items.Count.
-            int ix2 = i;                                            // closure over the loop variable: the index in, always
-            tsi.Click += (s, args) => { SelectedIndex = ix2; Focus(); };
+            int itemIndex = i;                                            // closure over the loop variable: the index in, always
+            tsi.Click += (s, args) => { SelectedIndex = itemIndex; Focus(); };
             MenuEntry e = new MenuEntry();
             e.ListItem = true;
             e.Chosen = i == SelectedIndex;
@@ -140,19 +140,19 @@ public class DropDown : Segments
             ToolStripSeparator sep = new ToolStripSeparator();      // sets it apart as a whole
             sep.BackColor = Theme.Field;
             m.Items.Add(sep);
-            ToolStripMenuItem a = new ToolStripMenuItem(ActionText.Replace("&", "&&"));
-            a.Click += (s, args) => { Focus(); if (ActionChosen != null) ActionChosen(this, EventArgs.Empty); };
+            ToolStripMenuItem actionItem = new ToolStripMenuItem(ActionText.Replace("&", "&&"));
+            actionItem.Click += (s, args) => { Focus(); if (ActionChosen != null) ActionChosen(this, EventArgs.Empty); };
             MenuEntry e = new MenuEntry();
             e.ListItem = true;
             e.Glyph = ActionLocked.Length > 0 ? '\uE72E' : AddGlyph;        // the lock when locked, the plus: an addition
-            a.Tag = e;
-            if (ActionLocked.Length > 0) { a.ToolTipText = ActionLocked; a.AccessibleDescription = ActionLocked; }
-            a.BackColor = Theme.Field;
-            a.ForeColor = Theme.Text;
-            a.Padding = new Padding(Theme.S(14f), Theme.S(6f), Theme.S(14f), Theme.S(6f));
-            a.TextAlign = ContentAlignment.MiddleLeft;
-            m.Items.Add(a);
-            w = Math.Max(w, Theme.MeasureWidth(a.Text, Font) + Theme.S(64));     // entry + glyph column + padding
+            actionItem.Tag = e;
+            if (ActionLocked.Length > 0) { actionItem.ToolTipText = ActionLocked; actionItem.AccessibleDescription = ActionLocked; }
+            actionItem.BackColor = Theme.Field;
+            actionItem.ForeColor = Theme.Text;
+            actionItem.Padding = new Padding(Theme.S(14f), Theme.S(6f), Theme.S(14f), Theme.S(6f));
+            actionItem.TextAlign = ContentAlignment.MiddleLeft;
+            m.Items.Add(actionItem);
+            w = Math.Max(w, Theme.MeasureWidth(actionItem.Text, Font) + Theme.S(64));     // entry + glyph column + padding
         }
         m.BackColor = Theme.Field;
         m.ForeColor = Theme.Text;
@@ -181,7 +181,7 @@ public class DropDown : Segments
         int sel = Math.Max(0, SelectedIndex);
         // This lifts the popin by the height above the selected row's middle. At scale 1 with
         // entry 2 selected, that is 2 + 4 + 64 + 16 = 86px above the field's middle.
-        m.Show(this, new Point(ix, Height / 2 - (2 + pad + sel * Theme.S(32f) + Theme.S(16f))));   // centered on the value
+        m.Show(this, new Point(popinX, Height / 2 - (2 + pad + sel * Theme.S(32f) + Theme.S(16f))));   // centered on the value
         // List entries come first in the popin, so SelectedIndex addresses its row directly; the
         // separator and the action entry come after them.
         if (SelectedIndex >= 0 && SelectedIndex < m.Items.Count) m.Items[SelectedIndex].Select();
@@ -293,7 +293,7 @@ public class DropDown : Segments
         {
             // The ring is at least 2px wide and is inset by half its width, so the whole stroke
             // stays inside the control.
-            float w = Math.Max(2f, Theme.F(1.5f));
+            float w = Disabled.Ring;
             g.PixelOffsetMode = PixelOffsetMode.Half;
             Theme.Outline(g, new RectangleF(w / 2f, w / 2f, Width - w, Height - w), Theme.F(4f), Theme.Accent, w);
             g.PixelOffsetMode = PixelOffsetMode.None;
@@ -321,7 +321,7 @@ public class DropDown : Segments
         string label = SelectedItem == null ? "" : Convert.ToString(SelectedItem);
         // This is 8 at scale 1 without Preview and 36 with it. Theme.S takes the sum, so rounding
         // happens once.
-        int textX = Theme.S(8 + PictureColumn);                                         // a picture column comes off the left of the text
+        int textX = Theme.S(TextInset + PictureColumn);                                         // a picture column comes off the left of the text
         if (Preview != null && SelectedIndex >= 0)                              // the preview with the text
         {
             int pw = Theme.S(16f), ph = pw;

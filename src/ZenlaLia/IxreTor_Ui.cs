@@ -482,10 +482,10 @@ namespace ZenlaLia
             if (interactive)
             {
                 // double the pen width when the control has focus
-                float count = Focused ? Math.Max(2f, Theme.F(1.6f)) : 1;
-                using (var p = new Pen(baseColor, count))
-                    g.DrawLine(p, Theme.F(3), h - 0.5f - count / 2,
-                               w - Theme.F(3), h - 0.5f - count / 2);
+                float lineWidth = Focused ? Math.Max(2f, Theme.F(1.6f)) : 1;
+                using (var p = new Pen(baseColor, lineWidth))
+                    g.DrawLine(p, Theme.F(3), h - 0.5f - lineWidth / 2,
+                               w - Theme.F(3), h - 0.5f - lineWidth / 2);
             }
             g.SmoothingMode = oldMode;
             g.Clip = clip;
@@ -532,7 +532,7 @@ namespace ZenlaLia
             using (var b = new SolidBrush(bg)) g.FillRectangle(b, 0, 0, w, h);
             // Filled kinds darken more when pressed, lighten on hover, and ring focus in their
             // text color.
-            bool prefer = kind == 1 || kind == 3 || (kind == 4 && Enabled);
+            bool filled = kind == 1 || kind == 3 || (kind == 4 && Enabled);
             bool accent = kind == 5 && Enabled;
             Color fill, border, text;
             if (kind == 1) { fill = Theme.Accent; border = Theme.Accent; text = Theme.OnAccent; }
@@ -545,9 +545,9 @@ namespace ZenlaLia
             {
                 if (pressed)
                     fill = accent ? Theme.Mix(Theme.Field, Theme.Accent, 0.12f)
-                                  : Theme.Mix(fill, Color.Black, prefer ? 0.14f : 0.06f);
+                                  : Theme.Mix(fill, Color.Black, filled ? 0.14f : 0.06f);
                 else if (hover)
-                    fill = prefer ? Theme.Mix(fill, Color.White, 0.12f)
+                    fill = filled ? Theme.Mix(fill, Color.White, 0.12f)
                           : kind == 2 ? Theme.Band
                           : accent ? Theme.Mix(Theme.Field, Theme.Accent, Theme.Dark ? 0.08f : 0.06f)
                           : Theme.FieldHover;
@@ -574,7 +574,7 @@ namespace ZenlaLia
                     g.DrawLine(shadow, Theme.F(3), h - 1, w - Theme.F(3), h - 1);
             if (Focused && ShowFocusCues)
                 Theme.Outline(g, new RectangleF(2.5f, 2.5f, w - 5, h - 5),
-                              Theme.F(3), prefer ? text : Theme.Text, Math.Max(2, Theme.F(1.5f)));
+                              Theme.F(3), filled ? text : Theme.Text, Disabled.Ring);
 
             // Glyph and text are centred together.
             float si = Theme.F(16);

@@ -43,28 +43,28 @@ namespace ZenlaLia
         /// </summary>
         public static void DrawOnPixelGrid(Graphics g, int x0, int y0, int n, Color c)
         {
-            // For example, with n = 32, k = 1/7, cell is 8, gw is 5, colStep is 12 and rowStep is
+            // For example, with n = 32, k = 1/7, blockWidth is 8, blockHeight is 5, colStep is 12 and rowStep is
             // 10 (9.5 rounded away). The mark then spans 32 by 25, so originX is 0 and originY is
             // 3.
             double k = n / BoxWidth;                      // pixels per mark unit
             // Blocks are at least one pixel, so very small icons still show every block.
-            int cell = Math.Max(1, RoundAway(CellWidth * k));      // blocks: whole pixels, at least one
-            int gw = Math.Max(1, RoundAway(CellHeight * k));
+            int blockWidth = Math.Max(1, RoundAway(CellWidth * k));      // blocks: whole pixels, at least one
+            int blockHeight = Math.Max(1, RoundAway(CellHeight * k));
             int colStep = RoundAway(ColumnStep * k);
             int rowStep = RoundAway(RowStep * k);
-            while (2 * colStep + cell > n) colStep--;     // shrink the pitch until the mark fits
-            while (2 * rowStep + gw > n) rowStep--;
+            while (2 * colStep + blockWidth > n) colStep--;     // shrink the pitch until the mark fits
+            while (2 * rowStep + blockHeight > n) rowStep--;
             // This is integer halving, so an odd leftover pixel goes to the right or bottom.
-            int originX = (n - (2 * colStep + cell)) / 2, originY = (n - (2 * rowStep + gw)) / 2;  // mark centered in its square
+            int originX = (n - (2 * colStep + blockWidth)) / 2, originY = (n - (2 * rowStep + blockHeight)) / 2;  // mark centered in its square
 
             SmoothingMode smooth = g.SmoothingMode;
             g.SmoothingMode = SmoothingMode.None;          // pixel squares stay pixel squares
             using (SolidBrush br = new SolidBrush(c))
-                for (int iOneCell = 0; iOneCell < Cells.GetLength(0); iOneCell++)
+                for (int i = 0; i < Cells.GetLength(0); i++)
                 {
                     // Each block sits at its slot times the pitch, measured from the centered
                     // origin.
-                    g.FillRectangle(br, x0 + originX + Cells[iOneCell, 0] * colStep, y0 + originY + Cells[iOneCell, 1] * rowStep, cell, gw);
+                    g.FillRectangle(br, x0 + originX + Cells[i, 0] * colStep, y0 + originY + Cells[i, 1] * rowStep, blockWidth, blockHeight);
                 }
             g.SmoothingMode = smooth;
         }
@@ -77,10 +77,10 @@ namespace ZenlaLia
             // The alpha channel keeps the ground transparent in the icon.
             using (Bitmap b = new Bitmap(px, px, System.Drawing.Imaging.PixelFormat.Format32bppArgb))
             {
-                using (Graphics G = Graphics.FromImage(b))
+                using (Graphics g = Graphics.FromImage(b))
                 {
-                    G.Clear(Color.Transparent);
-                    DrawOnPixelGrid(G, 0, 0, px, c);
+                    g.Clear(Color.Transparent);
+                    DrawOnPixelGrid(g, 0, 0, px, c);
                 }
                 IntPtr h = b.GetHicon();
                 // The clone does not depend on h, so h can be destroyed in finally even though the

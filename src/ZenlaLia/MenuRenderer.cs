@@ -63,15 +63,15 @@ namespace ZenlaLia
             var g = e.Graphics;
             using (var b = new SolidBrush(Theme.Field)) g.FillRectangle(b, 0, 0, e.Item.Width, e.Item.Height);
             var me = e.Item.Tag as MenuEntry;
-            var list = me != null && me.ListItem;
+            var listItem = me != null && me.ListItem;
             // A chosen list entry stays lit even when the pointer is elsewhere.
-            var highlighted = e.Item.Selected || (list && me.Chosen);
+            var highlighted = e.Item.Selected || (listItem && me.Chosen);
             if (!highlighted) return;
             // In a list the bar marks the chosen entry; elsewhere it marks the hovered one.
-            var current = list ? me.Chosen : e.Item.Selected;
+            var current = listItem ? me.Chosen : e.Item.Selected;
             g.SmoothingMode = SmoothingMode.AntiAlias;
             // Pixel-center lists so the rounded hover and the chosen bar never cross a half boundary.
-            if (list) g.PixelOffsetMode = PixelOffsetMode.Half;
+            if (listItem) g.PixelOffsetMode = PixelOffsetMode.Half;
             // Inset/4 on the left and Inset/2 off the width leave 4 units free on each side before
             // Theme.F scaling.
             Theme.Fill(g, new RectangleF(Theme.F(Inset / 4f), 1f, e.Item.Width - Theme.F(Inset / 2f), e.Item.Height - 2f),
@@ -84,8 +84,8 @@ namespace ZenlaLia
                 Theme.Fill(g, new RectangleF(Theme.F(6f), ty, Theme.F(3f), tick), Theme.F(1.5f), e.Item.Enabled ? Theme.Accent : Theme.Text3);
             }
             // A list row gets a focus ring while the keyboard is in use.
-            var list2 = e.ToolStrip as DropDownList;
-            if (list && e.Item.Selected && list2 != null && list2.KeyboardUsed)
+            var dropDownList = e.ToolStrip as DropDownList;
+            if (listItem && e.Item.Selected && dropDownList != null && dropDownList.KeyboardUsed)
             {
                 var ring = 2f;
                 // The stroke is centred on the path, so the rectangle is moved in by half the ring
@@ -151,7 +151,7 @@ namespace ZenlaLia
                         e.Graphics.DrawImageUnscaled(me.Picture, Theme.S(Inset), (e.Item.Height - px) / 2);
                     else
                     {
-                        e.Graphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
+                        e.Graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
                         e.Graphics.DrawImage(me.Picture, new Rectangle(Theme.S(Inset), (e.Item.Height - px) / 2, px, px));
                     }
                 }
@@ -169,7 +169,7 @@ namespace ZenlaLia
         protected override void OnRenderItemImage(ToolStripItemImageRenderEventArgs e)
         {
             if (e.Image == null) return;
-            e.Graphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
+            e.Graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
             e.Graphics.DrawImage(e.Image, new Rectangle(e.ImageRectangle.X,
                 (e.Item.Height - e.Image.Height) / 2, e.Image.Width, e.Image.Height));
         }
@@ -335,19 +335,19 @@ namespace ZenlaLia
         {
             var g = e.Graphics;
             using (var b = new SolidBrush(Theme.Background(this))) g.FillRectangle(b, 0, 0, Width, Height);
-            g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+            g.SmoothingMode = SmoothingMode.AntiAlias;
             var outer = new RectangleF(0.5f, 0.5f, Width - 1, Height - 1);
-            var sink = Theme.Background(this);
-            Theme.Fill(g, outer, Theme.F(4f), Enabled ? Theme.Field : Disabled.Surface(Theme.Field, sink));
+            var backdrop = Theme.Background(this);
+            Theme.Fill(g, outer, Theme.F(4f), Enabled ? Theme.Field : Disabled.Surface(Theme.Field, backdrop));
             bool cued = Focused && ShowFocusCues && Enabled;
             // A focused border thickens to at least 2 px.
-            Theme.Outline(g, outer, Theme.F(4f), !Enabled ? Disabled.Surface(Theme.FieldBorder, sink) : (cued ? Theme.Accent : Theme.FieldBorder), cued ? Math.Max(2, Theme.F(1.5f)) : 1);
+            Theme.Outline(g, outer, Theme.F(4f), !Enabled ? Disabled.Surface(Theme.FieldBorder, backdrop) : (cued ? Theme.Accent : Theme.FieldBorder), cued ? Disabled.Ring : 1);
             var rects = ItemRects();
             for (int i = 0; i < rects.Length; i++)
             {
                 if (i == index)
                 {
-                    Theme.Fill(g, rects[i], Theme.F(3f), Enabled ? Theme.Band : Disabled.Surface(Theme.Track, sink));
+                    Theme.Fill(g, rects[i], Theme.F(3f), Enabled ? Theme.Band : Disabled.Surface(Theme.Track, backdrop));
                     // Rounded underline centered under the selected item.
                     var cx = rects[i].X + rects[i].Width / 2f;
                     var half = Theme.F(6.5f);
@@ -366,7 +366,7 @@ namespace ZenlaLia
             }
             for (int i = 0; i < rects.Length; i++)
             {
-                var fg = !Enabled ? (i == index ? Theme.Text3 : Disabled.Foreground(Theme.Text, Disabled.Surface(Theme.Field, sink))) : (i == index ? Theme.Text : Theme.Text2);
+                var fg = !Enabled ? (i == index ? Theme.Text3 : Disabled.Foreground(Theme.Text, Disabled.Surface(Theme.Field, backdrop))) : (i == index ? Theme.Text : Theme.Text2);
                 var ic = IconOf(i);
                 if (ic.Length > 0)
                 {
@@ -379,12 +379,12 @@ namespace ZenlaLia
                 }
             }
             // Icons draw antialiased; smoothing is switched off before labels.
-            g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.None;
+            g.SmoothingMode = SmoothingMode.None;
             for (int i = 0; i < rects.Length; i++)
             {
                 if (IconOf(i).Length == 0)
                 {
-                    var fg = !Enabled ? (i == index ? Theme.Text3 : Disabled.Foreground(Theme.Text, Disabled.Surface(Theme.Field, sink))) : (i == index ? Theme.Text : Theme.Text2);
+                    var fg = !Enabled ? (i == index ? Theme.Text3 : Disabled.Foreground(Theme.Text, Disabled.Surface(Theme.Field, backdrop))) : (i == index ? Theme.Text : Theme.Text2);
                     // The label box ends 4 units short of the bottom, keeping the text clear of
                     // the underline.
                     Theme.DrawText(g, LabelOf(i), Font, new Rectangle(rects[i].X, rects[i].Y, rects[i].Width, rects[i].Height - Theme.S(4)), fg, false, true);

@@ -59,9 +59,9 @@ namespace ZenlaLia
             if (IsWindows) return GetWindowDCW(h);
             try
             {
-                Type hwnd = typeof(Control).Assembly.GetType("System.Windows.Forms.Hwnd");
-                object o = hwnd.GetMethod("ObjectFromHandle", BindingFlags.Public | BindingFlags.Static).Invoke(null, new object[] { h });
-                lent = Graphics.FromHwnd((IntPtr)hwnd.GetProperty("WholeWindow").GetValue(o, null));
+                Type hwndType = typeof(Control).Assembly.GetType("System.Windows.Forms.Hwnd");
+                object hwndObject = hwndType.GetMethod("ObjectFromHandle", BindingFlags.Public | BindingFlags.Static).Invoke(null, new object[] { h });
+                lent = Graphics.FromHwnd((IntPtr)hwndType.GetProperty("WholeWindow").GetValue(hwndObject, null));
             }
             catch { lent = Graphics.FromImage(nowhere); }
             return lent.GetHdc();

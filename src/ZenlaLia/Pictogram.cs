@@ -45,7 +45,7 @@ namespace ZenlaLia
         /// l=0.14 gives barb ends at (x±0.084, y−0.14) in fractions of r, which is a downward
         /// arrow.
         /// </summary>
-        static void ArrowHead(Graphics g, Pen s, RectangleF r, float x, float y, float dx, float dy, float l)
+        static void ArrowHead(Graphics g, Pen pen, RectangleF r, float x, float y, float dx, float dy, float l)
         {
             float n = (float)Math.Sqrt(dx * dx + dy * dy);
 
@@ -61,8 +61,8 @@ namespace ZenlaLia
             dx /= n;
             dy /= n;
             PointF t = P(r, x, y);
-            g.DrawLine(s, t, new PointF(t.X - (dx * l - dy * l * 0.6f) * r.Width, t.Y - (dy * l + dx * l * 0.6f) * r.Height));
-            g.DrawLine(s, t, new PointF(t.X - (dx * l + dy * l * 0.6f) * r.Width, t.Y - (dy * l - dx * l * 0.6f) * r.Height));
+            g.DrawLine(pen, t, new PointF(t.X - (dx * l - dy * l * 0.6f) * r.Width, t.Y - (dy * l + dx * l * 0.6f) * r.Height));
+            g.DrawLine(pen, t, new PointF(t.X - (dx * l + dy * l * 0.6f) * r.Width, t.Y - (dy * l - dx * l * 0.6f) * r.Height));
         }
 
         public static void Draw(Graphics g, string name, RectangleF r, Color c, float width)
@@ -388,9 +388,8 @@ namespace ZenlaLia
                         for (int i = 0; i < 3; i++)
                         {
                             float y = 0.20f + i * 0.30f;
-                            // This is named b2 because b already holds the fill brush.
-                            RectangleF b2 = R(r, 0.14f, y, 0.16f, 0.16f);
-                            g.DrawRectangle(p, b2.X, b2.Y, b2.Width, b2.Height);
+                            RectangleF box = R(r, 0.14f, y, 0.16f, 0.16f);
+                            g.DrawRectangle(p, box.X, box.Y, box.Width, box.Height);
                             g.DrawLine(p, P(r, 0.44f, y + 0.08f), P(r, 0.86f, y + 0.08f));
                         }
 

@@ -120,8 +120,8 @@ namespace ZenlaLia
 
             if (!Enabled)
             {
-                Color curve = bed.A == 0 ? backer : bed;   // a transparent bed blends from the backing
-                bed = Disabled.Surface(curve, backer);
+                Color visibleBed = bed.A == 0 ? backer : bed;   // a transparent bed blends from the backing
+                bed = Disabled.Surface(visibleBed, backer);
                 ring = Disabled.Surface(ring, backer);
                 // The thumb is dimmed against the dimmed bed, as text is against a dimmed field.
                 thumb = Disabled.Foreground(thumb, bed);

@@ -492,7 +492,7 @@ namespace ZenlaLia
             g.SmoothingMode = SmoothingMode.AntiAlias;
             // The bar is at least 2 px thick; half is half its length, making it 13 px long at
             // unit scale.
-            float u = Math.Max(2f, Theme.F(3f));
+            float thick = Math.Max(2f, Theme.F(3f));
             float half = Theme.F(6.5f);
             for (int i = 0; i < r.Length; i++)
             {
@@ -504,8 +504,8 @@ namespace ZenlaLia
                 if (on)
                 {
                     // The selected tab gets a short, round-capped accent bar centred under it.
-                    float cx = r[i].X + r[i].Width / 2f, by = h - u / 2f - Theme.F(2);
-                    using (Pen pen = new Pen(Theme.Accent, u))
+                    float cx = r[i].X + r[i].Width / 2f, by = h - thick / 2f - Theme.F(2);
+                    using (Pen pen = new Pen(Theme.Accent, thick))
                     {
                         pen.StartCap = LineCap.Round; pen.EndCap = LineCap.Round;
                         g.DrawLine(pen, cx - half, by, cx + half, by);
@@ -527,45 +527,45 @@ namespace ZenlaLia
 
         private class AccessibleView : ControlAccessibleObject
         {
-            private readonly TabStrip r;
-            public AccessibleView(TabStrip r) : base(r) { this.r = r; }
+            private readonly TabStrip strip;
+            public AccessibleView(TabStrip strip) : base(strip) { this.strip = strip; }
             public override AccessibleRole Role { get { return AccessibleRole.PageTabList; } }
-            public override int GetChildCount() { return r.Items.Count; }
+            public override int GetChildCount() { return strip.Items.Count; }
             public override AccessibleObject GetChild(int i)
             {
-                if (i < 0 || i >= r.Items.Count) return null;
-                return new TabAccessible(r, i);
+                if (i < 0 || i >= strip.Items.Count) return null;
+                return new TabAccessible(strip, i);
             }
         }
         private class TabAccessible : AccessibleObject
         {
-            private readonly TabStrip r; private readonly int i;
-            public TabAccessible(TabStrip r, int i) { this.r = r; this.i = i; }
+            private readonly TabStrip strip; private readonly int i;
+            public TabAccessible(TabStrip strip, int i) { this.strip = strip; this.i = i; }
             /// <summary>
             /// The setter ignores writes; the name always follows the item text.
             /// </summary>
-            public override string Name { get { return Convert.ToString(r.Items[i]); } set { } }
+            public override string Name { get { return Convert.ToString(strip.Items[i]); } set { } }
             public override AccessibleRole Role { get { return AccessibleRole.PageTab; } }
             public override AccessibleStates State
             {
-                get { return AccessibleStates.Selectable | (r.index == i ? AccessibleStates.Selected : AccessibleStates.None); }
+                get { return AccessibleStates.Selectable | (strip.index == i ? AccessibleStates.Selected : AccessibleStates.None); }
             }
             public override Rectangle Bounds
             {
                 get
                 {
-                    Rectangle[] rr = r.TabRects();
+                    Rectangle[] rr = strip.TabRects();
                     // A tab beyond the current rectangles, or a strip without a handle, reports
                     // empty bounds.
-                    return i < rr.Length && r.IsHandleCreated ? r.RectangleToScreen(rr[i]) : Rectangle.Empty;
+                    return i < rr.Length && strip.IsHandleCreated ? strip.RectangleToScreen(rr[i]) : Rectangle.Empty;
                 }
             }
-            public override AccessibleObject Parent { get { return r.AccessibilityObject; } }
+            public override AccessibleObject Parent { get { return strip.AccessibilityObject; } }
             public override string DefaultAction { get { return "Select"; } }
             /// <summary>
             /// Going through SelectedIndex also repaints, notifies and raises SelectedIndexChanged.
             /// </summary>
-            public override void DoDefaultAction() { r.SelectedIndex = i; }
+            public override void DoDefaultAction() { strip.SelectedIndex = i; }
         }
     }
 }
