@@ -285,19 +285,19 @@ namespace DeviceTorravo
 
         protected override void Arrange()
         {
-            double right = H - FootHeight;
+            double footTop = H - FootHeight;
             // Children of an AutoScroll panel are placed in client coordinates. With the panel
             // scrolled, everything would land shifted by the scroll offset, so layout starts from
             // the top.
             scroll.AutoScrollPosition = Point.Empty;
             double inner = W - 48, text = inner - 32;
-            double top = 12, footerHeight = 108, bottom = 88;
+            double top = 12, targetHeight = 108, detailsHeight = 88;
             double copyHeight = noteCopy.Visible ? 40 : 0;
             // The firmware note wraps; its height follows the width.
-            bool fewFirmware = firmwareChosen > 0;
+            bool firmwareNoteShown = firmwareChosen > 0;
             // HeightFor works in scaled pixels; dividing by Theme.Scale brings it back to the
             // layout units used here.
-            double firmwareHeight = fewFirmware
+            double firmwareHeight = firmwareNoteShown
                 ? noteFirmware.HeightFor(Theme.S((float)text)) / Theme.Scale
                 : 0;
 
@@ -313,12 +313,12 @@ namespace DeviceTorravo
             double barHeight = HorizontalBar(text);
 
             // The fixed part of the list card. 86 is the title row (38), the toolbar row (38) and
-            // the gap under the grid (10). bottom is the three detail rows, 30 + 30 + 28 = 88. The
+            // the gap under the grid (10). detailsHeight is the three detail rows, 30 + 30 + 28 = 88. The
             // firmware note adds its gap of 8, the copy note adds 40 (a gap of 8 plus 32), then
             // come 12 of padding and the horizontal bar if the columns overflow.
-            double contentHeight = 86 + bottom + (fewFirmware ? firmwareHeight + 8 : 0) + copyHeight + 12 + barHeight;
+            double contentHeight = 86 + detailsHeight + (firmwareNoteShown ? firmwareHeight + 8 : 0) + copyHeight + 12 + barHeight;
             // The height above the foot, less three gaps and the target card (108).
-            double listHeight = right - 3 * top - footerHeight;
+            double listHeight = footTop - 3 * top - targetHeight;
             // Two notes against a frame below MinFrame would take too much of
             // the window: there they become one line with its buttons.
             bool compact = listHeight - contentHeight - notes < MinFrame;
@@ -327,12 +327,12 @@ namespace DeviceTorravo
                 top = 8;
                 // The single line is 32 tall plus a gap of 6.
                 notes = hasInbox || hasMissing ? 38 : 0;
-                listHeight = right - 3 * top - footerHeight;
+                listHeight = footTop - 3 * top - targetHeight;
             }
             double gridHeight = PackageGrid.WholeRows(listHeight - contentHeight - notes);
             // Below FewestFrame the frame keeps that height and the view scrolls.
-            bool short_ = gridHeight < FewestFrame - 0.01;
-            if (short_)
+            bool tooShort = gridHeight < FewestFrame - 0.01;
+            if (tooShort)
             {
                 gridHeight = FewestFrame;
                 // With the frame held at FewestFrame the panel scrolls, so its vertical scrollbar
@@ -342,7 +342,7 @@ namespace DeviceTorravo
                 inner -= (double)SystemInformation.VerticalScrollBarWidth / Theme.Scale;
                 text = inner - 32;
                 FitColumns(text);
-                double firmwareShort = fewFirmware
+                double firmwareShort = firmwareNoteShown
                     ? noteFirmware.HeightFor(Theme.S((float)text)) / Theme.Scale
                     : 0;
                 double barShort = HorizontalBar(text);
@@ -356,23 +356,23 @@ namespace DeviceTorravo
 
             // A minimum scroll size only when short; a size of 0 leaves nothing to scroll. The 4
             // leaves room under the card's bottom edge.
-            scroll.AutoScrollMinSize = new Size(0, short_ ? Theme.S((float)(top + listHeight + 4)) : 0);
+            scroll.AutoScrollMinSize = new Size(0, tooShort ? Theme.S((float)(top + listHeight + 4)) : 0);
             SetVisible(noteInbox, hasInbox && !compact);
             SetVisible(noteMissing, hasMissing && !compact);
             SetVisible(noteShort, compact && (hasInbox || hasMissing));
-            SetVisible(noteFirmware, fewFirmware);
+            SetVisible(noteFirmware, firmwareNoteShown);
 
             // Vertical spans, in scroll-panel coordinates (card top plus offset), that hold a
             // control or a grid row. When the view is short they are handed to CleanEdge together
             // with the height the panel may take.
-            List<double[]> bad = new List<double[]>();
+            List<double[]> spans = new List<double[]>();
             Ui.Place(list, 24, top, inner, listHeight);
             double titleW = (double)Theme.MeasureWidth(list.Title, Theme.GetFont(list.TitleFontSize, true, false)) / Theme.Scale;
             // Beside the title: 16 of padding, the measured title width and a gap of 14. The label
             // gets the rest of the card's inner width.
             Ui.Place(subtitle, 16 + titleW + 14, 9, inner - 32 - titleW - 14, 24);
             double y = 38;
-            AddSpan(bad, top, 34);
+            AddSpan(spans, top, 34);
 
             if (compact)
             {
@@ -382,7 +382,7 @@ namespace DeviceTorravo
                     // place it before WidthFor measures the text: a control
                     // still at size 0 would wrap both buttons away
                     noteShort.Arrange();
-                    AddSpan(bad, top + y, 32);
+                    AddSpan(spans, top + y, 32);
                     y += 38;
                 }
             }
@@ -392,14 +392,14 @@ namespace DeviceTorravo
                 {
                     Ui.Place(noteInbox, 16, y, text, inboxNoteHeight);
                     noteInbox.Arrange();
-                    AddSpan(bad, top + y, inboxNoteHeight);
+                    AddSpan(spans, top + y, inboxNoteHeight);
                     y += inboxNoteHeight + 6;
                 }
                 if (hasMissing)
                 {
                     Ui.Place(noteMissing, 16, y, text, missingNoteHeight);
                     noteMissing.Arrange();
-                    AddSpan(bad, top + y, missingNoteHeight);
+                    AddSpan(spans, top + y, missingNoteHeight);
                     y += missingNoteHeight + 6;
                 }
             }
@@ -418,49 +418,49 @@ namespace DeviceTorravo
             double labelWidth = Math.Max(40, inner - 16 - selectWidth - 12 - toggleLeft - 52);
             Ui.Place(lblToggle, toggleLeft + 52, y, labelWidth, 28);
             Ui.Place(btnSelect, inner - 16 - selectWidth, y, selectWidth, 28);
-            AddSpan(bad, top + y, 28);
+            AddSpan(spans, top + y, 28);
             y += 38;
 
             Ui.Place(frame, 16, y, text, gridHeight + barHeight);
-            PackageGrid.AddRowSpans(bad, top + y, gridHeight);
+            PackageGrid.AddRowSpans(spans, top + y, gridHeight);
             if (barHeight > 0)
-                AddSpan(bad, top + y + gridHeight - 1, barHeight + 1);
+                AddSpan(spans, top + y + gridHeight - 1, barHeight + 1);
             y += gridHeight + barHeight + 10;
 
             // Two fields side by side with a gap of 12 between them, each with a label of 104.
             double half = (text - 12) / 2;
             fInf.Place(16, y, 104, half + 2);
             fIds.Place(16 + half + 12, y, 104, half + 2);
-            AddSpan(bad, top + y, 28);
+            AddSpan(spans, top + y, 28);
             y += 30;
             fSigner.Place(16, y, 104, half + 2);
             fUsedBy.Place(16 + half + 12, y, 104, half + 2);
-            AddSpan(bad, top + y, 28);
+            AddSpan(spans, top + y, 28);
             y += 30;
             fFolder.Place(16, y, 104, text + 2);
-            AddSpan(bad, top + y, 28);
+            AddSpan(spans, top + y, 28);
             y += 28;
 
-            if (fewFirmware)
+            if (firmwareNoteShown)
             {
                 Ui.Place(noteFirmware, 16, y + 8, text, firmwareHeight);
                 noteFirmware.Arrange();
-                AddSpan(bad, top + y + 8, firmwareHeight);
+                AddSpan(spans, top + y + 8, firmwareHeight);
                 y += firmwareHeight + 8;
             }
             if (noteCopy.Visible)
             {
                 Ui.Place(noteCopy, 16, y + 8, text, 32);
                 noteCopy.Arrange();
-                AddSpan(bad, top + y + 8, 32);
+                AddSpan(spans, top + y + 8, 32);
             }
             double targetTop;
-            if (short_)
+            if (tooShort)
             {
                 // When short, the target card is pinned above the foot and the scroll panel gets
                 // the height above it, ending at the edge CleanEdge picks from the spans.
-                targetTop = right - footerHeight - top;
-                Ui.Place(scroll, 0, 0, W, CleanEdge(targetTop - top, bad));
+                targetTop = footTop - targetHeight - top;
+                Ui.Place(scroll, 0, 0, W, CleanEdge(targetTop - top, spans));
             }
             else
             {
@@ -472,10 +472,10 @@ namespace DeviceTorravo
                 targetTop = (double)scroll.Height / Theme.Scale + top;
             }
 
-            Ui.Place(target, 24, targetTop, inner, footerHeight);
+            Ui.Place(target, 24, targetTop, inner, targetHeight);
             // The note about the Driver Store, beside the card title.
-            double storeW = (double)Theme.MeasureWidth(target.Title, Theme.GetFont(target.TitleFontSize, true, false)) / Theme.Scale;
-            Ui.Place(storeNote, 16 + storeW + 14, 9, Math.Max(20, inner - 32 - storeW - 14), 24);
+            double targetTitleW = (double)Theme.MeasureWidth(target.Title, Theme.GetFont(target.TitleFontSize, true, false)) / Theme.Scale;
+            Ui.Place(storeNote, 16 + targetTitleW + 14, 9, Math.Max(20, inner - 32 - targetTitleW - 14), 24);
             double browseWidth = TextWidth(btnBrowse) + 30;
             Ui.Place(lblFolder, 16, 38, 98, 28);
             Ui.Place(folder, 120, 38, text - 104 - browseWidth - 8, 28);
@@ -689,7 +689,7 @@ namespace DeviceTorravo
         // selection.
         private void FillGrid()
         {
-            List<DriverPackage> shownPackages = Packages.FindAll(new Predicate<DriverPackage>(Shown));
+            List<DriverPackage> shownPackages = Packages.FindAll(Shown);
             // sortColumn stays -1 until a header is clicked, and column 0 is the check column. In
             // either case the inventory's own order stands.
             if (sortColumn > 0)
@@ -726,10 +726,10 @@ namespace DeviceTorravo
                 row.Dot = Dot(package);
                 row.Cells = new string[] { "", package.DeviceName, package.ClassDisplay, package.Provider,
                     package.Version, package.Date, package.UsageText, Fmt.Size(package.SizeBytes) };
-                List<string> flags = new List<string>();
-                if (package.Firmware) flags.Add(Lang.T("Firmware"));
-                else if (package.BootCritical) flags.Add(Lang.T("startkritisch"));
-                row.Badges = flags.ToArray();
+                List<string> badges = new List<string>();
+                if (package.Firmware) badges.Add(Lang.T("Firmware"));
+                else if (package.BootCritical) badges.Add(Lang.T("startkritisch"));
+                row.Badges = badges.ToArray();
                 rows.Add(row);
             }
             // Events the grid raises while its rows are replaced would run ShowDetails against a
@@ -831,15 +831,15 @@ namespace DeviceTorravo
         {
             ClearResult();
             bool copy = Packages.Exists(delegate(DriverPackage p) { return p.Inbox && p.Selected; });
-            bool few = SyncFirmwareNote();
+            bool relayout = SyncFirmwareNote();
             if (noteCopy.Visible != copy)
             {
                 noteCopy.Visible = copy;
                 noteCopy.Recolor();
-                few = true;
+                relayout = true;
             }
             // A relayout only when a note appeared, vanished or rewrapped.
-            if (few) Rearrange();
+            if (relayout) Rearrange();
             UpdateStatus();
         }
 
@@ -985,13 +985,13 @@ namespace DeviceTorravo
                     string readable = QuotedPath(failure);
                     // The quoted path if the message has one, otherwise the folder the run aimed
                     // at. The message is then shown without that path.
-                    string folder = readable.Length > 0 ? readable : failureTarget;
+                    string failedFolder = readable.Length > 0 ? readable : failureTarget;
                     List<string> taken = new List<string>();
                     taken.Add(Plural(failureCount, "Treiber", "Treiber"));
                     taken.Add(Fmt.Clock(failureAt));
-                    if (folder.Length > 0) taken.Add(folder);
+                    if (failedFolder.Length > 0) taken.Add(failedFolder);
                     taken.Add(readable.Length > 0 ? WithoutPath(failure, readable) : failure);
-                    SetStatusResult(4, Lang.T("Sicherung fehlgeschlagen"), taken, taken.Count, folder, "error", true);
+                    SetStatusResult(4, Lang.T("Sicherung fehlgeschlagen"), taken, taken.Count, failedFolder, "error", true);
                 }
                 else if (!ApplyOutcome())
                 {
@@ -1077,43 +1077,43 @@ namespace DeviceTorravo
         {
             if (state == "steckbrief") { profile.Checked = true; return; }
             if (state == "ablage-tipp") { ShowStoreTipForImage(); return; }
-            List<DriverPackage> chosen = Packages.FindAll(new Predicate<DriverPackage>(delegate(DriverPackage p) { return p.Selected; }));
+            List<DriverPackage> chosen = Packages.FindAll(delegate(DriverPackage p) { return p.Selected; });
             if (chosen.Count == 0) return;
             // 14:32 today, so the pictures show a steady time.
             DateTime now = DateTime.Today.AddHours(14).AddMinutes(32);
             if (state == "laeuft")
             {
-                BackupRun r1 = new BackupRun();
-                r1.Count = chosen.Count;
+                BackupRun sampleRun = new BackupRun();
+                sampleRun.Count = chosen.Count;
                 // The fifth package, or the last one when fewer are selected.
-                r1.Index = Math.Min(4, chosen.Count - 1);
-                r1.Current = chosen[r1.Index].DeviceName;
-                run = r1;
+                sampleRun.Index = Math.Min(4, chosen.Count - 1);
+                sampleRun.Current = chosen[sampleRun.Index].DeviceName;
+                run = sampleRun;
             }
             else if (state == "gesichert" || state == "gesichert-ordner" || state == "zuletzt" || state == "meldung")
             {
                 if (state == "gesichert-ordner") { format.SelectedIndex = 1; state = "gesichert"; }
-                BackupResult r1 = new BackupResult();
-                r1.Zip = format.SelectedIndex == 0;
-                r1.Finished = now;
-                r1.Packages = chosen.Count;
-                r1.ChecksumsOk = true;
-                r1.Name = "treiber-" + now.ToString("yyyy-MM-dd", Inv) + (r1.Zip ? ".zip" : "");
-                r1.Path = Path.Combine(folder.Text, r1.Name);
-                foreach (DriverPackage p in chosen) { r1.Bytes += p.SizeBytes; if (p.Firmware && !p.Inbox) r1.FirmwarePackages++; }
+                BackupResult sampleResult = new BackupResult();
+                sampleResult.Zip = format.SelectedIndex == 0;
+                sampleResult.Finished = now;
+                sampleResult.Packages = chosen.Count;
+                sampleResult.ChecksumsOk = true;
+                sampleResult.Name = "treiber-" + now.ToString("yyyy-MM-dd", Inv) + (sampleResult.Zip ? ".zip" : "");
+                sampleResult.Path = Path.Combine(folder.Text, sampleResult.Name);
+                foreach (DriverPackage p in chosen) { sampleResult.Bytes += p.SizeBytes; if (p.Firmware && !p.Inbox) sampleResult.FirmwarePackages++; }
                 if (state == "meldung")
                 {
                     // Only the notification, as after a backup that finished
                     // while another view was shown.
-                    if (!Visible) Win.Notify(DoneMessage(r1), 2);
+                    if (!Visible) Win.Notify(DoneMessage(sampleResult), 2);
                     return;
                 }
-                result = r1;
+                result = sampleResult;
                 // "zuletzt" keeps the result but marks it stale, so the status shows it as the
                 // last backup beside the current selection.
                 resultCurrent = state != "zuletzt";
                 touched = false;
-                Win.LastBackup = r1;
+                Win.LastBackup = sampleResult;
             }
             else if (state == "fehlgeschlagen")
                 SetFailure(Lang.T("Der Zugriff auf den Pfad \"{0}\" wurde verweigert.",
@@ -1133,7 +1133,7 @@ namespace DeviceTorravo
                 string exportCsv = "E:\\Kunde\\treiberliste.csv";
                 string exportJson = ListExport.JsonPath(exportCsv);
                 if (state == "liste")
-                    ShowListSaved(exportCsv, exportJson, Packages.FindAll(new Predicate<DriverPackage>(Shown)).Count, now.AddMinutes(8));
+                    ShowListSaved(exportCsv, exportJson, Packages.FindAll(Shown).Count, now.AddMinutes(8));
                 else
                     ShowListFailed(exportCsv, exportJson, state == "liste-teil",
                         Lang.T("Der Zugriff auf den Pfad \"{0}\" wurde verweigert.", state == "liste-teil" ? exportJson : exportCsv),
@@ -1201,15 +1201,15 @@ namespace DeviceTorravo
                 Flash(Lang.T("Die Beispieldaten lassen sich nicht sichern – dahinter stehen keine Treiberdateien."), 3);
                 return;
             }
-            List<DriverPackage> chosen = inv.Packages.FindAll(new Predicate<DriverPackage>(delegate(DriverPackage p) { return p.Selected; }));
+            List<DriverPackage> chosen = inv.Packages.FindAll(delegate(DriverPackage p) { return p.Selected; });
             if (chosen.Count == 0) return;
-            string target = folder.Text.Trim();
+            string targetFolder = folder.Text.Trim();
             try
             {
                 // A relative or empty path is refused. GetFullPath throws on a path it cannot
                 // parse, and every such case gets the same message.
-                if (target.Length == 0 || !Path.IsPathRooted(target)) throw new ArgumentException();
-                Path.GetFullPath(target);
+                if (targetFolder.Length == 0 || !Path.IsPathRooted(targetFolder)) throw new ArgumentException();
+                Path.GetFullPath(targetFolder);
             }
             catch
             {
@@ -1225,7 +1225,7 @@ namespace DeviceTorravo
                 return;
             }
             BackupOptions options = new BackupOptions();
-            options.TargetFolder = target;
+            options.TargetFolder = targetFolder;
             options.Zip = format.SelectedIndex == 0;
             options.Profile = profile.Checked;
             options.CommandFile = command.Checked;
@@ -1236,7 +1236,7 @@ namespace DeviceTorravo
             failure = "";
             // Kept apart from the run, which Tick drops before a failure is recorded.
             runCount = chosen.Count;
-            runTarget = target;
+            runTarget = targetFolder;
             ClearOutcome();
             run = Backup.Start(chosen, Win.Facts, options);
             UpdateStatus();
@@ -1245,14 +1245,14 @@ namespace DeviceTorravo
         // wait is for shutdown: the worker gets up to 15 seconds to finish.
         public void CancelBackup(bool wait)
         {
-            BackupRun now = run;
-            if (now == null) return;
+            BackupRun running = run;
+            if (running == null) return;
             // Only a request; Tick reports the outcome once the run says it is done.
-            now.Cancel = true;
-            if (wait && now.Worker != null)
+            running.Cancel = true;
+            if (wait && running.Worker != null)
             {
                 // Waits at most 15000 ms; a failed wait is ignored so shutdown goes on.
-                try { now.Worker.Join(15000); } catch { }
+                try { running.Worker.Join(15000); } catch { }
             }
         }
 
@@ -1318,7 +1318,7 @@ namespace DeviceTorravo
 
         private void SaveList()
         {
-            List<DriverPackage> shownPackages = Packages.FindAll(new Predicate<DriverPackage>(Shown));
+            List<DriverPackage> shownPackages = Packages.FindAll(Shown);
             // An empty view writes no files.
             if (shownPackages.Count == 0) { Flash(Lang.T("Die Liste ist leer."), 3); return; }
             using (SaveFileDialog dialog = new SaveFileDialog())

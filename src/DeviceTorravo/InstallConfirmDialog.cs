@@ -21,8 +21,8 @@ namespace DeviceTorravo
         private static int FirmwareIn(List<BackupItem> items)
         {
             int n = 0;
-            foreach (BackupItem i in items)
-                if (i.Package.Firmware) n++;
+            foreach (BackupItem item in items)
+                if (item.Package.Firmware) n++;
             return n;
         }
 
@@ -55,11 +55,11 @@ namespace DeviceTorravo
             double y = 20, w = B - 40;
 
             // Firmware zuerst – sie ist nicht zurückzunehmen.
-            List<BackupItem> ordered = items.FindAll(delegate (BackupItem i) { return i.Package.Firmware; });
+            List<BackupItem> ordered = items.FindAll(delegate (BackupItem item) { return item.Package.Firmware; });
             int firmware = ordered.Count;
             // FindAll keeps the input order, so packages keep their passed-in order within each
             // group.
-            ordered.AddRange(items.FindAll(delegate (BackupItem i) { return !i.Package.Firmware; }));
+            ordered.AddRange(items.FindAll(delegate (BackupItem item) { return !item.Package.Firmware; }));
 
             string heading = firmware > 0
                 ? (items.Count == 1
@@ -71,33 +71,33 @@ namespace DeviceTorravo
             Label head = Paragraph(this, heading, "text", Theme.GetFont(15f, true), 20, y, w);
             y += head.Height / Theme.Scale + 10;
 
-            Font row = Theme.GetFont(12.5f);
+            Font rowFont = Theme.GetFont(12.5f);
             // This assumes a scrollbar is always shown. Whether one appears depends on the line
             // count, which depends on this wrap decision, so the decision cannot wait for the
             // scrollbar.
             int colWidth = Theme.S((float)w) - SystemInformation.VerticalScrollBarWidth - Theme.S(16);
             int total = 0;
             List<bool> wrapped = new List<bool>();
-            foreach (BackupItem i in ordered)
+            foreach (BackupItem item in ordered)
             {
                 // Only firmware rows may take a second line; the effect text then moves below the
                 // device name.
-                bool wide = i.Package.Firmware
-                    && Theme.MeasureWidth("•  " + i.Package.DeviceName + " " + i.Package.Version, row)
-                        + Theme.S(8) + Theme.MeasureWidth("– " + i.Effect, row) > colWidth;
+                bool wide = item.Package.Firmware
+                    && Theme.MeasureWidth("•  " + item.Package.DeviceName + " " + item.Package.Version, rowFont)
+                        + Theme.S(8) + Theme.MeasureWidth("– " + item.Effect, rowFont) > colWidth;
                 wrapped.Add(wide);
                 total += wide ? 2 : 1;
             }
 
             // The box shows at most 10 lines of 22 units plus 4 of padding and scrolls only beyond
             // that. For example, 13 lines give a 224-unit box around 290 units of content.
-            double list = Math.Min(10, total) * 22.0 + 4;
+            double listHeight = Math.Min(10, total) * 22.0 + 4;
             var box = new ScrollPanel();
-            box.AutoScroll = total * 22.0 + 4 > list;
-            Ui.Place(box, 20, y, w, list);
+            box.AutoScroll = total * 22.0 + 4 > listHeight;
+            Ui.Place(box, 20, y, w, listHeight);
             Controls.Add(box);
 
-            double row_ = 2;
+            double rowTop = 2;
             // This is the real label width: it is narrower by the scrollbar only when scrolling is
             // on.
             double listWidth = w - (box.AutoScroll ? SystemInformation.VerticalScrollBarWidth / Theme.Scale + 4 : 0);
@@ -109,25 +109,25 @@ namespace DeviceTorravo
                 int colW = Theme.S((float)listWidth) - Theme.S(12);
                 // A one-line row gives the device name its measured width, capped at 62 % of the
                 // list. The effect takes the rest, and always at least 10 px.
-                int firstW = wrapped[i] ? colW : Math.Min(Theme.S((float)(listWidth * 0.62)), Theme.MeasureWidth(first, row) + Theme.S(4));
+                int firstW = wrapped[i] ? colW : Math.Min(Theme.S((float)(listWidth * 0.62)), Theme.MeasureWidth(first, rowFont) + Theme.S(4));
                 Label device = Ui.NewLabel(first, "text", 12.5, false, false, false);
-                device.SetBounds(Theme.S(4), Theme.S((float)row_), firstW, Theme.S(22f));
+                device.SetBounds(Theme.S(4), Theme.S((float)rowTop), firstW, Theme.S(22f));
                 box.Controls.Add(device);
                 Label effect = Ui.NewLabel(second, "muted", 12.5, false, false, false);
                 if (wrapped[i])
                 {
-                    row_ += 22;
+                    rowTop += 22;
                     // The wrapped effect line is indented 18 px so it sits under the text, not the
                     // bullet.
-                    effect.SetBounds(Theme.S(4) + Theme.S(18), Theme.S((float)row_), colW - Theme.S(18), Theme.S(22f));
+                    effect.SetBounds(Theme.S(4) + Theme.S(18), Theme.S((float)rowTop), colW - Theme.S(18), Theme.S(22f));
                 }
                 else
-                    effect.SetBounds(Theme.S(4) + firstW + Theme.S(4), Theme.S((float)row_),
+                    effect.SetBounds(Theme.S(4) + firstW + Theme.S(4), Theme.S((float)rowTop),
                         Math.Max(10, colW - firstW), Theme.S(22f));
                 box.Controls.Add(effect);
-                row_ += 22;
+                rowTop += 22;
             }
-            y += list + 12;
+            y += listHeight + 12;
 
             if (firmware > 0)
             {
@@ -140,7 +140,7 @@ namespace DeviceTorravo
 
             Label back = Paragraph(this, Lang.T("Das lässt sich nicht automatisch zurücknehmen. Welche Pakete hinzugekommen sind, steht danach im Protokoll.")
                 + (restorePoint ? " " + Lang.T("Vorher wird ein Wiederherstellungspunkt angelegt.") : ""),
-                "muted", row, 20, y, w);
+                "muted", rowFont, 20, y, w);
             y += back.Height / Theme.Scale;
 
             // Dass nichts angelegt wird, ist dasselbe Gewicht – kein blasses Nachgestelltes.
