@@ -100,17 +100,17 @@ namespace DeviceTorravo
         }
 
         // Die Zeilen einer vorhandenen Intune-Datei, auf 5 Spalten gebracht; null bei anderem Format
-        private static List<string> HashDevices(List<string> l)
+        private static List<string> HashDevices(List<string> lines)
         {
-            if (l.Count == 0 || HeaderColumns(l[0]) < 0) return null;
+            if (lines.Count == 0 || HeaderColumns(lines[0]) < 0) return null;
             List<string> devices = new List<string>();
-            for (int n = 1; n < l.Count; n++)
+            for (int n = 1; n < lines.Count; n++)
             {
                 // Pads each line to 5 columns, so the 3-column "S,,H" becomes "S,,H,,". The header
                 // column count is not compared per line.
-                int c = l[n].Split(',').Length;
-                if (c < 3 || c > 5 || !Writable(l[n])) return null;
-                devices.Add(l[n] + new string(',', 5 - c));
+                int c = lines[n].Split(',').Length;
+                if (c < 3 || c > 5 || !Writable(lines[n])) return null;
+                devices.Add(lines[n] + new string(',', 5 - c));
             }
             return devices;
         }
@@ -119,14 +119,14 @@ namespace DeviceTorravo
         /// Every line, including the first, must be a device with exactly 3 columns and a serial.
         /// An empty list passes with 0 devices.
         /// </summary>
-        private static bool CorporateShape(List<string> l)
+        private static bool CorporateShape(List<string> lines)
         {
-            for (int n = 0; n < l.Count; n++)
+            for (int n = 0; n < lines.Count; n++)
             {
-                string[] c = l[n].Split(',');
-                if (c.Length != 3 || c[2].Trim().Length == 0 || !Writable(l[n])) return false;
+                string[] c = lines[n].Split(',');
+                if (c.Length != 3 || c[2].Trim().Length == 0 || !Writable(lines[n])) return false;
                 // Die Kopfzeile einer Hash-Datei ist kein Gerät.
-                if (n == 0 && l[n].TrimStart().StartsWith("Device Serial Number", StringComparison.OrdinalIgnoreCase))
+                if (n == 0 && lines[n].TrimStart().StartsWith("Device Serial Number", StringComparison.OrdinalIgnoreCase))
                     return false;
             }
             return true;
@@ -140,10 +140,10 @@ namespace DeviceTorravo
             try
             {
                 if (string.IsNullOrEmpty(path) || !File.Exists(path)) return 0;
-                List<string> l = Lines(path);
-                if (!hash) return CorporateShape(l) ? l.Count : -1;
-                if (l.Count == 0) return 0;
-                List<string> d = HashDevices(l);
+                List<string> lines = Lines(path);
+                if (!hash) return CorporateShape(lines) ? lines.Count : -1;
+                if (lines.Count == 0) return 0;
+                List<string> d = HashDevices(lines);
                 return d != null ? d.Count : -1;
             }
             catch { return -1; }
@@ -156,22 +156,22 @@ namespace DeviceTorravo
             try
             {
                 if (string.IsNullOrEmpty(path) || !File.Exists(path)) return 0;
-                List<string> l = Lines(path);
+                List<string> lines = Lines(path);
                 string s = (serial ?? "").Trim();
                 // Ein Platzhalter trägt nichts.
-                bool ok = !DeviceFacts.Placeholder(s);
+                bool realSerial = !DeviceFacts.Placeholder(s);
                 if (!hash)
                 {
-                    if (!CorporateShape(l)) return -1;
-                    foreach (string x in l)
-                        if (ok && SameDevice(x, manufacturer ?? "", model ?? "", s)) listed = true;
-                    return l.Count;
+                    if (!CorporateShape(lines)) return -1;
+                    foreach (string x in lines)
+                        if (realSerial && SameDevice(x, manufacturer ?? "", model ?? "", s)) listed = true;
+                    return lines.Count;
                 }
-                if (l.Count == 0) return 0;
-                List<string> devices = HashDevices(l);
+                if (lines.Count == 0) return 0;
+                List<string> devices = HashDevices(lines);
                 if (devices == null) return -1;
                 foreach (string x in devices)
-                    if (ok && SameSerial(x, 0, s)) listed = true;
+                    if (realSerial && SameSerial(x, 0, s)) listed = true;
                 return devices.Count;
             }
             catch { listed = false; return -1; }
@@ -213,9 +213,9 @@ namespace DeviceTorravo
                         throw new InvalidDataException(Lang.T("Die vorhandene Autopilot-Datei hat Zeilen, die nicht zu ihrem Format passen; sie wird nicht verändert."));
                     // With a placeholder serial, every old line is kept and the device is added
                     // again, not replaced.
-                    bool ok = !DeviceFacts.Placeholder(serial.Trim());
+                    bool realSerial = !DeviceFacts.Placeholder(serial.Trim());
                     foreach (string d in devices)
-                        if (!ok || !SameSerial(d, 0, serial)) keep.Add(d);
+                        if (!realSerial || !SameSerial(d, 0, serial)) keep.Add(d);
                 }
             }
             keep.Add(line);
@@ -340,7 +340,7 @@ namespace DeviceTorravo
                 : (rest == 1 ? Lang.T("1 vorhandenes Gerät") : Lang.T("{0} vorhandene Geräte", rest));
             string more = (append && rest > 0) ? "… " + left + " …\r\n" : "";
             if (hash)
-                return "Device Serial Number,Windows Product ID,Hardware Hash,Group Tag,Assigned User\r\n" + more
+                return Header + "\r\n" + more
                     + HashLine(f.Serial, f.Hash.Length > 32 ? f.Hash.Substring(0, 32) + "…" : f.Hash, groupTag, user);
             return more + CorporateLine(manufacturer ?? "", model ?? "", f.Serial);
         }

@@ -100,12 +100,12 @@ namespace DeviceTorravo
                 // kind only, so each kind keeps its own file.
                 if (quiet) return;
                 if (HashMode) pathHash = file.Box.Text; else pathCorporate = file.Box.Text;
-                Refresh0();
+                RefreshFromInput();
             });
             btnBrowse = SideButton(Lang.T("Durchsuchen…"), new EventHandler(delegate { Browse(); }));
             append = new CheckLabel();
             append.Checked = true;                                      // Standard: anhängen
-            append.Changed += new EventHandler(delegate { Refresh0(); });
+            append.Changed += new EventHandler(delegate { RefreshFromInput(); });
             Controls.Add(append);
 
             // --- So steht es in der Datei: alles schreibgeschützt ----------
@@ -129,33 +129,33 @@ namespace DeviceTorravo
             message.Strong = true;
             message.Announce = true;
             message.Font = Theme.GetFont(12f, false, false);
-            double b1 = ButtonWidth(Lang.T("CSV speichern"), true);
-            double b2 = ButtonWidth(Lang.T("Abbrechen"), false);
+            double saveWidth = ButtonWidth(Lang.T("CSV speichern"), true);
+            double cancelWidth = ButtonWidth(Lang.T("Abbrechen"), false);
             // The message gets the footer width minus margins, both buttons and gaps. For example,
             // B 720 with buttons 130 and 100 leaves 446.
-            Ui.Place(message, 20, 21, B - 40 - b1 - b2 - 24, 22);
+            Ui.Place(message, 20, 21, B - 40 - saveWidth - cancelWidth - 24, 22);
             foot.Controls.Add(message);
             hint = new FootNote();
             hint.Font = message.Font;
             hint.Visible = false;
             // The hint uses the same slot, placed higher and taller than the message line.
-            Ui.Place(hint, 20, 14, B - 40 - b1 - b2 - 24, 36);
+            Ui.Place(hint, 20, 14, B - 40 - saveWidth - cancelWidth - 24, 36);
             foot.Controls.Add(hint);
-            btnSave = FootButton(Lang.T("CSV speichern"), "primary", 0, b1, delegate { Save(); });
-            FootButton(Lang.T("Abbrechen"), "normal", b1 + 8, b2, delegate { Close(); });
+            btnSave = FootButton(Lang.T("CSV speichern"), "primary", 0, saveWidth, delegate { Save(); });
+            FootButton(Lang.T("Abbrechen"), "normal", saveWidth + 8, cancelWidth, delegate { Close(); });
 
             // --- Werte eintragen ----------------------------------------------
             serial.Set(f.Serial, false);
             hash.Set(f.HashShort, false);
             manufacturer.Box.Text = f.Manufacturer;
             model.Box.Text = f.Model;
-            manufacturer.Box.TextChanged += new EventHandler(delegate { Refresh0(); });
-            model.Box.TextChanged += new EventHandler(delegate { Refresh0(); });
-            txtTag.TextChanged += new EventHandler(delegate { Refresh0(); });
-            txtUser.TextChanged += new EventHandler(delegate { Refresh0(); });
-            // Arrange must come first: it fills the file path that Refresh0 reads through Path0.
+            manufacturer.Box.TextChanged += new EventHandler(delegate { RefreshFromInput(); });
+            model.Box.TextChanged += new EventHandler(delegate { RefreshFromInput(); });
+            txtTag.TextChanged += new EventHandler(delegate { RefreshFromInput(); });
+            txtUser.TextChanged += new EventHandler(delegate { RefreshFromInput(); });
+            // Arrange must come first: it fills the file path that RefreshFromInput reads through FilePath.
             Arrange();          // Dateipfade laden und Dialoghöhe setzen
-            Refresh0();         // Zeilenanzahl, Schaubild, Schaltfläche: auch beim ersten Anzeigen
+            RefreshFromInput();         // Zeilenanzahl, Schaubild, Schaltfläche: auch beim ersten Anzeigen
             ActiveControl = btnSave;    // „Speichern“ hat beim Öffnen den Fokus
         }
 
@@ -205,8 +205,8 @@ namespace DeviceTorravo
             Ui.Place(append, 150, y, w - LB, 26); y += 38;
             Ui.Place(lblPreview, 20, y, w, 20); y += 24;
             // The hash preview is taller than the corporate one.
-            double eh = h ? 74 : 56;
-            Ui.Place(preview, 20, y, w, eh); y += eh + 10;
+            double previewHeight = h ? 74 : 56;
+            Ui.Place(preview, 20, y, w, previewHeight); y += previewHeight + 10;
 
             lblNote.Text = h ? Lang.T("Für „Geräte › Registrierung › Windows Autopilot › Geräte › Importieren“. Text im ANSI-Format, Komma als Trennzeichen, keine Anführungszeichen, Kopfzeile genau wie von Microsoft vorgegeben; die Produkt-ID bleibt leer.")
                 : Lang.T("Für Windows Autopilot-Gerätevorbereitung („Bezeichner von Unternehmensgeräten“): ohne Kopfzeile, je Zeile Hersteller, Modell, Seriennummer. Braucht keine Administratorrechte.");
@@ -240,13 +240,13 @@ namespace DeviceTorravo
             }
             Say(NONE, "");                // Eine Meldung der anderen Art gilt hier nicht
             Arrange();
-            Refresh0();
+            RefreshFromInput();
         }
 
         /// <summary>
         /// The path is trimmed; an empty result disables saving.
         /// </summary>
-        private string Path0 { get { return (file.Box.Text ?? "").Trim(); } }
+        private string FilePath { get { return (file.Box.Text ?? "").Trim(); } }
 
         /// <summary>Zeigt eine Meldung unten links; eine Erfolgsmeldung verdrängt
         /// einen stehenden Hinweis nicht.</summary>
@@ -274,24 +274,24 @@ namespace DeviceTorravo
         public void PoseListedForImage()
         {
             // This only takes effect with facts.Sample set, because in every other case Contains
-            // overwrites listed in Refresh0.
+            // overwrites listed in RefreshFromInput.
             poseListed = true;
-            Refresh0();
+            RefreshFromInput();
         }
 
         /// <summary>Alles, was vom eingetragenen Text abhängt: Anzahl in der Datei,
         /// Schaubild, Prüfung, Feldrahmen und die Schaltfläche.</summary>
-        private void Refresh0()
+        private void RefreshFromInput()
         {
             if (quiet) return;
             bool h = HashMode; bool listed = poseListed;
             // With facts.Sample set the file is not read: the count is fixed at 3 and listed keeps
             // the poseListed value. Otherwise Contains sets listed itself. A negative count means
             // the file is not in the expected format.
-            int n = facts.Sample ? 3 : Autopilot.Contains(Path0, h, facts.Serial, manufacturer.Box.Text, model.Box.Text, out listed);
+            int n = facts.Sample ? 3 : Autopilot.Contains(FilePath, h, facts.Serial, manufacturer.Box.Text, model.Box.Text, out listed);
             // The limit is 500 for the hash list and 5000 for the corporate list. A dot group
             // separator becomes a space, so "5.000" reads "5 000".
-            string max = (h ? 500 : 5000).ToString("#,0", Lang.Numbers).Replace('.', ' ');
+            string max = (h ? Autopilot.MaxHash : Autopilot.MaxCorporate).ToString("#,0", Lang.Numbers).Replace('.', ' ');
             if (n > 0) append.Text = Lang.T("An die vorhandene Datei anhängen (enthält {0}, höchstens {1} je Datei)", n == 1 ? Lang.T("1 Gerät") : Lang.T("{0} Geräte", n), max);
             else if (n < 0) append.Text = Lang.T("An die vorhandene Datei anhängen (die Datei hat nicht das erwartete Format)");
             else append.Text = Lang.T("An die vorhandene Datei anhängen (höchstens {0} Geräte je Datei)", max);
@@ -317,17 +317,17 @@ namespace DeviceTorravo
             // A placeholder serial blocks saving for the corporate list, and in hash mode only
             // when the serial is empty or whitespace. A non-empty placeholder in hash mode only
             // raises the info warning.
-            bool seriesBlank = corporateWarn.Length > 0 && (!h || facts.Serial.Trim().Length == 0);
-            if (msg.Length == 0 && seriesBlank) msg = corporateWarn;
+            bool serialBlocks = corporateWarn.Length > 0 && (!h || facts.Serial.Trim().Length == 0);
+            if (msg.Length == 0 && serialBlocks) msg = corporateWarn;
             else if (msg.Length == 0 && corporateWarn.Length > 0)
                 info = Lang.T("Seriennummer ist ein Platzhalter – ersetzt keine vorhandene Zeile.");
             // Feldrahmen: Fehler rot, Platzhalter-Seriennummer als Warnung.
-            txtTag.Status = h && Autopilot.CheckValue("", txtTag.Text).Length > 0 ? DANGER : 0;
-            txtUser.Status = h && Autopilot.CheckValue("", txtUser.Text).Length > 0 ? DANGER : 0;
-            manufacturer.Box.Status = !h && Autopilot.CheckValue("", manufacturer.Box.Text).Length > 0 ? DANGER : 0;
-            model.Box.Status = !h && Autopilot.CheckValue("", model.Box.Text).Length > 0 ? DANGER : 0;
-            serial.Box.Status = seriesBlank || Autopilot.CheckValue("", facts.Serial).Length > 0 ? DANGER
-                : corporateWarn.Length > 0 ? WARNING : 0;
+            txtTag.Status = h && Autopilot.CheckValue("", txtTag.Text).Length > 0 ? DANGER : NONE;
+            txtUser.Status = h && Autopilot.CheckValue("", txtUser.Text).Length > 0 ? DANGER : NONE;
+            manufacturer.Box.Status = !h && Autopilot.CheckValue("", manufacturer.Box.Text).Length > 0 ? DANGER : NONE;
+            model.Box.Status = !h && Autopilot.CheckValue("", model.Box.Text).Length > 0 ? DANGER : NONE;
+            serial.Box.Status = serialBlocks || Autopilot.CheckValue("", facts.Serial).Length > 0 ? DANGER
+                : corporateWarn.Length > 0 ? WARNING : NONE;
 
             // Rückmeldung unten links.
             string soft = "";
@@ -352,7 +352,7 @@ namespace DeviceTorravo
             // Saving needs no blocking message and a non-empty path. When appending, the file must
             // also have the expected format (n >= 0). Replacing a file is allowed whatever its
             // format.
-            btnSave.Enabled = msg.Length == 0 && Path0.Length > 0 && (!append.Checked || n >= 0);
+            btnSave.Enabled = msg.Length == 0 && FilePath.Length > 0 && (!append.Checked || n >= 0);
         }
 
         /// <summary>Datei wählen; ob sie überschrieben wird, entscheidet Save().</summary>
@@ -365,7 +365,7 @@ namespace DeviceTorravo
                 dlg.OverwritePrompt = false;    // Entscheidung liegt in Save()
                 dlg.RestoreDirectory = true;
                 // An empty or invalid path can throw here. The dialog then opens without a preset.
-                try { dlg.InitialDirectory = Path.GetDirectoryName(Path0); dlg.FileName = Path.GetFileName(Path0); }
+                try { dlg.InitialDirectory = Path.GetDirectoryName(FilePath); dlg.FileName = Path.GetFileName(FilePath); }
                 catch { }
                 if (dlg.ShowDialog(this) == DialogResult.OK) file.Box.Text = dlg.FileName;
             }
@@ -377,7 +377,7 @@ namespace DeviceTorravo
         {
             try
             {
-                string path = Path0;
+                string path = FilePath;
                 bool h = HashMode;
                 // The question is asked only when an existing file would be replaced; appending
                 // keeps it.

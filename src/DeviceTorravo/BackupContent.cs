@@ -335,9 +335,9 @@ namespace DeviceTorravo
         /// </summary>
         public void Compare(DriverInventory inventory, DeviceFacts facts, bool preselect)
         {
-            foreach (BackupItem i in Items)
+            foreach (BackupItem item in Items)
             {
-                DriverPackage p = i.Package;
+                DriverPackage p = item.Package;
                 string key = p.Architecture.Length > 0
                     ? DriverStore.VersionKey(p.OriginalInf, p.Provider, p.Architecture)
                     : DriverStore.VersionKey(p.OriginalInf, p.Provider);
@@ -346,17 +346,17 @@ namespace DeviceTorravo
                 {
                     // The state names the installed version relative to the backup's.
                     int cmp = DriverStore.CompareVersions(p.Version, local);
-                    i.State = cmp > 0 ? "older" : cmp == 0 ? "same" : "newer";
-                    i.LocalVersion = local;
+                    item.State = cmp > 0 ? "older" : cmp == 0 ? "same" : "newer";
+                    item.LocalVersion = local;
                 }
                 else
                 {
-                    i.State = Present(p, inventory) ? "missing" : "missingAbsent";
-                    i.LocalVersion = "";
+                    item.State = Present(p, inventory) ? "missing" : "missingAbsent";
+                    item.LocalVersion = "";
                 }
                 if (preselect)
                 {
-                    i.Selected = !p.Firmware && !p.Inbox && (i.Missing || i.State == "older");
+                    item.Selected = !p.Firmware && !p.Inbox && (item.Missing || item.State == "older");
                 }
             }
             SameModel = facts != null && string.Equals(modelKey, facts.ModelKey, StringComparison.OrdinalIgnoreCase);

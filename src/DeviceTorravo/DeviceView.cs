@@ -152,7 +152,7 @@ namespace DeviceTorravo
             // These heights repeat CardsHeight and must change with it, or the fit test and the
             // placement disagree.
             double genericH = 216 + pad;
-            double identityH = 126 + pad + (storeShown ? StoreLineHeight : 0);
+            double autopilotH = 126 + pad + (storeShown ? StoreLineHeight : 0);
             // Header 38, plus 38 per bar, plus 22 for the "more" line, minus the last bar's 6-unit
             // spacing, plus padding. Four bars and a "more" line with pad 12 give 38 + 152 + 22 -
             // 6 + 12 = 218.
@@ -187,7 +187,7 @@ namespace DeviceTorravo
                 if (c % 2 == 1) top += genericH + gap;
             }
 
-            Ui.Place(autopilot, 24, top, available, identityH);
+            Ui.Place(autopilot, 24, top, available, autopilotH);
             PlaceNote(autopilot, autopilotNote, available);
             double storeWidth = TextWidth(btnIntune) + 30;
             hash.Place(16, 38, 104, available - 32 + 4);
@@ -207,7 +207,7 @@ namespace DeviceTorravo
             AddSpan(rows, top + 38 + 60, 28);
             // 38 + 60 + 28 + 1 = 127, which is the store line's top.
             if (storeShown) AddSpan(rows, top + 38 + 60 + 28 + 1, 20);
-            top += identityH + gap;
+            top += autopilotH + gap;
 
             if (missing.Visible)
             {
@@ -247,9 +247,9 @@ namespace DeviceTorravo
         private double CardsHeight(double gap, double pad)
         {
             double genericH = 216 + pad;
-            double identityH = 126 + pad + (storeShown ? StoreLineHeight : 0);
+            double autopilotH = 126 + pad + (storeShown ? StoreLineHeight : 0);
             double missingH = missing.Visible ? (38 + missingBars.Count * 38 + (missingMore != null ? 22 : 0) - 6 + pad) : 0;
-            return gap + 2 * (genericH + gap) + identityH + gap + (missing.Visible ? missingH + gap : 0);
+            return gap + 2 * (genericH + gap) + autopilotH + gap + (missing.Visible ? missingH + gap : 0);
         }
 
         /// <summary>

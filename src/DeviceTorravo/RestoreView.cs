@@ -555,8 +555,8 @@ namespace DeviceTorravo
         {
             int chosen = 0, firmware = 0;
             if (content != null)
-                foreach (BackupItem i in content.Items)
-                    if (i.Selected) { chosen++; if (i.Package.Firmware) firmware++; }
+                foreach (BackupItem item in content.Items)
+                    if (item.Selected) { chosen++; if (item.Package.Firmware) firmware++; }
             if (opening != null)
                 SetStatus(1, Lang.T("Öffne…"), Lang.T("{0} wird gelesen und geprüft", opening.Path), "muted", -1);
             else if (!ApplyOutcome())
