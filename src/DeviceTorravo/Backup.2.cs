@@ -216,10 +216,10 @@ namespace DeviceTorravo
                 {
                     // Builds the relative path exactly as the copy loop in Write does, so the
                     // length check matches what is written.
-                    string real = p.BackupFolder + "\\" + path.Substring(folder.Length);
-                    if (best.Length <= 0 || PathCost(real) > PathCost(best))
+                    string relative = p.BackupFolder + "\\" + path.Substring(folder.Length);
+                    if (best.Length <= 0 || PathCost(relative) > PathCost(best))
                     {
-                        best = real;
+                        best = relative;
                         package = p;
                     }
                 }
@@ -274,14 +274,14 @@ namespace DeviceTorravo
                 Name = name,
                 Zip = options.Zip
             };
-            result.LongestFile = LongestFile(selection, out DriverPackage treePackage);
+            result.LongestFile = LongestFile(selection, out DriverPackage longestPackage);
             // Only a folder backup is checked, since ZIP entry names do not become file paths
             // here.
             if (!options.Zip)
             {
                 // Files sit under the work path first and under the final path after the move, so
                 // the longer of the two must fit.
-                CheckPathLength(work.Length > final.Length ? work : final, result.LongestFile, treePackage);
+                CheckPathLength(work.Length > final.Length ? work : final, result.LongestFile, longestPackage);
             }
             Directory.CreateDirectory(folder);
             Target? target = null;
@@ -319,7 +319,6 @@ namespace DeviceTorravo
                     foreach (string path in DriverStore.PackageFiles(p.FolderPath))
                     {
                         string relative = p.BackupFolder + "\\" + path.Substring(folderSource.Length);
-                        string locked = path;
                         if (path.EndsWith(".inf", StringComparison.OrdinalIgnoreCase))
                         {
                             hasInf = true;
@@ -327,8 +326,8 @@ namespace DeviceTorravo
                         }
                         // Sharing read, write and delete lets the file open while other processes
                         // still hold it.
-                        using (var source = new FileStream(locked, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete, 65536))
-                        using (Stream dest = target.Create(relative, File.GetLastWriteTimeUtc(locked)))
+                        using (var source = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete, 65536))
+                        using (Stream dest = target.Create(relative, File.GetLastWriteTimeUtc(path)))
                         {
                             // The hash covers exactly the bytes read in this pass. Verification
                             // later rereads the written copy and compares.
@@ -337,14 +336,14 @@ namespace DeviceTorravo
                             // Only the file equal to DriverStore.InfPath(p) supplies the
                             // manifest's infSha256. A package without such a match gets an empty
                             // string.
-                            if (infPath.Length > 0 && string.Equals(locked, infPath, StringComparison.OrdinalIgnoreCase))
+                            if (infPath.Length > 0 && string.Equals(path, infPath, StringComparison.OrdinalIgnoreCase))
                             {
                                 infSums[p] = hash;
                             }
                         }
                         // Bytes counts the source file's size on disk after copying, not the bytes
                         // streamed.
-                        result.Bytes += new FileInfo(locked).Length;
+                        result.Bytes += new FileInfo(path).Length;
                         result.Files++;
                     }
                     // A package without any .inf file aborts the whole backup, as a missing
@@ -635,13 +634,13 @@ namespace DeviceTorravo
                 string root = Path.GetFullPath(path).TrimEnd('\\') + "\\";
                 foreach (KeyValuePair<string, string> item in expected)
                 {
-                    string? locked = Inside(root, item.Key);
-                    if (locked is null || !File.Exists(locked))
+                    string? full = Inside(root, item.Key);
+                    if (full is null || !File.Exists(full))
                     {
                         continue;
                     }
                     seen.Add(item.Key);
-                    using Stream data = new FileStream(locked, FileMode.Open, FileAccess.Read, FileShare.Read, 65536);
+                    using Stream data = new FileStream(full, FileMode.Open, FileAccess.Read, FileShare.Read, 65536);
                     if (HashOf(data, run) != item.Value)
                     {
                         bad++;

@@ -29,7 +29,7 @@ namespace DeviceTorravo
         public int BadFiles;
         public DateTime Finished;
         public int FirmwarePackages;
-        public bool Zip;              // eine Zip-Datei mit demselben Inhalt danebengelegt
+        public bool Zip;              // die Sicherung ist eine Zip-Datei statt eines Ordners
         public string Path = "";
         public string Name = "";
         public string LongestFile = "";  // der längste Pfad unter dem Ziel, zur Ansicht

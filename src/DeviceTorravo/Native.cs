@@ -417,14 +417,14 @@ namespace DeviceTorravo
         {
             // SHA256 is tried first, then SHA1. Every continue and the return inside the try still
             // pass through finally, so both contexts are released in each pass.
-            foreach (string hash in new string[] { "SHA256", "SHA1" })
+            foreach (string algorithm in new string[] { "SHA256", "SHA1" })
             {
                 IntPtr admin = IntPtr.Zero;
                 IntPtr catalog = IntPtr.Zero;
                 Guid subsystem = DriverCatalogs;
                 try
                 {
-                    if (!CryptCATAdminAcquireContext2(out admin, ref subsystem, hash,
+                    if (!CryptCATAdminAcquireContext2(out admin, ref subsystem, algorithm,
                         IntPtr.Zero, 0))
                     {
                         continue;
@@ -432,19 +432,19 @@ namespace DeviceTorravo
 
                     // 64 bytes holds either digest (32 for SHA256, 20 for SHA1). The call rewrites
                     // length to the real digest size, and that size is passed on.
-                    byte[] value = new byte[64];
-                    uint length = (uint)value.Length;
+                    byte[] digest = new byte[64];
+                    uint length = (uint)digest.Length;
                     using (FileStream stream = new FileStream(file, FileMode.Open, FileAccess.Read,
                         FileShare.Read))
                     {
                         if (!CryptCATAdminCalcHashFromFileHandle2(admin, stream.SafeFileHandle,
-                            ref length, value, 0))
+                            ref length, digest, 0))
                         {
                             continue;
                         }
                     }
 
-                    catalog = CryptCATAdminEnumCatalogFromHash(admin, value, length, 0,
+                    catalog = CryptCATAdminEnumCatalogFromHash(admin, digest, length, 0,
                         IntPtr.Zero);
                     if (catalog == IntPtr.Zero)
                     {
@@ -613,17 +613,17 @@ namespace DeviceTorravo
             try
             {
                 uint serial, maxComponent;
-                StringBuilder name = new StringBuilder(64);
+                StringBuilder fileSystemName = new StringBuilder(64);
                 // The volume label is not needed, so its buffer is null. flags is reset on failure
                 // because the native call may already have written it.
                 if (!GetVolumeInformationW(root, null, 0, out serial, out maxComponent,
-                    out flags, name, (uint)name.Capacity))
+                    out flags, fileSystemName, (uint)fileSystemName.Capacity))
                 {
                     flags = 0;
                     return false;
                 }
 
-                fileSystem = name.ToString();
+                fileSystem = fileSystemName.ToString();
                 return true;
             }
             catch
@@ -908,7 +908,7 @@ namespace DeviceTorravo
 
         public static int SyncRootProvider(string folder, out string provider, out string why)
         {
-            return SyncRootProvider(new SyncRootCall(AskCloudFiles), folder, out provider, out why);
+            return SyncRootProvider(AskCloudFiles, folder, out provider, out why);
         }
 
         /// <summary>

@@ -132,7 +132,7 @@ namespace DeviceTorravo
                 }
 
                 string full = Path.GetFullPath(given);
-                string marker = Path.Combine(full, "Device-TorraVo");
+                string marker = Path.Combine(full, MainWindow.StoreName);
                 bool markerIsFile = File.Exists(marker);
                 string existing;
                 // When the marker is a file, existing is left empty so that the file is never
@@ -163,8 +163,8 @@ namespace DeviceTorravo
                     known = root.Length > 0 && Native.VolumeFlags(root, out flags, out fileSystem);
                 }
 
-                bool hasAcls = (flags & 0x00000008u) != 0;        // FILE_PERSISTENT_ACLS
-                bool readOnly = (flags & 0x00080000u) != 0;       // FILE_READ_ONLY_VOLUME
+                bool hasAcls = (flags & Native.FILE_PERSISTENT_ACLS) != 0;
+                bool readOnly = (flags & Native.FILE_READ_ONLY_VOLUME) != 0;
                 bool share = posedShare || Native.RemoteRoot(root);
 
                 notes.Add("Volume " + root + (share ? " (Freigabe)" : "")

@@ -203,17 +203,17 @@ namespace DeviceTorravo
                 return true;
             }
 
-            foreach (String i in d.CompatibleIds)
+            foreach (String id in d.CompatibleIds)
             {
-                if (i.StartsWith(@"USB\CLASS_0B", StringComparison.Ordinal) || i.IndexOf("UP:F1D0", StringComparison.Ordinal) >= 0)
+                if (id.StartsWith(@"USB\CLASS_0B", StringComparison.Ordinal) || id.IndexOf("UP:F1D0", StringComparison.Ordinal) >= 0)
                 {
                     return true;
                 }
             }
 
-            foreach (String i in d.HardwareIds)
+            foreach (String id in d.HardwareIds)
             {
-                if (i.IndexOf("UP:F1D0", StringComparison.Ordinal) >= 0)
+                if (id.IndexOf("UP:F1D0", StringComparison.Ordinal) >= 0)
                 {
                     return true;
                 }
@@ -573,7 +573,7 @@ namespace DeviceTorravo
 
             v.Read = true;
 
-            Dictionary<String, Disk> disk = new Dictionary<String, Disk>(StringComparer.OrdinalIgnoreCase);
+            Dictionary<String, Disk> diskById = new Dictionary<String, Disk>(StringComparer.OrdinalIgnoreCase);
 
             if (disks != null)
             {
@@ -583,12 +583,12 @@ namespace DeviceTorravo
                     // wins.
                     if (d.PnpId.Length > 0)
                     {
-                        disk[d.PnpId] = d;
+                        diskById[d.PnpId] = d;
                     }
                 }
             }
 
-            List<String> paths = ImagePrefixes(devices);
+            List<String> imagePrefixes = ImagePrefixes(devices);
             Dictionary<String, PnpDevice> byId = new Dictionary<String, PnpDevice>(StringComparer.OrdinalIgnoreCase);
             Dictionary<String, List<PnpDevice>> byContainer = new Dictionary<String, List<PnpDevice>>(StringComparer.OrdinalIgnoreCase);
             Dictionary<PnpDevice, Role> role = new Dictionary<PnpDevice, Role>();
@@ -600,8 +600,8 @@ namespace DeviceTorravo
                 byId[d.InstanceId] = d;
 
                 Disk k;
-                disk.TryGetValue(d.InstanceId, out k);
-                role[d] = RoleOf(d, k, paths);
+                diskById.TryGetValue(d.InstanceId, out k);
+                role[d] = RoleOf(d, k, imagePrefixes);
 
                 // Only own containers are grouped. Devices in the machine container or without a
                 // container are never grouped.
@@ -630,7 +630,7 @@ namespace DeviceTorravo
                 }
 
                 Disk k;
-                disk.TryGetValue(d.InstanceId, out k);
+                diskById.TryGetValue(d.InstanceId, out k);
 
                 // Medium groups the entries of one physical medium: the container when it is own,
                 // otherwise the instance id.
@@ -644,7 +644,7 @@ namespace DeviceTorravo
                 // This doubt is added only when the inventory has no vhdmp device at all, so there
                 // is no prefix that could confirm or rule out an image.
                 if (r == Role.ScsiDisk && !e.Outside && e.Doubt.Length == 0
-                    && ImageName(d.InstanceId) && paths.Count == 0 && (k == null || k.BusCode < 0))
+                    && ImageName(d.InstanceId) && imagePrefixes.Count == 0 && (k == null || k.BusCode < 0))
                 {
                     e.Doubt = @"Msft Virtual Disk/DVD-ROM ohne VHD-Loopback-Controller in der Geräteliste (Abbild oder Datenträger einer virtuellen Maschine?)";
                 }
@@ -656,7 +656,7 @@ namespace DeviceTorravo
             foreach (KeyValuePair<String, List<PnpDevice>> box in byContainer)
             {
                 Boolean security = false, pinned = false, phone = false;
-                Boolean theirs = false, hardware = false, media = false, serial = false;
+                Boolean theirs = false, hardware = false, media = false, fireWire = false;
                 Boolean storageOnly = true;
                 String doubt = "";
 
@@ -685,7 +685,7 @@ namespace DeviceTorravo
                     // added for it FireWire.
                     if (e == "SBP2" || e == "1394")
                     {
-                        serial = true;
+                        fireWire = true;
                     }
 
                     MediaEntry m = v.Of(d.InstanceId);
@@ -745,7 +745,7 @@ namespace DeviceTorravo
                         }
                         else if (m == null && Storage(r))
                         {
-                            Add(v, d, KindOf(r, serial), box.Key).Doubt = "gehört zu einem Gerät mit Smartcard oder Sicherheitsschlüssel";
+                            Add(v, d, KindOf(r, fireWire), box.Key).Doubt = "gehört zu einem Gerät mit Smartcard oder Sicherheitsschlüssel";
                         }
                     }
                     else if (pinned)
@@ -754,7 +754,7 @@ namespace DeviceTorravo
                         {
                             if (m == null)
                             {
-                                m = Add(v, d, KindOf(r, serial), box.Key);
+                                m = Add(v, d, KindOf(r, fireWire), box.Key);
                             }
 
                             m.System = true;
@@ -767,7 +767,7 @@ namespace DeviceTorravo
                     {
                         if (m == null && Storage(r))
                         {
-                            Add(v, d, KindOf(r, serial), box.Key).Doubt = doubt.Length > 0
+                            Add(v, d, KindOf(r, fireWire), box.Key).Doubt = doubt.Length > 0
                                 ? "gehört zu einem Zweifelsfall: " + doubt
                                 : "gehört zu einem Datenträger, der als Teil des Rechners gilt";
                         }
@@ -781,7 +781,7 @@ namespace DeviceTorravo
                         {
                             if (m == null)
                             {
-                                m = Add(v, d, KindOf(r, serial), box.Key);
+                                m = Add(v, d, KindOf(r, fireWire), box.Key);
                             }
 
                             m.Outside = true;
@@ -789,7 +789,7 @@ namespace DeviceTorravo
                             m.Medium = box.Key;
                             // Step 1 always labels a ScsiDisk as UAS. This line rewrites the label
                             // to FireWire when the container holds an SBP2 or 1394 device.
-                            m.Kind = KindOf(r, serial);
+                            m.Kind = KindOf(r, fireWire);
                         }
                     }
                     else if (m != null && m.Outside)
@@ -803,12 +803,12 @@ namespace DeviceTorravo
                     {
                         // Volumes and WPD storage in such a mixed container count as inserted
                         // media and are set outside without a doubt.
-                        m = Add(v, d, KindOf(r, serial) + " eines eingelegten Mediums", box.Key);
+                        m = Add(v, d, KindOf(r, fireWire) + " eines eingelegten Mediums", box.Key);
                         m.Outside = true;
                     }
                     else if (m == null && Storage(r))
                     {
-                        Add(v, d, KindOf(r, serial), box.Key).Doubt = "Speicherteil eines Geräts mit weiteren Funktionen (Dockingstation, Monitor, Konferenzgerät)";
+                        Add(v, d, KindOf(r, fireWire), box.Key).Doubt = "Speicherteil eines Geräts mit weiteren Funktionen (Dockingstation, Monitor, Konferenzgerät)";
                     }
                 }
             }
@@ -844,7 +844,7 @@ namespace DeviceTorravo
 
                 if (linked.Length > 0)
                 {
-                    disk.TryGetValue(linked, out k);
+                    diskById.TryGetValue(linked, out k);
                 }
 
                 Boolean system = (under != null && under.System) || (k != null && k.IsSystem);
