@@ -35,7 +35,7 @@ namespace DeviceTorravo
             return "";
         }
 
-        private static bool hasFolder(FactRow r)
+        private static bool isDiskRow(FactRow r)
         {
             return r.Label == "Datenträger";
         }
@@ -62,7 +62,7 @@ namespace DeviceTorravo
             return p.Firmware;
         }
 
-        private static bool dllHash(BackupItem i)
+        private static bool hasInfHash(BackupItem i)
         {
             // 64 characters is the length of a SHA-256 hash written in hex.
             return i.Package.InfSha256.Length == 64;
@@ -137,7 +137,7 @@ namespace DeviceTorravo
             return unchecked((int)0x80070005);          // E_ACCESSDENIED
         }
 
-        private static List<string> givenNames = new List<string>();
+        private static List<string> givenValues = new List<string>();
 
         private static readonly string[] ManifestHead = new string[]
         {

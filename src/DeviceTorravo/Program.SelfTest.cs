@@ -60,7 +60,7 @@ namespace DeviceTorravo
                 failures.Add("Beispieldaten: Wechselmedien nicht stimmig weggelassen");
 
             // Taken once for the loop; both passes compare against the same total.
-            int trusted = DriverStore.CreateSample().KnownDevices;
+            int knownDevices = DriverStore.CreateSample().KnownDevices;
             // false poses a start from the SD card and true a start from the eMMC.
             bool[] starts = { false, true };
             foreach (bool onEmmc in starts)
@@ -115,10 +115,10 @@ namespace DeviceTorravo
                     && diskRow.Tip.StartsWith(bootText + ".", StringComparison.Ordinal)
                     && liveText.IndexOf(hintLine, StringComparison.Ordinal) > 0
                     && sdHits == 4
-                    && (onEmmc || started.Media.IsSystem("SD\\DISK&GENERIC&SN64G&8.0\\5&2B9C8E1&0&1"))
+                    && (onEmmc || started.Media.IsSystem(DeviceList.SampleSdDisk))
                     && started.MediaOmitted == 9 && Json.Number(livePnp, "removableMediaOmitted") == 9
                     && started.Devices.Count == 212 && started.PresentDevices == 148 && started.DeviceCount == 148
-                    && started.Devices.Count + started.MediaOmitted == trusted
+                    && started.Devices.Count + started.MediaOmitted == knownDevices
                     && started.Media.Doubts.Count == 0;
                 // Disk details are read only when at least one disk exists; otherwise "–" is
                 // shown.
@@ -131,7 +131,7 @@ namespace DeviceTorravo
                     + " · Einträge im Computer-Steckbrief: " + sdHits.ToString(Inv) + " von 4 · Hinweis in steckbrief.txt: "
                     + (liveText.IndexOf(hintLine, StringComparison.Ordinal) > 0 ? "ja" : "NEIN")
                     + " · " + started.Devices.Count.ToString(Inv) + " + " + started.MediaOmitted.ToString(Inv) + " = "
-                    + trusted.ToString(Inv) + " · stimmig: " + (pass ? "ja" : "NEIN"));
+                    + knownDevices.ToString(Inv) + " · stimmig: " + (pass ? "ja" : "NEIN"));
                 if (!pass)
                     failures.Add("Gestellter Start " + (onEmmc ? "von der eMMC" : "von der SD-Karte")
                         + ": Systemdatenträger nicht gekennzeichnet oder nicht im Computer-Steckbrief");
@@ -190,20 +190,20 @@ namespace DeviceTorravo
 
             // Fall 1: virtuelle Maschine - Datenträger und DVD-Laufwerk am VHD-Loopback-Controller
             // bleiben erfasst.
-            PnpDevice vscsi = Posed(devices, "SCSIAdapter", "Microsoft VHD Loopback Controller", @"{8E7BD593-6E6C-4C52-86A6-77175494DD8E}\MSVHDHBA\1&3030E83&0&01", "vhdmp", "{00000000-0000-0000-FFFF-FFFFFFFFFFFF}", true);
+            PnpDevice vscsi = Posed(devices, "SCSIAdapter", "Microsoft VHD Loopback Controller", @"{8E7BD593-6E6C-4C52-86A6-77175494DD8E}\MSVHDHBA\1&3030E83&0&01", "vhdmp", RemovableMedia.MachineContainer, true);
             // Case 2 instance ids contain this prefix followed by a number, and the case 1 ids do
             // not. Apart from bus code and boot flag, this is the only thing that separates the
             // mounted image from the virtual machine's own disk.
             vscsi.ParentIdPrefix = "2&1F4ADFFE&0";
-            PnpDevice vDisk = Posed(devices, "DiskDrive", "Microsoft Virtual Disk", @"SCSI\DISK&VEN_MSFT&PROD_VIRTUAL_DISK\000000", "disk", "{00000000-0000-0000-FFFF-FFFFFFFFFFFF}", true);
-            PnpDevice vDvd = Posed(devices, "CDROM", "Microsoft Virtual DVD-ROM", @"SCSI\CDROM&VEN_MSFT&PROD_VIRTUAL_DVD-ROM\000001", "cdrom", "{00000000-0000-0000-FFFF-FFFFFFFFFFFF}", true);
+            PnpDevice vDisk = Posed(devices, "DiskDrive", "Microsoft Virtual Disk", @"SCSI\DISK&VEN_MSFT&PROD_VIRTUAL_DISK\000000", "disk", RemovableMedia.MachineContainer, true);
+            PnpDevice vDvd = Posed(devices, "CDROM", "Microsoft Virtual DVD-ROM", @"SCSI\CDROM&VEN_MSFT&PROD_VIRTUAL_DVD-ROM\000001", "cdrom", RemovableMedia.MachineContainer, true);
             Disk vHdd = PosedDisk(disks, vDisk.InstanceId, 10, "Fixed hard disk media", true);
 
             // Fall 2: eingebundenes Abbild unter dem Loopback-Controller - virtueller Datenträger
             // und DVD-Laufwerk fallen weg.
-            PnpDevice eDisk = Posed(devices, "DiskDrive", "Microsoft Virtual Disk", @"SCSI\DISK&VEN_MSFT&PROD_VIRTUAL_DISK\2&1F4ADFFE&0&000002", "disk", "{00000000-0000-0000-FFFF-FFFFFFFFFFFF}", true);
+            PnpDevice eDisk = Posed(devices, "DiskDrive", "Microsoft Virtual Disk", @"SCSI\DISK&VEN_MSFT&PROD_VIRTUAL_DISK\2&1F4ADFFE&0&000002", "disk", RemovableMedia.MachineContainer, true);
             // This device is not present, yet it must still be omitted.
-            PnpDevice eDvd = Posed(devices, "CDROM", "Microsoft Virtual DVD-ROM", @"SCSI\CDROM&VEN_MSFT&PROD_VIRTUAL_DVD-ROM\2&1F4ADFFE&0&000003", "cdrom", "{00000000-0000-0000-FFFF-FFFFFFFFFFFF}", false);
+            PnpDevice eDvd = Posed(devices, "CDROM", "Microsoft Virtual DVD-ROM", @"SCSI\CDROM&VEN_MSFT&PROD_VIRTUAL_DVD-ROM\2&1F4ADFFE&0&000003", "cdrom", RemovableMedia.MachineContainer, false);
             Disk eHdd = PosedDisk(disks, eDisk.InstanceId, 15, "Fixed hard disk media", false);
 
             // Fall 3: eingebauter USB-Kartenleser - Adapter und Datenträger bleiben als
@@ -212,31 +212,31 @@ namespace DeviceTorravo
             // Worked example: the USBSTOR id becomes
             // "_??_USBSTOR#DISK&VEN_GENERIC-&PROD_SD/MMC&REV_1.00#20100201396000000&0#{53F56307-…}".
             // The volume and WPD ids embed this string, which links them to the card disk.
-            string cardContDash = "_??_" + cardUsbStor.Replace('\\', '#') + "#{53F56307-B6BF-11D0-94F2-00A0C91EFB8B}";
-            PnpDevice cParent = Posed(devices, "USB", "USB-Massenspeichergerät", @"USB\VID_0BDA&PID_0129\20100201396000000", "USBSTOR", @"{00000000-0000-0000-FFFF-FFFFFFFFFFFF}", true);
-            PnpDevice dCard = Posed(devices, "DiskDrive", "Generic- SD/MMC USB Device", cardUsbStor, "disk", @"{00000000-0000-0000-FFFF-FFFFFFFFFFFF}", true);
-            PnpDevice fVol = Posed(devices, "Volume", "Volume", @"STORAGE\VOLUME\" + cardContDash, "volume", @"{00000000-0000-0000-FFFF-FFFFFFFFFFFF}", true);
-            PnpDevice fWpd = Posed(devices, "WPD", "URLAUB", @"SWD\WPDBUSENUM\" + cardContDash, "WUDFWpdFs", @"{00000000-0000-0000-FFFF-FFFFFFFFFFFF}", true);
-            Disk dDsk = PosedDisk(disks, cardUsbStor, 7, "Removable Media", false);
+            string usbCardInterface = "_??_" + cardUsbStor.Replace('\\', '#') + "#{53F56307-B6BF-11D0-94F2-00A0C91EFB8B}";
+            PnpDevice usbReader = Posed(devices, "USB", "USB-Massenspeichergerät", @"USB\VID_0BDA&PID_0129\20100201396000000", "USBSTOR", RemovableMedia.MachineContainer, true);
+            PnpDevice usbCard = Posed(devices, "DiskDrive", "Generic- SD/MMC USB Device", cardUsbStor, "disk", RemovableMedia.MachineContainer, true);
+            PnpDevice usbCardVolume = Posed(devices, "Volume", "Volume", @"STORAGE\VOLUME\" + usbCardInterface, "volume", RemovableMedia.MachineContainer, true);
+            PnpDevice usbCardWpd = Posed(devices, "WPD", "URLAUB", @"SWD\WPDBUSENUM\" + usbCardInterface, "WUDFWpdFs", RemovableMedia.MachineContainer, true);
+            Disk usbCardDisk = PosedDisk(disks, cardUsbStor, 7, "Removable Media", false);
 
             // Fall 4: Kartenleser mit Storport-Treiber (SCSI-Datenträger) - ebenso: Datenträger
             // bleibt als Zweifelsfall, Volume und Bezeichnung der Karte fallen weg.
             string cardGeneric = @"SCSI\DISK&VEN_GENERIC&PROD_SD_CARD\5&1A2B3C4D&0&000000";
-            string cardContSlash = "_??_" + cardGeneric.Replace('\\', '#') + "#{53F56307-B6BF-11D0-94F2-00A0C91EFB8B}";
-            PnpDevice sCParent = Posed(devices, "SCSIAdapter", "Realtek PCIE CardReader", @"PCI\VEN_10EC&DEV_5227&SUBSYS_222317AA&REV_01\4&1F2E3D4C&0&00E4", "RtsPer", @"{00000000-0000-0000-FFFF-FFFFFFFFFFFF}", true);
-            PnpDevice gSCard = Posed(devices, "DiskDrive", "Generic SD Card", cardGeneric, "disk", @"{00000000-0000-0000-FFFF-FFFFFFFFFFFF}", true);
-            PnpDevice hVol = Posed(devices, "Volume", "Volume", @"STORAGE\VOLUME\" + cardContSlash, "volume", @"{00000000-0000-0000-FFFF-FFFFFFFFFFFF}", true);
-            PnpDevice hWpd = Posed(devices, "WPD", "FOTOS", @"SWD\WPDBUSENUM\" + cardContSlash, "WUDFWpdFs", @"{00000000-0000-0000-FFFF-FFFFFFFFFFFF}", true);
-            Disk gSDsk = PosedDisk(disks, cardGeneric, 12, "Removable Media", false);
+            string scsiCardInterface = "_??_" + cardGeneric.Replace('\\', '#') + "#{53F56307-B6BF-11D0-94F2-00A0C91EFB8B}";
+            PnpDevice pciReader = Posed(devices, "SCSIAdapter", "Realtek PCIE CardReader", @"PCI\VEN_10EC&DEV_5227&SUBSYS_222317AA&REV_01\4&1F2E3D4C&0&00E4", "RtsPer", RemovableMedia.MachineContainer, true);
+            PnpDevice scsiCard = Posed(devices, "DiskDrive", "Generic SD Card", cardGeneric, "disk", RemovableMedia.MachineContainer, true);
+            PnpDevice scsiCardVolume = Posed(devices, "Volume", "Volume", @"STORAGE\VOLUME\" + scsiCardInterface, "volume", RemovableMedia.MachineContainer, true);
+            PnpDevice scsiCardWpd = Posed(devices, "WPD", "FOTOS", @"SWD\WPDBUSENUM\" + scsiCardInterface, "WUDFWpdFs", RemovableMedia.MachineContainer, true);
+            Disk scsiCardDisk = PosedDisk(disks, cardGeneric, 12, "Removable Media", false);
 
             // Fall 5: Smartphone - Verbundgerät und WPD fallen weg, sein Netzwerkadapter und ein
             // USB-Smartcard-Leser bleiben.
-            PnpDevice sUsbccgp = Posed(devices, "USB", "Apple Mobile Device USB Composite Device", @"USB\VID_05AC&PID_12A8\00008110000A1234", "usbccgp", "{7A1C2B3D-4E5F-5061-8273-94A5B6C7D8E9}", true);
-            PnpDevice jWpd = Posed(devices, "WPD", "iPhone von Probe", @"USB\VID_05AC&PID_12A8&MI_00\7&1A2B3C4D&0&0000", "WUDFRd", "{7A1C2B3D-4E5F-5061-8273-94A5B6C7D8E9}", true);
-            PnpDevice kEth = Posed(devices, "Net", "Apple Mobile Device Ethernet", @"USB\VID_05AC&PID_12A8&MI_04\7&1A2B3C4D&0&0004", "ipeth", "{7A1C2B3D-4E5F-5061-8273-94A5B6C7D8E9}", true);
+            PnpDevice phoneComposite = Posed(devices, "USB", "Apple Mobile Device USB Composite Device", @"USB\VID_05AC&PID_12A8\00008110000A1234", "usbccgp", "{7A1C2B3D-4E5F-5061-8273-94A5B6C7D8E9}", true);
+            PnpDevice phoneWpd = Posed(devices, "WPD", "iPhone von Probe", @"USB\VID_05AC&PID_12A8&MI_00\7&1A2B3C4D&0&0000", "WUDFRd", "{7A1C2B3D-4E5F-5061-8273-94A5B6C7D8E9}", true);
+            PnpDevice phoneEthernet = Posed(devices, "Net", "Apple Mobile Device Ethernet", @"USB\VID_05AC&PID_12A8&MI_04\7&1A2B3C4D&0&0004", "ipeth", "{7A1C2B3D-4E5F-5061-8273-94A5B6C7D8E9}", true);
             // This reader uses the same service name as the phone's WPD entry but has its own
             // container. That service alone must not cause omission.
-            PnpDevice lSmart = Posed(devices, "SmartCardReader", "Microsoft Usbccid-Smartcardleser (WUDF)", @"USB\VID_076B&PID_3031\5&2C3D4E5F&0&3", "WUDFRd", "{1B2C3D4E-5F60-5172-8394-A5B6C7D8E9F0}", true);
+            PnpDevice smartCardReader = Posed(devices, "SmartCardReader", "Microsoft Usbccid-Smartcardleser (WUDF)", @"USB\VID_076B&PID_3031\5&2C3D4E5F&0&3", "WUDFRd", "{1B2C3D4E-5F60-5172-8394-A5B6C7D8E9F0}", true);
 
             // All five cases are classified together in one call. Cases 1 to 4 share the same
             // container id, so each expectation only holds if that shared id does not tie their
@@ -246,22 +246,22 @@ namespace DeviceTorravo
                 // Fall 1: virtueller Datenträger und DVD-Laufwerk bleiben erfasst, der Datenträger
                 // gilt als System, ist kein Wechsel- oder Startmedium und hat nicht den Bustext "VHD".
                 !mv.IsOmitted(vDisk.InstanceId) && !mv.IsOmitted(vDvd.InstanceId) && mv.IsSystem(vDisk.InstanceId)
-                && !RemovableMedia.DiskMedium(vHdd, @"{00000000-0000-0000-FFFF-FFFFFFFFFFFF}", false)
+                && !RemovableMedia.DiskMedium(vHdd, RemovableMedia.MachineContainer, false)
                 && !RemovableMedia.BootMedium(vHdd, false) && RemovableMedia.BusText(vHdd) != "VHD";
             bool bPass = mv.IsOmitted(eDisk.InstanceId) && mv.IsOmitted(eDvd.InstanceId)
-                && RemovableMedia.DiskMedium(eHdd, @"{00000000-0000-0000-FFFF-FFFFFFFFFFFF}", true);
+                && RemovableMedia.DiskMedium(eHdd, RemovableMedia.MachineContainer, true);
             // The card adapter and the card disk stay in, but must carry a non-empty doubt text.
-            bool cPass = !mv.IsOmitted(cParent.InstanceId) && !mv.IsOmitted(dCard.InstanceId)
-                && mv.Of(cParent.InstanceId) != null && mv.Of(cParent.InstanceId).Doubt.Length > 0
-                && mv.Of(dCard.InstanceId).Doubt.Length > 0
-                && mv.IsOmitted(fVol.InstanceId) && mv.IsOmitted(fWpd.InstanceId)
-                && RemovableMedia.DiskMedium(dDsk, @"{00000000-0000-0000-FFFF-FFFFFFFFFFFF}", false);
-            bool dPass = !mv.IsOmitted(gSCard.InstanceId)
-                && mv.Of(gSCard.InstanceId) != null && mv.Of(gSCard.InstanceId).Doubt.Length > 0
-                && mv.IsOmitted(hVol.InstanceId) && mv.IsOmitted(hWpd.InstanceId)
-                && RemovableMedia.DiskMedium(gSDsk, @"{00000000-0000-0000-FFFF-FFFFFFFFFFFF}", false);
-            bool ePass = mv.IsOmitted(jWpd.InstanceId) && mv.IsOmitted(sUsbccgp.InstanceId)
-                && !mv.IsOmitted(kEth.InstanceId) && !mv.IsOmitted(lSmart.InstanceId);
+            bool cPass = !mv.IsOmitted(usbReader.InstanceId) && !mv.IsOmitted(usbCard.InstanceId)
+                && mv.Of(usbReader.InstanceId) != null && mv.Of(usbReader.InstanceId).Doubt.Length > 0
+                && mv.Of(usbCard.InstanceId).Doubt.Length > 0
+                && mv.IsOmitted(usbCardVolume.InstanceId) && mv.IsOmitted(usbCardWpd.InstanceId)
+                && RemovableMedia.DiskMedium(usbCardDisk, RemovableMedia.MachineContainer, false);
+            bool dPass = !mv.IsOmitted(scsiCard.InstanceId)
+                && mv.Of(scsiCard.InstanceId) != null && mv.Of(scsiCard.InstanceId).Doubt.Length > 0
+                && mv.IsOmitted(scsiCardVolume.InstanceId) && mv.IsOmitted(scsiCardWpd.InstanceId)
+                && RemovableMedia.DiskMedium(scsiCardDisk, RemovableMedia.MachineContainer, false);
+            bool ePass = mv.IsOmitted(phoneWpd.InstanceId) && mv.IsOmitted(phoneComposite.InstanceId)
+                && !mv.IsOmitted(phoneEthernet.InstanceId) && !mv.IsOmitted(smartCardReader.InstanceId);
             bool pass = aPass && bPass && cPass && dPass && ePass;
             Line(sb, "  Gestellte Fälle der Regel: Datenträger und DVD-Laufwerk einer virtuellen Maschine bleiben: "
                 + (aPass ? "ja" : "NEIN")

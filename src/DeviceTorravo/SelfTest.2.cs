@@ -28,15 +28,15 @@ namespace DeviceTorravo
             // The ASCII decoder turns bytes above 0x7f into '?', so the byte check above is the
             // only place that sees them.
             string text = Encoding.ASCII.GetString(raw);
-            int fIdle = text.IndexOf("echo ACHTUNG: Diese Sicherung enthaelt Firmware", StringComparison.Ordinal);
-            int fAsk = text.IndexOf("choice /c JN /n /m \"Alle Treiber MIT Firmware jetzt einspielen? [J/N] \"", StringComparison.Ordinal);
+            int fWarn = text.IndexOf("echo ACHTUNG: Diese Sicherung enthaelt Firmware", StringComparison.Ordinal);
+            int fAsk = text.IndexOf("choice /c JN /n /m \"" + Backup.FirmwareQuestion + "\"", StringComparison.Ordinal);
             // These markers expect CRLF line endings; with LF alone they are not found and the
             // check fails.
             int iGo = text.IndexOf("\r\ngoto answer\r\n:ask\r\nchoice ", StringComparison.Ordinal);
             int iAns = text.IndexOf("\r\n:answer\r\nif errorlevel 2 goto no\r\n", StringComparison.Ordinal);
-            // Only the first occurrence of each marker is compared. fIdle > 0 also rejects the
+            // Only the first occurrence of each marker is compared. fWarn > 0 also rejects the
             // warning at the very start of the file.
-            bool firmware = fIdle > 0 && fAsk > fIdle && iGo > fAsk && iAns > iGo;
+            bool firmware = fWarn > 0 && fAsk > fWarn && iGo > fAsk && iAns > iGo;
             // Split yields one more part than there are separators, so 2 parts means exactly one
             // pnputil call and 3 means exactly two choice prompts.
             bool dialogs = text.Split(new string[] { "pnputil /add-driver" }, StringSplitOptions.None).Length == 2
@@ -93,19 +93,19 @@ namespace DeviceTorravo
             string gibtEs = Path.Combine(folder, "gibt-es-nicht");
             // With a ZIP backup, the backup's parent must be rejected as holding several backups,
             // and the message must name the ZIP file.
-            string manyFound = Located(many), oneFound = zipBackup == null ? "" : Located(parent), none = Located(folder), absent = Located(gibtEs);
+            string manyFound = Located(many), parentFound = zipBackup == null ? "" : Located(parent), none = Located(folder), absent = Located(gibtEs);
             // The messages are matched by their exact wording, so changing the texts in Locate
             // breaks this check.
             bool refused = manyFound.StartsWith("! In diesem Ordner liegen mehrere Treibersicherungen.", StringComparison.Ordinal)
                         && manyFound.IndexOf("„treiber-b“", StringComparison.Ordinal) > 0
-                        && (zipBackup == null || (oneFound.StartsWith("! In diesem Ordner liegen mehrere Treibersicherungen.", StringComparison.Ordinal)
-                                                  && oneFound.IndexOf("„" + Path.GetFileName(zipBackup) + "“", StringComparison.Ordinal) > 0))
+                        && (zipBackup == null || (parentFound.StartsWith("! In diesem Ordner liegen mehrere Treibersicherungen.", StringComparison.Ordinal)
+                                                  && parentFound.IndexOf("„" + Path.GetFileName(zipBackup) + "“", StringComparison.Ordinal) > 0))
                         && none.StartsWith("! In diesem Ordner liegt keine Treibersicherung (manifest.json fehlt).", StringComparison.Ordinal)
                         && absent.StartsWith("! Die Treibersicherung gibt es nicht: ", StringComparison.Ordinal);
             Line(sb, "    Öffnen: über manifest.json: " + (file ? "ja" : "NEIN")
                 + " · über den Ordner um genau eine Sicherung: als Ordner " + (folderOne ? "ja" : "NEIN")
                 + ", als ZIP-Datei " + (zipBackup == null ? "nicht geprüft" : (zipOne ? "ja" : "NEIN"))
-                + " · mehrere (auch Ordner neben ZIP-Datei), keine, nicht vorhanden: " + (refused ? "mit Meldung abgelehnt" : "FALSCH: " + manyFound + " | " + oneFound + " | " + none + " | " + absent));
+                + " · mehrere (auch Ordner neben ZIP-Datei), keine, nicht vorhanden: " + (refused ? "mit Meldung abgelehnt" : "FALSCH: " + manyFound + " | " + parentFound + " | " + none + " | " + absent));
             if (!file || !folderOne || !zipOne || !refused) failures.Add("Nachsichtiges Öffnen einer Sicherung (BackupContent.Locate)");
         }
 
@@ -136,12 +136,12 @@ namespace DeviceTorravo
             byte[] before = File.ReadAllBytes(file);
             // A save that should be refused must not be preceded by an existing entry.
             bool alone = Autopilot.Existing(file, hash) == -1;
-            bool complete = false;
+            bool rejected = false;
             try { if (hash) Autopilot.SaveHash(file, "TEST0009", "T0FBQUFBRQ", "", "", true); else Autopilot.SaveCorporate(file, "ACME", "Mini", "TEST0009", true); }
-            catch (InvalidDataException) { complete = true; }
+            catch (InvalidDataException) { rejected = true; }
             // The file must be byte-identical afterwards, and no ".teil-*" files may remain beside
             // it.
-            return alone && complete && SameBytes(before, File.ReadAllBytes(file))
+            return alone && rejected && SameBytes(before, File.ReadAllBytes(file))
                    && Directory.GetFiles(Path.GetDirectoryName(file), Path.GetFileName(file) + ".teil-*").Length == 0;
         }
 
@@ -208,9 +208,9 @@ namespace DeviceTorravo
             var lean = DriverStore.Capture(without);
             // A capture error records one failure and skips all comparisons.
             if (lean.Error.Length > 0) { Line(sb, "  Gegenprobe " + kind + ": FEHLER " + lean.Error); failures.Add("Treiberpakete " + kind + ": " + lean.Error); return; }
-            var dict = new Dictionary<string, DriverPackage>();
+            var leanByKey = new Dictionary<string, DriverPackage>();
             // If keys repeat, the last package wins.
-            foreach (var p in lean.Packages) dict[Key(p)] = p;
+            foreach (var p in lean.Packages) leanByKey[Key(p)] = p;
             int lost = 0, pathDiffs = 0, signerDiffs = 0, usageDiffs = 0, selDiffs = 0, verDiffs = 0, provDiffs = 0, classDiffs = 0, sizeDiffs = 0, idDiffs = 0;
             var examples = new List<string>();
             foreach (var p in inv.Packages)
@@ -218,7 +218,7 @@ namespace DeviceTorravo
                 DriverPackage q;
                 // Examples are capped at six in total, shared between missing packages and
                 // differing ones.
-                if (!dict.TryGetValue(Key(p), out q)) { lost++; if (examples.Count < 6) examples.Add("fehlt: " + p.Published + " · " + p.DeviceName); continue; }
+                if (!leanByKey.TryGetValue(Key(p), out q)) { lost++; if (examples.Count < 6) examples.Add("fehlt: " + p.Published + " · " + p.DeviceName); continue; }
                 bool pathDiff = !String.Equals(p.FolderPath, q.FolderPath, StringComparison.OrdinalIgnoreCase);
                 bool signerDiff = p.SignerText != q.SignerText;
                 bool usageDiff = p.Usage != q.Usage, selDiff = p.Selected != q.Selected;

@@ -32,8 +32,8 @@ namespace DeviceTorravo
             Dictionary<string, object> reHw = Obj(jsonRead, "hardware");
             Dictionary<string, object> reSw = Obj(jsonRead, "software");
 
-            bool schemaOk = Json.Str(jsonRead, "schema") == "device-torravo-steckbrief/2"
-                && "device-torravo-steckbrief/2".EndsWith("/2", StringComparison.Ordinal);
+            bool schemaOk = Json.Str(jsonRead, "schema") == DeviceFacts.Schema
+                && DeviceFacts.Schema.EndsWith("/2", StringComparison.Ordinal);
             bool foldsOk = reHw != null && reSw != null;
 
             /* Die Angaben zur Erfassung stehen oben im Steckbrief, die übrigen Felder
@@ -44,7 +44,7 @@ namespace DeviceTorravo
                 && jsonRead.ContainsKey("adminRights") && jsonRead.ContainsKey("captureMissing");
             // Starts from foldsOk, so a missing part already fails. Hardware and software fields
             // must not also appear at the top level of the profile.
-            bool reByParadiesCheck = foldsOk
+            bool fieldsPlacedOk = foldsOk
                 && !jsonRead.ContainsKey("manufacturer") && !jsonRead.ContainsKey("osCaption")
                 && !jsonRead.ContainsKey("computerName") && !jsonRead.ContainsKey("autopilotHash4k");
 
@@ -56,27 +56,27 @@ namespace DeviceTorravo
             foreach (string field in keep)
             {
                 // The foldsOk guard keeps reHw from being used while it is null.
-                if (foldsOk && !reHw.ContainsKey(field)) { reByParadiesCheck = false; }
+                if (foldsOk && !reHw.ContainsKey(field)) { fieldsPlacedOk = false; }
             }
             keep = new[] { "osCaption", "osEdition", "osDisplayVersion", "osVersion", "osBuild", "osLanguage", "osArchitecture", "osInstallDateUtc",
                 "lastBootUtc", "computerName", "secureBoot", "encryption", "encryptionInfo", "encryptionVolumes" };
             foreach (string field in keep)
             {
-                if (foldsOk && !reSw.ContainsKey(field)) { reByParadiesCheck = false; }
+                if (foldsOk && !reSw.ContainsKey(field)) { fieldsPlacedOk = false; }
             }
 
             Line(sb, "  steckbrief.json: " + new FileInfo(Path.Combine(folder, "steckbrief.json")).Length.ToString(Inv) + " Bytes · Schema " + Json.Str(jsonRead, "schema")
                 + (schemaOk ? "" : " (FALSCH)")
                 + " · Angaben zur Erfassung oben: " + (captureOk ? "ja" : "NEIN")
                 + " · Teile hardware und software: " + (foldsOk ? "ja" : "NEIN")
-                + " · Felder einsortiert: " + (reByParadiesCheck ? "ja" : "NEIN"));
+                + " · Felder einsortiert: " + (fieldsPlacedOk ? "ja" : "NEIN"));
             if (!schemaOk) { failures.Add("Computer-Steckbrief: Schema ist nicht device-torravo-steckbrief/2"); }
             if (!captureOk) { failures.Add("Computer-Steckbrief: Angaben zur Erfassung fehlen"); }
-            if (!foldsOk || !reByParadiesCheck) { failures.Add("Computer-Steckbrief: Teile hardware und software fehlen oder ein Feld steht am falschen Ort"); }
+            if (!foldsOk || !fieldsPlacedOk) { failures.Add("Computer-Steckbrief: Teile hardware und software fehlen oder ein Feld steht am falschen Ort"); }
 
             /* Geräteliste in hardware.devices. */
             object[] devicesList = Json.Array(reHw, "devices");
-            int present = 0, withSoftware = 0, badFields = 0, badRow = 0, badFlag = 0, badSort = 0, badProblem = 0, badCase = 0, listNoDriver = 0, listWrongInf = 0, listFoundNoDriver = 0, listDriverInRegistry = 0, listDriversWithPackage = 0, listPackageKnown = 0, listOriginalInf = 0;
+            int present = 0, withSoftware = 0, badFields = 0, badRow = 0, badFlag = 0, badSort = 0, badProblem = 0, badCase = 0, listNoDriver = 0, listWrongInf = 0, listBoundDriver = 0, listDriverInRegistry = 0, listWithDriverEntry = 0, listThirdParty = 0, listOriginalInf = 0;
             string previousRow = null;
             List<string> listSamples = new List<string>();
             string[] listFields = { "name", "class", "classGuid", "manufacturer", "instanceId", "hardwareIds", "compatibleIds", "present", "software", "status", "problemCode", "problemText", "driver" };
@@ -105,7 +105,7 @@ namespace DeviceTorravo
                 // code 0 fails.
                 bool rowOk = pres
                     ? (status == "ok" ? code == 0 : status == "problem" && code > 0)
-                    : status == "absent" && code == 45;
+                    : status == "absent" && code == DeviceList.ProblemAbsent;
                 // A code > 0 must also come with a problem text or status problem. An absent row
                 // with code 45 therefore needs a non-empty problemText, because its status is
                 // "absent".
@@ -126,16 +126,16 @@ namespace DeviceTorravo
                 Dictionary<string, object> driver = Obj(d, "driver");
                 // Nested counters: devices with a driver entry ≥ non-inbox drivers ≥ those with
                 // originalInf.
-                if (driver != null) { listDriversWithPackage++; if (!Json.Flag(driver, "inbox")) { listPackageKnown++; if (Json.Str(driver, "originalInf").Length > 0) { listOriginalInf++; } } }
+                if (driver != null) { listWithDriverEntry++; if (!Json.Flag(driver, "inbox")) { listThirdParty++; if (Json.Str(driver, "originalInf").Length > 0) { listOriginalInf++; } } }
                 if (pres)
                 {
                     // Only present devices are compared with the configuration manager.
-                    // listFoundNoDriver counts the present devices for which DriverInf returns an
+                    // listBoundDriver counts the present devices for which DriverInf returns an
                     // INF.
                     string configManagerInf = Native.DriverInf(instance);
                     if (configManagerInf.Length > 0)
                     {
-                        listFoundNoDriver++;
+                        listBoundDriver++;
                         if (driver == null) { listNoDriver++; if (listSamples.Count < 6) { listSamples.Add("ohne driver-Eintrag: " + instance + " · " + configManagerInf); } }
                         else if (Json.Str(driver, "inf") != configManagerInf) { listWrongInf++; if (listSamples.Count < 6) { listSamples.Add("andere INF: " + instance + " · " + Json.Str(driver, "inf") + " statt " + configManagerInf); } }
                     }
@@ -144,21 +144,21 @@ namespace DeviceTorravo
             }
             // IDs in gpus and devicesWithoutDriver must also be upper case for this flag to stay
             // true.
-            bool handlingList = badCase == 0 && AllUpper(new object[] { "X" });
+            bool idsUpperOk = badCase == 0 && AllUpper(new object[] { "X" });
             foreach (object gpuElement in Json.Array(reHw, "gpus"))
             {
                 string gpuId = Json.Str(gpuElement as Dictionary<string, object>, "hardwareId");
-                if (gpuId != gpuId.ToUpperInvariant()) { handlingList = false; }
+                if (gpuId != gpuId.ToUpperInvariant()) { idsUpperOk = false; }
             }
             foreach (object noDriverElement in Json.Array(reHw, "devicesWithoutDriver"))
             {
                 string noDriverId = Json.Str(noDriverElement as Dictionary<string, object>, "hardwareId");
-                if (noDriverId != noDriverId.ToUpperInvariant()) { handlingList = false; }
+                if (noDriverId != noDriverId.ToUpperInvariant()) { idsUpperOk = false; }
             }
             // Expects trimming and upper-casing, "" for null, and in NormalizeAll the dropping of
             // empty IDs and of duplicates after normalizing, in first-seen order. The two
             // spellings of the USB ID collapse to one, giving two entries.
-            bool normalizeHandlingOk = PnpIds.Normalize(" pci\\ven_8086&dev_7d55 ") == "PCI\\VEN_8086&DEV_7D55"
+            bool normalizeOk = PnpIds.Normalize(" pci\\ven_8086&dev_7d55 ") == "PCI\\VEN_8086&DEV_7D55"
                 && PnpIds.Normalize(null).Length == 0
                 && string.Join("|", PnpIds.NormalizeAll(new[] { "usb\\vid_17ef&pid_a387", "", "USB\\VID_17EF&PID_A387", "USB\\Class_FF" }).ToArray())
                     == "USB\\VID_17EF&PID_A387|USB\\CLASS_FF";
@@ -170,14 +170,14 @@ namespace DeviceTorravo
                 if (DeviceList.ProblemText(code).Length == 0) { problemTextsOk = false; }
             }
             Line(sb, "  Geräteliste (hardware.devices): " + devicesList.Length.ToString(Inv) + " Geräte, " + present.ToString(Inv) + " vorhanden, " + (devicesList.Length - present).ToString(Inv) + " nicht angeschlossen · Softwaregeräte (ROOT, SWD, SW, HTREE): " + withSoftware.ToString(Inv) + " · gelesen in " + (facts.DeviceListSeconds * 1000).ToString("0", Inv) + " ms (Ziel: unter 1000 ms zusätzlich)");
-            Line(sb, "    alle Felder je Gerät: " + (badFields == 0 ? "ja" : "NEIN, " + badFields.ToString(Inv)) + " · Hardware-IDs und kompatible IDs großgeschrieben: " + (handlingList ? "ja" : "NEIN, " + badCase.ToString(Inv) + " Geräte") + " · PnpIds.Normalize: " + (normalizeHandlingOk ? "ja" : "FALSCH") + " · sortiert nach Klasse und Name: " + (badSort == 0 ? "ja" : "NEIN, " + badSort.ToString(Inv)) + " · Zustand stimmig: " + (badRow == 0 ? "ja" : "NEIN, " + badRow.ToString(Inv)) + " · Kennzeichen software: " + (badFlag == 0 ? "ja" : "NEIN, " + badFlag.ToString(Inv)) + " · Texte zu den Codes 10, 22, 28, 31, 43, 45: " + (problemTextsOk ? "ja" : "NEIN"));
-            Line(sb, "    Gegenprobe Konfigurationsmanager: " + listFoundNoDriver.ToString(Inv) + " vorhandene Geräte mit gebundenem Treiber · ohne driver-Eintrag " + listNoDriver.ToString(Inv) + " · andere INF " + listWrongInf.ToString(Inv) + " · driver-Eintrag nur laut Registrierung " + listDriverInRegistry.ToString(Inv) + " · Geräte mit driver-Eintrag insgesamt " + listDriversWithPackage.ToString(Inv) + ", davon Drittanbieter " + listPackageKnown.ToString(Inv) + " (originalInf bekannt bei " + listOriginalInf.ToString(Inv) + ")");
+            Line(sb, "    alle Felder je Gerät: " + (badFields == 0 ? "ja" : "NEIN, " + badFields.ToString(Inv)) + " · Hardware-IDs und kompatible IDs großgeschrieben: " + (idsUpperOk ? "ja" : "NEIN, " + badCase.ToString(Inv) + " Geräte") + " · PnpIds.Normalize: " + (normalizeOk ? "ja" : "FALSCH") + " · sortiert nach Klasse und Name: " + (badSort == 0 ? "ja" : "NEIN, " + badSort.ToString(Inv)) + " · Zustand stimmig: " + (badRow == 0 ? "ja" : "NEIN, " + badRow.ToString(Inv)) + " · Kennzeichen software: " + (badFlag == 0 ? "ja" : "NEIN, " + badFlag.ToString(Inv)) + " · Texte zu den Codes 10, 22, 28, 31, 43, 45: " + (problemTextsOk ? "ja" : "NEIN"));
+            Line(sb, "    Gegenprobe Konfigurationsmanager: " + listBoundDriver.ToString(Inv) + " vorhandene Geräte mit gebundenem Treiber · ohne driver-Eintrag " + listNoDriver.ToString(Inv) + " · andere INF " + listWrongInf.ToString(Inv) + " · driver-Eintrag nur laut Registrierung " + listDriverInRegistry.ToString(Inv) + " · Geräte mit driver-Eintrag insgesamt " + listWithDriverEntry.ToString(Inv) + ", davon Drittanbieter " + listThirdParty.ToString(Inv) + " (originalInf bekannt bei " + listOriginalInf.ToString(Inv) + ")");
             foreach (string row in listSamples) { Line(sb, "      " + row); }
             // The JSON list must hold exactly as many entries as facts.Devices, and the list must
             // not be empty.
             if (devicesList.Length == 0 || devicesList.Length != facts.Devices.Count || badFields > 0)
             { failures.Add("Computer-Steckbrief: Geräteliste fehlt oder ist unvollständig"); }
-            if (!handlingList || !normalizeHandlingOk) { failures.Add("Computer-Steckbrief: Hardware-IDs nicht einheitlich großgeschrieben (PnpIds.Normalize)"); }
+            if (!idsUpperOk || !normalizeOk) { failures.Add("Computer-Steckbrief: Hardware-IDs nicht einheitlich großgeschrieben (PnpIds.Normalize)"); }
             if (badSort > 0) { failures.Add("Computer-Steckbrief: Geräteliste nicht nach Klasse und Name sortiert"); }
             if (badRow > 0 || badFlag > 0 || !problemTextsOk) { failures.Add("Computer-Steckbrief: Zustand oder Kennzeichen eines Geräts stimmt nicht"); }
             if (listNoDriver > 0 || listWrongInf > 0) { failures.Add("Computer-Steckbrief: vorhandenes Gerät mit gebundenem Treiber ohne (richtigen) driver-Eintrag"); }
@@ -218,21 +218,21 @@ namespace DeviceTorravo
             // hardwareAt > 1 requires the head and the second line before HARDWARE. The footnote
             // must also come after the list heading.
             bool listAtEnd = hardwareAt > 1 && listHeadAt > hardwareAt && softwareAt > listHeadAt && Array.IndexOf(textLines, "  stehen nur in der JSON-Datei (hardware.devices).") > listHeadAt;
-            List<string> sampledRows = new List<string>();
+            List<string> layoutLabels = new List<string>();
             foreach (string[] names in DeviceFacts.TextLayout)
             {
                 // Labels are taken from index 2 on; the first two elements of each layout entry
                 // are not row labels.
-                for (int section = 2; section < names.Length; section++) { sampledRows.Add(names[section]); }
+                for (int section = 2; section < names.Length; section++) { layoutLabels.Add(names[section]); }
             }
             // Counts must match, and each label must occur exactly once in TextLayout.
-            bool paradiseSameRows = sampledRows.Count == facts.Rows().Count;
+            bool rowsOnceOk = layoutLabels.Count == facts.Rows().Count;
             foreach (FactRow row in facts.Rows())
             {
                 // The "\r\n  " prefix needs CRLF line ends and the two-space indent, so a label
                 // can never match on the very first line.
-                if (sampledRows.FindAll(line => line == row.Label).Count != 1 || text.IndexOf("\r\n  " + row.Label + ":", StringComparison.Ordinal) < 0)
-                { paradiseSameRows = false; }
+                if (layoutLabels.FindAll(line => line == row.Label).Count != 1 || text.IndexOf("\r\n  " + row.Label + ":", StringComparison.Ordinal) < 0)
+                { rowsOnceOk = false; }
             }
             /* „Alles kopieren“: ohne Hardware-Hash und Geräteliste, mit Geräteanzahl
              * und einem Schlusssatz, der auf die gespeicherte Datei verweist. */
@@ -244,11 +244,11 @@ namespace DeviceTorravo
             Line(sb, "    zweite Zeile: " + (textLines.Length > 1 ? textLines[1] : "") + (hashLineOk ? "" : " (FALSCH)")
                 + " · HARDWARE vor SOFTWARE, Geräteliste am Ende des Hardware-Teils: " + (listAtEnd ? "ja" : "NEIN")
                 + " · Tabellenzeilen: " + listRows.ToString(Inv) + (listRows == devicesList.Length ? "" : " (FALSCH)")
-                + " · jede Zeile der Ansicht genau einmal: " + (paradiseSameRows ? "ja" : "NEIN"));
+                + " · jede Zeile der Ansicht genau einmal: " + (rowsOnceOk ? "ja" : "NEIN"));
             Line(sb, "    „Alles kopieren“: " + copyLines.Length.ToString(Inv) + " Zeilen, ohne Hardware-Hash und Geräteliste, Schlusssatz nennt die gespeicherte Datei: " + (minimalOk ? "ja" : "NEIN"));
             if (!headOk) { failures.Add("Kopf von steckbrief.txt (Computer-Steckbrief · Gerät · Seriennummer · Stand)"); }
             if (!hashLineOk) { failures.Add("Zweite Zeile von steckbrief.txt sagt nicht, ob der Hardware-Hash enthalten ist"); }
-            if (!listAtEnd || listRows != devicesList.Length || !paradiseSameRows) { failures.Add("steckbrief.txt: Teile HARDWARE und SOFTWARE oder die Geräteliste stimmen nicht"); }
+            if (!listAtEnd || listRows != devicesList.Length || !rowsOnceOk) { failures.Add("steckbrief.txt: Teile HARDWARE und SOFTWARE oder die Geräteliste stimmen nicht"); }
             if (!minimalOk) { failures.Add("„Alles kopieren“: Fassung ohne Hardware-Hash und Geräteliste"); }
 
             // CreateSample(true) holds a hash. ToJson(false) below must leave autopilotHash4k

@@ -99,8 +99,8 @@ namespace DeviceTorravo
             // was read.
             List<PnpDevice> everything = new List<PnpDevice>(facts.Devices);
             everything.AddRange(media.Omitted);
-            int owner = 0, freeDev = 0, pci = 0, pciOwner = 0, storage = 0, storageOwner = 0,
-                vmGlobal = 0, vmOwner = 0, vmImage = 0;
+            int inMachineContainer = 0, noContainer = 0, pci = 0, pciOwner = 0, storage = 0, storageOwner = 0,
+                vmGlobal = 0, vmInMachineContainer = 0, vmImage = 0;
             List<string> prefixesHere = RemovableMedia.ImagePrefixesHere();
             HashSet<string> containers = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (PnpDevice dev in everything)
@@ -108,21 +108,21 @@ namespace DeviceTorravo
                 // The first segment of the instance ID, upper-cased. For example,
                 // "USBSTOR\DISK&..." gives "USBSTOR". An ID without a backslash yields the whole
                 // ID.
-                string bridge = dev.InstanceId.Split(new char[] { '\\' })[0].ToUpperInvariant();
+                string enumerator = dev.InstanceId.Split(new char[] { '\\' })[0].ToUpperInvariant();
                 bool ownContainer = RemovableMedia.OwnContainer(dev.ContainerId);
                 // Each device falls into exactly one group: own container, no container ID, or the
-                // machine container. That is why everything.Count - owner - freeDev equals the
+                // machine container. That is why everything.Count - inMachineContainer - noContainer equals the
                 // number of own-container devices.
                 if (ownContainer) containers.Add(dev.ContainerId);
-                else if (dev.ContainerId.Length == 0) freeDev++;
-                else owner++;
-                if (bridge == "PCI" || bridge == "ACPI" || bridge == "ACPI_HAL"
-                    || bridge == "ROOT" || bridge == "UEFI" || bridge == "HTREE")
+                else if (dev.ContainerId.Length == 0) noContainer++;
+                else inMachineContainer++;
+                if (enumerator == "PCI" || enumerator == "ACPI" || enumerator == "ACPI_HAL"
+                    || enumerator == "ROOT" || enumerator == "UEFI" || enumerator == "HTREE")
                 {
                     pci++;
                     if (ownContainer) pciOwner++;
                 }
-                if (bridge == "USBSTOR")
+                if (enumerator == "USBSTOR")
                 {
                     storage++;
                     if (ownContainer) storageOwner++;
@@ -133,19 +133,19 @@ namespace DeviceTorravo
                     vmGlobal++;
                     // Counts virtual disks that sit in the machine container, meaning neither
                     // their own container nor an empty ID.
-                    if (!ownContainer && dev.ContainerId.Length > 0) vmOwner++;
+                    if (!ownContainer && dev.ContainerId.Length > 0) vmInMachineContainer++;
                     if (RemovableMedia.IsImage(dev.InstanceId, prefixesHere)) vmImage++;
                 }
             }
-            Line(sb, "    Container-ID: " + owner.ToString(Inv)
+            Line(sb, "    Container-ID: " + inMachineContainer.ToString(Inv)
                 + " Geräte im Container des Rechners {00000000-0000-0000-FFFF-FFFFFFFFFFFF}, "
-                + (everything.Count - owner - freeDev).ToString(Inv) + " in "
-                + containers.Count.ToString(Inv) + " eigenen Containern, " + freeDev.ToString(Inv) + " ohne"
+                + (everything.Count - inMachineContainer - noContainer).ToString(Inv) + " in "
+                + containers.Count.ToString(Inv) + " eigenen Containern, " + noContainer.ToString(Inv) + " ohne"
                 + " · PCI/ACPI/ROOT/UEFI/HTREE: " + pci.ToString(Inv) + ", davon mit eigenem Container " + pciOwner.ToString(Inv)
                 + " · USBSTOR: " + storage.ToString(Inv) + ", davon mit eigenem Container "
                 + storageOwner.ToString(Inv)
                 + " · Msft Virtual Disk/DVD-ROM: " + vmGlobal.ToString(Inv)
-                + ", davon im Container des Rechners " + vmOwner.ToString(Inv)
+                + ", davon im Container des Rechners " + vmInMachineContainer.ToString(Inv)
                 + ", unter dem VHD-Loopback-Controller (ParentIdPrefix "
                 + (prefixesHere.Count == 0 ? "–" : string.Join(", ", prefixesHere.ToArray()))
                 + ", eingebundene Abbilder) " + vmImage.ToString(Inv)
@@ -206,16 +206,16 @@ namespace DeviceTorravo
                 if (removableBoot && !system)
                     wrong.Add("removableBoot ohne system: " + Json.Str(disk, "model"));
             }
-            int micro = 0;
+            int sdCards = 0;
             foreach (Disk disk in DeviceFacts.ReadDiskList())
             {
                 // A card counts only if it is on bus code 12 or 13, or has an SD\ PnP ID, and its
                 // media type contains "Removable". The system disk is never counted.
-                bool micro0 = (disk.BusCode == 12 || disk.BusCode == 13
+                bool isCard = (disk.BusCode == 12 || disk.BusCode == 13
                     || disk.PnpId.StartsWith("SD\\", StringComparison.OrdinalIgnoreCase))
                     && disk.MediaType.IndexOf("Removable", StringComparison.OrdinalIgnoreCase) >= 0;
-                if (!micro0 || disk.IsSystem) continue;
-                micro++;
+                if (!isCard || disk.IsSystem) continue;
+                sdCards++;
                 if (namen.Contains(disk.Model + "|" + disk.Serial))
                     wrong.Add("Karte " + RemovableMedia.BusText(disk) + ": " + disk.Model);
             }
@@ -227,7 +227,7 @@ namespace DeviceTorravo
                 + (facts.BootMediumText.Length > 0 ? " · " + facts.BootMediumText : "")
                 + " · mit system: " + systemDiskCount.ToString(Inv)
                 + " · eingelegte SD-/MMC-Karten laut Windows (nicht System): "
-                + micro.ToString(Inv));
+                + sdCards.ToString(Inv));
             Line(sb, "    Einträge, die nach Wechselmedium aussehen, im Computer-Steckbrief: "
                 + (fingerprints.Count == 0 ? "keiner" : "FALSCH " + fingerprints.Count.ToString(Inv))
                 + " · als Systemdatenträger oder Zweifelsfall verblieben: " + keptEntries.ToString(Inv)

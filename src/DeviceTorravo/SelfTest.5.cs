@@ -34,19 +34,19 @@ namespace DeviceTorravo
                     StringComparison.OrdinalIgnoreCase);
             // The EXE check runs once per process and must finish within 1000 ms, or the run is
             // counted as failed.
-            bool beforeAry = exe.Milliseconds <= 1000;
+            bool inTime = exe.Milliseconds <= 1000;
             Line(sb, "");
             // User folders are masked in every reported path so the report shows no personal
             // folder names.
             Line(sb, "[Pfade] Ablage der echten EXE: " + Masked(MainWindow.StoreIn(baseFolder), profileFolder)
                 + (baseOk ? " (neben der EXE, beschreibbar)" : " (FALSCH: " + (exe.Rule.Length > 0 ? exe.Rule : "Prüfung gescheitert") + ")")
-                + " · Prüfung einmal je Prozess in " + exe.Milliseconds.ToString(Inv) + " ms" + (beforeAry ? "" : " (ZU LANGSAM)"));
+                + " · Prüfung einmal je Prozess in " + exe.Milliseconds.ToString(Inv) + " ms" + (inTime ? "" : " (ZU LANGSAM)"));
             Line(sb, "  " + Masked(exe.Detail, profileFolder));
             if (!baseOk)
             {
                 failures.Add("Ablage der echten EXE liegt nicht neben der EXE (MainWindow.BaseFolderFor, StoreCheck)");
             }
-            if (!beforeAry)
+            if (!inTime)
             {
                 failures.Add("Die Prüfung „neben der EXE speichern“ dauert " + exe.Milliseconds.ToString(Inv) + " ms");
             }
@@ -161,22 +161,22 @@ namespace DeviceTorravo
             StoreCheck atRoot = StoreCheck.Decide(root, -1L);
             // Deciding at a drive root must succeed, and its detail must begin with "Volume C:\ ·"
             // for that root.
-            bool rootAry = !atRoot.Failed && atRoot.Detail.StartsWith("Volume " + root + " ·",
+            bool atRootOk = !atRoot.Failed && atRoot.Detail.StartsWith("Volume " + root + " ·",
                 StringComparison.OrdinalIgnoreCase);
             Line(sb, "  Wurzel des Volumes (Laufwerksstamm, Ordner, Freigabe \\\\server\\freigabe\\): " + (rootOk ? "ja" : "NEIN")
                 + " · EXE im Laufwerksstamm " + root + ": " + (atRoot.Rule.Length == 0 ? "beschreibbar" : atRoot.Rule)
-                + (rootAry ? "" : " (FALSCH: " + atRoot.Detail + ")") + " · " + atRoot.Detail);
-            if (!rootOk || !rootAry)
+                + (atRootOk ? "" : " (FALSCH: " + atRoot.Detail + ")") + " · " + atRoot.Detail);
+            if (!rootOk || !atRootOk)
             {
                 failures.Add("Wurzel des Volumes für die Prüfung „neben der EXE speichern“ (Native.VolumeRoot, RootOf)");
             }
             // Both the plain UNC form and the \\?\UNC form count as shares. A local root and "" do
             // not.
-            bool remoteAry = Native.RemoteRoot(@"\\server\freigabe\") && Native.RemoteRoot(@"\\?\UNC\server\freigabe\")
+            bool remoteOk = Native.RemoteRoot(@"\\server\freigabe\") && Native.RemoteRoot(@"\\?\UNC\server\freigabe\")
                 && !Native.RemoteRoot(root) && !Native.RemoteRoot("");
-            Line(sb, "  Freigabe erkannt (\\\\server\\freigabe\\ ja, " + root + " nein): " + (remoteAry ? "ja" : "NEIN")
+            Line(sb, "  Freigabe erkannt (\\\\server\\freigabe\\ ja, " + root + " nein): " + (remoteOk ? "ja" : "NEIN")
                 + " · auf einer Freigabe keine Rechteprüfung, beschreibbar (die Fälle „gestellt“ oben)");
-            if (!remoteAry)
+            if (!remoteOk)
             {
                 failures.Add("Freigabe erkennen (Native.RemoteRoot)");
             }
@@ -188,9 +188,9 @@ namespace DeviceTorravo
                 Options poPath = Options.Parse(new[] { "-Ablage", "C:\\Users\\m.mustermann" });
                 Options poBoth = Options.Parse(new[] { "-Ablage", exeFolder });
                 Options poDemoData = Options.Parse(new[] { "-Beispiel", "-Ablage", "C:\\Users\\m.mustermann" });
-                Options poSpare = Options.Parse(new[] { "-Rueckfall", "schreibgeschuetzt" });
-                Options poDemoSpare = Options.Parse(new[] { "-Bild", "x.png", "-Beispiel", "-Rueckfall", "schreibgeschuetzt" });
-                Options poBenchSpare = Options.Parse(new[] { "-Bild", "x.png", "-Rueckfall", "rechte" });
+                Options poFallback = Options.Parse(new[] { "-Rueckfall", "schreibgeschuetzt" });
+                Options poDemoFallback = Options.Parse(new[] { "-Bild", "x.png", "-Beispiel", "-Rueckfall", "schreibgeschuetzt" });
+                Options poImageFallback = Options.Parse(new[] { "-Bild", "x.png", "-Rueckfall", "rechte" });
                 bool ordersOk = MainWindow.SameFolder(MainWindow.BaseFolderOf(none), exeFolder)
                     && MainWindow.StoreRuleOf(none) == ""
                     && MainWindow.BaseFolderOf(poPath) == "C:\\Users\\m.mustermann"
@@ -199,18 +199,18 @@ namespace DeviceTorravo
                     && MainWindow.StoreRuleOf(poBoth) == ""
                     && MainWindow.BaseFolderOf(poDemoData) == "E:\\"
                     && MainWindow.StoreRuleOf(poDemoData) == ""
-                    && MainWindow.SameFolder(MainWindow.BaseFolderOf(poSpare), exeFolder)
-                    && MainWindow.StoreRuleOf(poSpare) == ""
-                    && MainWindow.BaseFolderOf(poDemoSpare) == "C:\\Users\\m.mustermann"
-                    && MainWindow.StoreRuleOf(poDemoSpare) == "schreibgeschuetzt"
-                    && MainWindow.SameFolder(MainWindow.BaseFolderOf(poBenchSpare), profileFolder)
-                    && MainWindow.StoreRuleOf(poBenchSpare) == "rechte"
+                    && MainWindow.SameFolder(MainWindow.BaseFolderOf(poFallback), exeFolder)
+                    && MainWindow.StoreRuleOf(poFallback) == ""
+                    && MainWindow.BaseFolderOf(poDemoFallback) == "C:\\Users\\m.mustermann"
+                    && MainWindow.StoreRuleOf(poDemoFallback) == "schreibgeschuetzt"
+                    && MainWindow.SameFolder(MainWindow.BaseFolderOf(poImageFallback), profileFolder)
+                    && MainWindow.StoreRuleOf(poImageFallback) == "rechte"
                     && Options.Parse(new[] { "-Bild", "x.png", "-Rueckfall", "quatsch" }).Fallback.Length == 0
                     && MainWindow.BaseFolderFor(true) == @"E:\";
-                string noteElevated = MainWindow.StoreNoteFor("schreibgeschuetzt");
+                string noteReadOnly = MainWindow.StoreNoteFor("schreibgeschuetzt");
                 string noteTemp = MainWindow.StoreNoteFor("voruebergehend");
                 string noteNeustart = MainWindow.StoreNoteFor("neustart");
-                bool noteAry = noteElevated == "Neben dem Programm kann nicht gespeichert werden (Laufwerk schreibgeschützt) – Ablage im Benutzerprofil"
+                bool notesOk = noteReadOnly == "Neben dem Programm kann nicht gespeichert werden (Laufwerk schreibgeschützt) – Ablage im Benutzerprofil"
                     && noteTemp == "Neben dem Programm wird nicht gespeichert (vorübergehender Ordner von Windows) – Ablage im Benutzerprofil"
                     && MainWindow.StoreNoteFor("") == ""
                     && noteNeustart == "Ablage im Benutzerprofil wie vor dem Neustart als Administrator";
@@ -225,7 +225,7 @@ namespace DeviceTorravo
                         || tipTest.IndexOf(StoreCheck.Remedy(rule), StringComparison.Ordinal) < 0
                         || tipTest.IndexOf("C:\\Users\\m.mustermann\\Device-TorraVo", StringComparison.Ordinal) < 0)
                     {
-                        noteAry = false;
+                        notesOk = false;
                     }
                 }
                 string tipTemp = MainWindow.StoreTipFor("voruebergehend", "C:\\Users\\m.mustermann\\Device-TorraVo");
@@ -233,22 +233,22 @@ namespace DeviceTorravo
                 // without extracting it.
                 if (tipTemp.IndexOf("entpacken", StringComparison.Ordinal) < 0)
                 {
-                    noteAry = false;
+                    notesOk = false;
                 }
                 Line(sb, "  Reihenfolge: -Ablage vor der Regel (auch wenn neben der EXE beschreibbar), Beispieldaten E:\\, -Rueckfall nur im Prüfmodus: " + (ordersOk ? "ja" : "NEIN"));
-                Line(sb, "  Satz an der Vorgabe: " + noteElevated + " · vorübergehender Ordner: " + noteTemp + (noteAry ? "" : " (FALSCH)"));
+                Line(sb, "  Satz an der Vorgabe: " + noteReadOnly + " · vorübergehender Ordner: " + noteTemp + (notesOk ? "" : " (FALSCH)"));
                 Line(sb, "  Tipp mit Grund, Abhilfe und Ort, etwa: " + tipTemp.Replace("\n", " / "));
                 if (!ordersOk)
                 {
                     failures.Add("Reihenfolge von -Ablage, Beispieldaten und -Rueckfall (MainWindow.BaseFolderOf, StoreRuleOf)");
                 }
-                if (!noteAry)
+                if (!notesOk)
                 {
                     failures.Add("Satz und Tipp zum Rückfall der Ablage (MainWindow.StoreNoteFor, StoreTipFor, StoreCheck.ReasonText, Remedy)");
                 }
                 // Fixed layout under Device-TorraVo, with both Autopilot collection files in the
                 // Autopilot folder.
-                bool stateOk = MainWindow.StoreIn(@"E:\") == @"E:\Device-TorraVo"
+                bool layoutOk = MainWindow.StoreIn(@"E:\") == @"E:\Device-TorraVo"
                     && MainWindow.ProfilesIn(@"E:\") == @"E:\Device-TorraVo\Steckbriefe"
                     && MainWindow.DriversIn(@"E:\") == @"E:\Device-TorraVo\Treiber"
                     && MainWindow.AutopilotIn(@"E:\") == @"E:\Device-TorraVo\Autopilot"
@@ -257,8 +257,8 @@ namespace DeviceTorravo
                     && BackupContent.SamplePath.StartsWith("E:\\Device-TorraVo\\Treiber\\", StringComparison.Ordinal)
                     && BackupContent.SamplePathIn(MainWindow.DriversIn("C:\\Users\\m.mustermann"))
                         .StartsWith("C:\\Users\\m.mustermann\\Device-TorraVo\\Treiber\\", StringComparison.Ordinal);
-                Line(sb, "  darunter Steckbriefe, Treiber und Autopilot (Sammeldateien autopilot-geraete.csv, unternehmensgeraete.csv), Beispielsicherung " + BackupContent.SamplePath + ": " + (stateOk ? "ja" : "NEIN"));
-                if (!stateOk)
+                Line(sb, "  darunter Steckbriefe, Treiber und Autopilot (Sammeldateien autopilot-geraete.csv, unternehmensgeraete.csv), Beispielsicherung " + BackupContent.SamplePath + ": " + (layoutOk ? "ja" : "NEIN"));
+                if (!layoutOk)
                 {
                     failures.Add("Aufbau der Ablage (Steckbriefe, Treiber, Autopilot)");
                 }
@@ -313,10 +313,10 @@ namespace DeviceTorravo
                 return;
             }
             // Den langen und den kurzen Namen (8.3) maskieren, dazu den Ordner, wie er übergeben wurde.
-            string floor = StoreCheck.LongFull(trimmed);
+            string longForm = StoreCheck.LongFull(trimmed);
             // If LongFull yields nothing, only the given form is masked. Otherwise the long form,
             // the short form and the given form are all masked.
-            string[] forms = floor.Length == 0 ? new[] { trimmed } : new[] { floor, Native.ShortPath(floor), trimmed };
+            string[] forms = longForm.Length == 0 ? new[] { trimmed } : new[] { longForm, Native.ShortPath(longForm), trimmed };
             for (int i = 0; i < forms.Length; i++)
             {
                 string form = forms[i];

@@ -49,7 +49,7 @@ namespace DeviceTorravo
             string collection = DeviceView.CollectionFileFor(MainWindow.CollectionFileIn(store, true), autopilot);
             // A bare file name or an empty name must fall back to the default file in the
             // Autopilot folder. A UNC path must come back unchanged.
-            bool tracked = string.Equals(collection, Path.Combine(autopilot, "autopilot-geraete.csv"), StringComparison.OrdinalIgnoreCase)
+            bool collectionOk = string.Equals(collection, Path.Combine(autopilot, "autopilot-geraete.csv"), StringComparison.OrdinalIgnoreCase)
                 && DeviceView.CollectionFileFor("autopilot-geraete.csv", autopilot) == collection
                 && DeviceView.CollectionFileFor("", autopilot) == collection
                 && DeviceView.CollectionFileFor(@"\\server\ablage\sammel.csv", autopilot) == @"\\server\ablage\sammel.csv";
@@ -63,8 +63,8 @@ namespace DeviceTorravo
             string txt = Path.ChangeExtension(profile, ".txt");
             // facts is shared with later checks, so its hash fields are saved here and restored in
             // finally, even if writing throws.
-            string target = "", autopilotNote = "", landmark = "", hashBefore = facts.Hash, infoBefore = facts.HashInfo;
-            bool deniedBefore = facts.HashDenied, storeHoldback = false, written = false;
+            string target = "", autopilotNote = "", sampleTarget = "", hashBefore = facts.Hash, infoBefore = facts.HashInfo;
+            bool deniedBefore = facts.HashDenied, jsonWritten = false, csvWritten = false;
             List<string> scratchFolders = new List<string>();
             try
             {
@@ -75,15 +75,15 @@ namespace DeviceTorravo
                 target = DeviceView.ProfileAutopilotTarget(facts, profile, collection, false);
                 // The true flag is the sample-data case. Its target must be the Autopilot file
                 // name placed in the profiles folder next to the profile.
-                landmark = DeviceView.ProfileAutopilotTarget(facts, profile, collection, true);
+                sampleTarget = DeviceView.ProfileAutopilotTarget(facts, profile, collection, true);
                 autopilotNote = DeviceView.ProfileAutopilotProblem(target);
-                written = DeviceView.WriteProfile(facts, profile, txt, target, ref autopilotNote, ref storeHoldback);
+                csvWritten = DeviceView.WriteProfile(facts, profile, txt, target, ref autopilotNote, ref jsonWritten);
             }
             catch (Exception ex) { autopilotNote = ex.GetType().Name + ": " + ex.Message; }
             finally { facts.Hash = hashBefore; facts.HashInfo = infoBefore; facts.HashDenied = deniedBefore; MainWindow.RemoveEmpty(scratchFolders); }
-            bool matches = string.Equals(landmark, Path.Combine(profiles, Path.GetFileName(csv)), StringComparison.OrdinalIgnoreCase);
-            Line(sb, "  Sammeldatei für die Autopilot-Datei: " + collection + (tracked ? " (Pfad ohne Laufwerk zählt nicht)" : " (FALSCH)") + " · mit Beispieldaten neben dem Computer-Steckbrief: " + (matches ? "ja" : "NEIN: " + landmark));
-            if (!tracked || !matches) failures.Add("Ablage: Ort der Autopilot-Datei des Computer-Steckbriefs (DeviceView.CollectionFileFor, ProfileAutopilotTarget)");
+            bool matches = string.Equals(sampleTarget, Path.Combine(profiles, Path.GetFileName(csv)), StringComparison.OrdinalIgnoreCase);
+            Line(sb, "  Sammeldatei für die Autopilot-Datei: " + collection + (collectionOk ? " (Pfad ohne Laufwerk zählt nicht)" : " (FALSCH)") + " · mit Beispieldaten neben dem Computer-Steckbrief: " + (matches ? "ja" : "NEIN: " + sampleTarget));
+            if (!collectionOk || !matches) failures.Add("Ablage: Ort der Autopilot-Datei des Computer-Steckbriefs (DeviceView.CollectionFileFor, ProfileAutopilotTarget)");
 
             bool storedHash = false, landedNextToIt = false;
             int devices = 0;
@@ -100,18 +100,18 @@ namespace DeviceTorravo
             profileListing.Sort(StringComparer.OrdinalIgnoreCase);
             // The profiles folder must hold exactly the JSON and the .txt. The sorted listing
             // makes the joined string independent of directory order.
-            bool profileKeep = storeHoldback && string.Equals(profile, payload, StringComparison.OrdinalIgnoreCase)
+            bool profileStored = jsonWritten && string.Equals(profile, payload, StringComparison.OrdinalIgnoreCase)
                 && File.Exists(profile) && File.Exists(txt) && storedHash && string.Join("|", profileListing.ToArray()) == Path.GetFileName(profile) + "|" + Path.GetFileName(txt);
             // The Autopilot folder must contain only this one file with one device. landedNextToIt
             // is waived when the serial is a placeholder.
-            bool storeKeep = written && autopilotNote.Length == 0 && string.Equals(target, csv, StringComparison.OrdinalIgnoreCase)
+            bool autopilotStored = csvWritten && autopilotNote.Length == 0 && string.Equals(target, csv, StringComparison.OrdinalIgnoreCase)
                 && File.Exists(target) && devices == 1 && (landedNextToIt || DeviceFacts.Placeholder(facts.Serial.Trim())) && storeListing.Count == 1;
             Line(sb, "  Computer-Steckbrief mit gestelltem Hardware-Hash gespeichert: " + Private(profile) + " und .txt"
-                + (profileKeep ? "" : " (FALSCH: im Ordner " + Private(string.Join(", ", profileListing.ToArray())) + ", Hash in der JSON-Datei " + (storedHash ? "ja" : "nein") + ")"));
+                + (profileStored ? "" : " (FALSCH: im Ordner " + Private(string.Join(", ", profileListing.ToArray())) + ", Hash in der JSON-Datei " + (storedHash ? "ja" : "nein") + ")"));
             Line(sb, "    Autopilot-Datei dazu im Ordner der Sammeldatei: " + Private(target)
-                + (storeKeep ? " (Kopfzeile und dieses Gerät, sonst nichts im Ordner Autopilot)" : " (FALSCH: " + Private(autopilotNote) + ", Geräte " + devices.ToString(Inv) + ", im Ordner " + Private(string.Join(", ", storeListing.ToArray())) + ")"));
-            if (!profileKeep) failures.Add("Ablage: Computer-Steckbrief nicht als Steckbriefe\\" + Private(Path.GetFileName(payload)) + " und .txt gespeichert");
-            if (!storeKeep) failures.Add("Ablage: Autopilot-Datei des Computer-Steckbriefs nicht als Autopilot\\" + Private(Path.GetFileName(csv)) + " gespeichert");
+                + (autopilotStored ? " (Kopfzeile und dieses Gerät, sonst nichts im Ordner Autopilot)" : " (FALSCH: " + Private(autopilotNote) + ", Geräte " + devices.ToString(Inv) + ", im Ordner " + Private(string.Join(", ", storeListing.ToArray())) + ")"));
+            if (!profileStored) failures.Add("Ablage: Computer-Steckbrief nicht als Steckbriefe\\" + Private(Path.GetFileName(payload)) + " und .txt gespeichert");
+            if (!autopilotStored) failures.Add("Ablage: Autopilot-Datei des Computer-Steckbriefs nicht als Autopilot\\" + Private(Path.GetFileName(csv)) + " gespeichert");
 
             BackupOptions bOpt = new BackupOptions();
             bOpt.TargetFolder = DriverView.DefaultTarget(drivers, facts.ModelKey);
@@ -120,11 +120,11 @@ namespace DeviceTorravo
             // Result and Error are read only after the worker thread has finished.
             storeRun.Worker.Join();
             string storePath = storeRun.Result == null ? "" : storeRun.Result.Path;
-            bool storeKeep2 = storeRun.Error.Length == 0 && storePath.Length > 0 && File.Exists(storePath)
+            bool zipStored = storeRun.Error.Length == 0 && storePath.Length > 0 && File.Exists(storePath)
                 && Path.GetFileName(storePath).StartsWith("treiber-", StringComparison.Ordinal)
                 && string.Equals(Path.GetDirectoryName(storePath), Path.Combine(drivers, facts.ModelKey), StringComparison.OrdinalIgnoreCase);
-            Line(sb, "  Treiber sichern (ZIP, " + two.Count.ToString(Inv) + " Pakete) in Treiber\\<Modellschlüssel>: " + (storePath.Length > 0 ? storePath : "–") + (storeKeep2 ? "" : " (FALSCH: " + storeRun.Error + ")"));
-            if (!storeKeep2) failures.Add("Ablage: Sicherung nicht unter Treiber\\<Modellschlüssel>: " + storeRun.Error);
+            Line(sb, "  Treiber sichern (ZIP, " + two.Count.ToString(Inv) + " Pakete) in Treiber\\<Modellschlüssel>: " + (storePath.Length > 0 ? storePath : "–") + (zipStored ? "" : " (FALSCH: " + storeRun.Error + ")"));
+            if (!zipStored) failures.Add("Ablage: Sicherung nicht unter Treiber\\<Modellschlüssel>: " + storeRun.Error);
 
             // oldPlaces, oldNames and sub are parallel arrays indexed together. The last three
             // places use the Device-TorraVo subfolder.
@@ -138,7 +138,7 @@ namespace DeviceTorravo
                 oldPaths[i] = "";
                 // Without a store backup there is nothing to copy. oldPaths stays empty, and
                 // wanted, foundOld and newest all fail.
-                if (!storeKeep2) continue;
+                if (!zipStored) continue;
                 string host = Path.Combine(folder, oldPlaces[i] + @"\" + sub[i] + @"\" + facts.ModelKey);
                 Directory.CreateDirectory(host);
                 oldPaths[i] = Path.Combine(host, Path.GetFileName(storePath));
@@ -156,7 +156,7 @@ namespace DeviceTorravo
             search.Profile = Path.Combine(folder, oldPlaces[2]);
             search.Documents = Path.Combine(folder, oldPlaces[3]);
             RestoreView.Look(search);
-            bool wanted = storeKeep2 && search.Done && !search.Session && string.Equals(search.Path, storePath, StringComparison.OrdinalIgnoreCase);
+            bool wanted = zipStored && search.Done && !search.Session && string.Equals(search.Path, storePath, StringComparison.OrdinalIgnoreCase);
 
             // Die Ablage ohne Sicherung macht das Ergebnis niemals leer: dann nimmt „Treiber einspielen" von den
             // früheren Orten je die jüngste (RestoreView.OldPlaces), und eine Sicherung nur an einem früheren Ort
@@ -164,7 +164,7 @@ namespace DeviceTorravo
             List<string> spotted = new List<string>();
             // Starts false when the store backup failed, so the old-place results cannot pass on
             // their own.
-            bool foundOld = storeKeep2;
+            bool foundOld = zipStored;
             for (int i = 0; i < oldPlaces.Length; i++)
             {
                 RestoreView.Search ghost = new RestoreView.Search();
@@ -193,7 +193,7 @@ namespace DeviceTorravo
             skipped.Profile = Path.Combine(folder, oldPlaces[5]);
             skipped.Documents = Path.Combine(folder, oldPlaces[3]);
             RestoreView.Look(skipped);
-            bool newest = storeKeep2 && skipped.Done && string.Equals(skipped.Path, oldPaths[5], StringComparison.OrdinalIgnoreCase);
+            bool newest = zipStored && skipped.Done && string.Equals(skipped.Path, oldPaths[5], StringComparison.OrdinalIgnoreCase);
             RestoreView.Search twice = new RestoreView.Search();
             twice.Exe = Path.Combine(folder, "basis-exe");
             twice.Root = Path.Combine(folder, "basis-laufwerk");

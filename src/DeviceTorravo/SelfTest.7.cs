@@ -37,27 +37,27 @@ namespace DeviceTorravo
             // The order check works on the raw JSON text and relies on a newline plus two-space
             // indent before top-level keys. Identity must start after software, and software must
             // be found at all.
-            int p1 = json.IndexOf(idPos, StringComparison.Ordinal);
-            int p2 = json.IndexOf(swPos, StringComparison.Ordinal);
+            int identityAt = json.IndexOf(idPos, StringComparison.Ordinal);
+            int softwareAt = json.IndexOf(swPos, StringComparison.Ordinal);
             // Requiring ident.Count to equal IdentityFields.Length rules out extra fields.
             // Together with the loop below, the names must match exactly.
-            bool order = p1 > p2 && p2 > 0 && ident.Count == IdentityFields.Length;
-            int prev = p1;
+            bool order = identityAt > softwareAt && softwareAt > 0 && ident.Count == IdentityFields.Length;
+            int prev = identityAt;
             foreach (string name in IdentityFields)
             {
                 // Nested fields are searched with a four-space indent, starting at the identity
                 // position. A missing field gives -1, which fails the p <= prev test just like a
                 // field out of order.
-                int p = json.IndexOf("\n    \"" + name + "\": ", p1,
+                int p = json.IndexOf("\n    \"" + name + "\": ", identityAt,
                     StringComparison.Ordinal);
                 if (!ident.ContainsKey(name) || p <= prev) order = false;
                 prev = p;
             }
             // last is true only when identity is the final key as the parsed object enumerates
             // them.
-            var order2 = new List<string>(profile.Keys);
-            bool last = order2.Count > 0
-                && order2[order2.Count - 1] == "identity";
+            var topKeys = new List<string>(profile.Keys);
+            bool last = topKeys.Count > 0
+                && topKeys[topKeys.Count - 1] == "identity";
 
             var bad = new List<string>();
             object sch;
@@ -143,22 +143,22 @@ namespace DeviceTorravo
             var cs = DirectWmi("Win32_ComputerSystemProduct");
             var bios = DirectWmi("Win32_BIOS");
             var board = DirectWmi("Win32_BaseBoard");
-            var cpuSys = DirectWmi("Win32_ComputerSystem");
+            var computerSystem = DirectWmi("Win32_ComputerSystem");
             var encl = DirectWmi("Win32_SystemEnclosure");
             var cpu = DirectWmi("Win32_Processor");
             string chassis = "";
             object ct;
             // Only the first ChassisTypes entry is compared, formatted with the invariant culture.
             if (encl.Count > 0 && encl[0].TryGetValue("ChassisTypes", out ct)
-                && ct is System.Array a0 && a0.Length > 0)
-                chassis = Convert.ToString(a0.GetValue(0), Inv);
+                && ct is System.Array types && types.Length > 0)
+                chassis = Convert.ToString(types.GetValue(0), Inv);
 
             string[][] scalars = new string[][] {
                 new string[] { "smbiosUuid", First(cs, "UUID") },
                 new string[] { "biosSerial", First(bios, "SerialNumber") },
                 new string[] { "baseboardSerial", First(board, "SerialNumber") },
                 new string[] { "baseboardProduct", First(board, "Product") },
-                new string[] { "systemSku", First(cpuSys, "SystemSKUNumber") },
+                new string[] { "systemSku", First(computerSystem, "SystemSKUNumber") },
                 new string[] { "chassisType", chassis },
                 new string[] { "cpuModel", First(cpu, "Name") },
                 new string[] { "enclosureSerial", First(encl, "SerialNumber") },
@@ -365,8 +365,8 @@ namespace DeviceTorravo
             bool adm = facts.Admin;
             // The expected TPM message depends on admin rights and must appear verbatim in errors.
             // Every other errors line becomes a failure of its own.
-            string tpmLine = adm ? "tpmEk: von Device-TorraVo nicht erhoben"
-                : "tpmEk: keine Administratorrechte";
+            string tpmLine = adm ? DeviceIdentity.TpmNotCaptured
+                : DeviceIdentity.TpmNoRights;
             bool ekOk = Json.Str(ident, "tpmEkSha256").Length == 0
                 && Json.Str(ident, "tpmEkSource").Length == 0
                 && errors.Contains(tpmLine);

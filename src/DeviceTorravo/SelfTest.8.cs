@@ -80,11 +80,11 @@ namespace DeviceTorravo
         static void IdentityRuleChecks(System.Text.StringBuilder sb, List<string> failures)
         {
             DeviceIdentity id = new DeviceIdentity();
-            string par0 = "SCSI\\DISK&VEN_NVME&PROD_MUSTER\\1&0";
+            string nvmeDisk = "SCSI\\DISK&VEN_NVME&PROD_MUSTER\\1&0";
             string usb = "USBSTOR\\DISK&VEN_MUSTER&PROD_STICK\\STICK-1&0";
             // Expected outcome: of these four disks only INT-0 and START-2 stay (DisksOmitted 2).
             // START-2 is a USB disk listed in SystemNumbers and still stays.
-            id.PoseDisk("\\.\\PHYSICALDRIVE0", 0L, par0, "Fixed hard disk media", "Muster NVMe", "INT-0", "SCSI");
+            id.PoseDisk("\\.\\PHYSICALDRIVE0", 0L, nvmeDisk, "Fixed hard disk media", "Muster NVMe", "INT-0", "SCSI");
             id.PoseDisk("\\.\\PHYSICALDRIVE1", 1L, usb, "Removable Media", "Muster Stick", "STICK-1", "USB");
             id.PoseDisk("\\.\\PHYSICALDRIVE2", 2L, "USBSTOR\\DISK&VEN_MUSTER&PROD_START\\START-2&0", "External hard disk media", "Muster Startmedium", "START-2", "USB");
             id.PoseDisk("\\.\\PHYSICALDRIVE3", 3L, "USBSTOR\\DISK&VEN_MUSTER&PROD_NEU\\NEU-3&0", "Removable Media", "Muster Stick neu", "NEU-3", "USB");
@@ -102,7 +102,7 @@ namespace DeviceTorravo
             id.PoseOptical("DVD-INTERN", "SCSI\\CDROM&VEN_MUSTER&PROD_DVD\\4&0&0");
             id.PoseOptical("DVD-USB", "USBSTOR\\CDROM&VEN_MUSTER&PROD_DVD\\DVD-USB&0");
             OmittedMedia om = new OmittedMedia();
-            om.KeptIds.Add(par0);
+            om.KeptIds.Add(nvmeDisk);
             om.DiskIds.Add(usb);
             om.DiskNumbers.Add(1L);
             om.DiskNumbers.Add(4L);
@@ -112,7 +112,7 @@ namespace DeviceTorravo
             id.LeaveOutMedia(om);
             List<string> ids = new List<string>();
             foreach (IdentityDisk d in id.DiskIds) ids.Add(d.Serial);
-            bool okWeg = string.Join(",", ids.ToArray()) == "INT-0,START-2"
+            bool withListOk = string.Join(",", ids.ToArray()) == "INT-0,START-2"
                 && string.Join(",", id.MediaSerials.ToArray()) == "INT-0,START-2,SPAET-5,DVD-INTERN"
                 && id.DisksOmitted == 2 && id.MediaSerialsOmitted == 5;
             // Ohne Geräteliste: nur die Regel für offensichtliche Wechselmedien
@@ -121,10 +121,10 @@ namespace DeviceTorravo
             // DVD-OHNE was dropped in the first pass but is expected back here, so this call must
             // work from the posed raw data, not from the earlier result.
             id.LeaveOutMedia(som);
-            bool okSys = id.MediaSerials.Contains("DVD-INTERN") && !id.MediaSerials.Contains("DVD-USB") && id.MediaSerials.Contains("DVD-OHNE") && !id.MediaSerials.Contains("STICK-1");
+            bool withoutListOk = id.MediaSerials.Contains("DVD-INTERN") && !id.MediaSerials.Contains("DVD-USB") && id.MediaSerials.Contains("DVD-OHNE") && !id.MediaSerials.Contains("STICK-1");
             Line(sb, "  Geräte-Identität, Regeln für Wechselmedien gestellt (Stick, Startmedium am USB ohne Datenträgerliste bleibt, später gesteckter Stick, Medium nach der Datenträgerliste gesteckt, DVD-Laufwerk intern neben einem am USB, ohne Zuordnung, ohne Geräteliste): "
-                + ((okWeg && okSys) ? "ja" : "NEIN" + (okWeg ? "" : " (mit Geräteliste)") + (okSys ? "" : " (ohne Geräteliste)")));
-            if (!okWeg || !okSys) failures.Add("Geräte-Identität: Regeln für Wechselmedien (gestellt) stimmen nicht");
+                + ((withListOk && withoutListOk) ? "ja" : "NEIN" + (withListOk ? "" : " (mit Geräteliste)") + (withoutListOk ? "" : " (ohne Geräteliste)")));
+            if (!withListOk || !withoutListOk) failures.Add("Geräte-Identität: Regeln für Wechselmedien (gestellt) stimmen nicht");
         }
 
         // Beispieldaten: Geräte-Identität nur aus Beispielwerten, konsistent; SD-Karten-Start behält die Karte
@@ -163,9 +163,9 @@ namespace DeviceTorravo
                 bool bUuid = sf.Uuid.Replace("-", "").EndsWith(sf.Nics[0].Mac.ToUpperInvariant(), StringComparison.Ordinal);
                 string json = id.ToJsonText();
                 // Neither literal may appear in the identity JSON.
-                bool bNoUs = json.IndexOf("4C530001220528115405", StringComparison.OrdinalIgnoreCase) < 0
+                bool bNoStick = json.IndexOf("4C530001220528115405", StringComparison.OrdinalIgnoreCase) < 0
                     && json.IndexOf("SanDisk Ultra", StringComparison.OrdinalIgnoreCase) < 0;
-                bool bTpm = id.Errors.Count == 1 && id.Errors[0] == (admin ? "tpmEk: von Device-TorraVo nicht erhoben" : "tpmEk: keine Administratorrechte")
+                bool bTpm = id.Errors.Count == 1 && id.Errors[0] == (admin ? DeviceIdentity.TpmNotCaptured : DeviceIdentity.TpmNoRights)
                     && id.TpmEkSha256.Length == 0;
                 // Exact match: any change to the summary wording or to the sample values breaks
                 // this check.
@@ -177,12 +177,12 @@ namespace DeviceTorravo
                     && stext.IndexOf("P18", StringComparison.Ordinal) < 0;
                 // Identität nur im gespeicherten Computer-Steckbrief; Anzeige und Kopie ohne Identität und ohne Seriennummer,
                 // die Kopie nennt sie als fehlend
-                Dictionary<string, object> bj = Json.Parse(sf.ToJson());
-                Dictionary<string, object> fj = Json.Parse(sf.ToJson(false));
+                Dictionary<string, object> savedJson = Json.Parse(sf.ToJson());
+                Dictionary<string, object> copyJson = Json.Parse(sf.ToJson(false));
                 string otext = sf.ToText(false, false);
                 // ToJson() must carry the identity, ToJson(false) must not; the copy text must
                 // also name it as missing and leave out the board serial.
-                bool bFlip = bj.ContainsKey("identity") && !fj.ContainsKey("identity")
+                bool bFiles = savedJson.ContainsKey("identity") && !copyJson.ContainsKey("identity")
                     && stext.IndexOf("\r\nGeräte-Identität (omniDEPLOY)\r\n", StringComparison.Ordinal) > 0
                     && sf.ToText(false, true).IndexOf("Geräte-Identität", StringComparison.Ordinal) < 0
                     && otext.IndexOf("Geräte-Identität (omniDEPLOY)", StringComparison.Ordinal) < 0
@@ -192,7 +192,7 @@ namespace DeviceTorravo
                 // length.
                 string[] what = new[] { "SMBIOS-Werte", "RAM-Module", "Platte ohne Stick", "Netzwerkadapter", "UUID endet mit der MAC-Adresse",
                     "kein Stick", "TPM-EK", "Zusammenfassung", "Tipp", "Dateien" };
-                bool[] results = new[] { bSample, bRam, bDisk, bNic, bUuid, bNoUs, bTpm, bSum, bTip, bFlip };
+                bool[] results = new[] { bSample, bRam, bDisk, bNic, bUuid, bNoStick, bTpm, bSum, bTip, bFiles };
                 for (int i = 0; i < results.Length; i++)
                 {
                     if (!results[i]) miss.Add((admin ? "-BeispielAdmin: " : "-Beispiel: ") + what[i]);

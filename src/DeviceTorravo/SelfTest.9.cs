@@ -43,7 +43,7 @@ namespace DeviceTorravo
             // die Wurzel nennt einen Geschwisterordner mit gleichem Anfang – darf nicht treffen
             rows.Add(new object[] { "Geschwisterordner mit gleichem Anfang (…GmbH2)", @"C:\Users\m.mustermann\OneDrive - Muster GmbH2\Desktop\Device-TorraVo", o.commercial, posed, "", "", null, false });
             rows.Add(new object[] { "nur %OneDrive% gesetzt", desktop + @"\Device-TorraVo", new[] { null, @"C:\Users\m.mustermann\OneDrive - Muster GmbH", null }, null, "variable", "OneDrive", null, false });
-            rows.Add(new object[] { "nur %OneDriveConsumer% gesetzt (Ergänzung von Claude)", @"C:\Users\m.mustermann\OneDrive\Desktop\Device-TorraVo", new[] { null, null, @"C:\Users\m.mustermann\OneDrive" }, null, "variable", "OneDriveConsumer", null, false });
+            rows.Add(new object[] { "nur %OneDriveConsumer% gesetzt", @"C:\Users\m.mustermann\OneDrive\Desktop\Device-TorraVo", new[] { null, null, @"C:\Users\m.mustermann\OneDrive" }, null, "variable", "OneDriveConsumer", null, false });
             rows.Add(new object[] { "Variablen leer", desktop + @"\Device-TorraVo", new[] { "", " ", "" }, null, "", "", null, false });
             rows.Add(new object[] { "Variablen relativ", desktop + @"\Device-TorraVo", new[] { "OneDrive - Muster GmbH", @"Users\m.mustermann\OneDrive - Muster GmbH", "OneDrive" }, null, "", "", null, false });
             rows.Add(new object[] { "Variablen fehlen", desktop + @"\Device-TorraVo", new string[3], null, "", "", null, false });
@@ -124,9 +124,9 @@ namespace DeviceTorravo
             // der Aufruf der Cloud-Files-API selbst, mit gestellten Antworten
             var steps = new List<string>();
             string fprov, fwhy;
-            int fix = Native.SyncRootProvider(noDll, odLib, out fprov, out fwhy);
-            steps.Add("ohne DLL " + fix.ToString(Inv) + " (" + fwhy + ")");
-            bool fixed92 = fix == -1 && fwhy == "cldapi.dll fehlt";
+            int noDllCode = Native.SyncRootProvider(noDll, odLib, out fprov, out fwhy);
+            steps.Add("ohne DLL " + noDllCode.ToString(Inv) + " (" + fwhy + ")");
+            bool noDllOk = noDllCode == -1 && fwhy == "cldapi.dll fehlt";
             int lacks = Native.SyncRootProvider(noEntry, odLib, out fprov, out fwhy);
             steps.Add("ohne Einsprung " + lacks.ToString(Inv) + " (" + fwhy + ")");
             bool entryGone = lacks == -1 && fwhy == "CfGetSyncRootInfoByPath fehlt";
@@ -159,14 +159,14 @@ namespace DeviceTorravo
             };
             int broke = Native.SyncRootProvider(denied, odLib, out fprov, out fwhy);
             steps.Add("anderer Fehler " + broke.ToString(Inv) + " (" + fwhy + ")");
-            bool passed = broke == -1 && fwhy == "HRESULT 0x80070005";
+            bool deniedOk = broke == -1 && fwhy == "HRESULT 0x80070005";
             // ein Anbieter, der seinen Namen mit „OneDrive“ beginnt, zählt als OneDrive
             bool names = OneDriveCheck.IsOneDrive("OneDrive - Business") && OneDriveCheck.IsOneDrive("OneDrive - Personal")
                 && OneDriveCheck.IsOneDrive(" onedrive") && OneDriveCheck.IsOneDrive("OneDrive for Business")
                 && !OneDriveCheck.IsOneDrive("Dropbox") && !OneDriveCheck.IsOneDrive("OneDriveSync")
                 && !OneDriveCheck.IsOneDrive("OneDrive2Go") && !OneDriveCheck.IsOneDrive("iCloud Drive")
                 && !OneDriveCheck.IsOneDrive("") && !OneDriveCheck.IsOneDrive(null);
-            bool callRight = fixed92 && entryGone && unsyncd && rightCall && passed && names;
+            bool callRight = noDllOk && entryGone && unsyncd && rightCall && deniedOk && names;
             Line(sb, "  Aufruf der Cloud-Files-API (Native.SyncRootProvider, gestellt): " + string.Join(" · ", steps.ToArray())
                 + " · Anbieter von OneDrive erkannt, andere nicht: " + (names ? "ja" : "NEIN") + (callRight ? "" : " (FALSCH)"));
             if (!callRight) problems.Add("Aufruf der Cloud-Files-API");
@@ -267,15 +267,15 @@ namespace DeviceTorravo
             string[] tipRow = { "hinter „Ziel“", "unter „Sammeldatei“" };
             for (int n = 0; n < decided.Length; n++)
             {
-                string checked_ = decided[n].Store;
+                string store = decided[n].Store;
                 bool framed = decided[n].Note == (decided[n].Kind == "variable" ? "Ablage liegt in OneDrive und wird hochgeladen" : "Ablage liegt in einem Ordner, den OneDrive synchronisiert, und wird hochgeladen");
                 Line(sb, "  Satz " + fromName[n] + ": " + decided[n].Note + (framed ? "" : " (FALSCH)"));
                 if (!framed) wanted.Add(fromName[n] + " (Satz)");
                 for (int t = 0; t < tipStore.Length; t++)
                 {
-                    string tip = decided[n].TipFor(checked_, tipStore[t]);
+                    string tip = decided[n].TipFor(store, tipStore[t]);
                     // der Tipp nennt den Ordner, den Ausweg über „Durchsuchen…“ und was hochgeladen wird
-                    bool framedTip = checked_.EndsWith(@"\Device-TorraVo", StringComparison.Ordinal) && tip.IndexOf(checked_, StringComparison.Ordinal) >= 0
+                    bool framedTip = store.EndsWith(@"\Device-TorraVo", StringComparison.Ordinal) && tip.IndexOf(store, StringComparison.Ordinal) >= 0
                         && tip.IndexOf("„Durchsuchen…“", StringComparison.Ordinal) >= 0 && tip.IndexOf("etwa auf dem Stick", StringComparison.Ordinal) >= 0
                         && tip.IndexOf("Treibersicherung, Computer-Steckbrief (mit Seriennummer, gegebenenfalls Hardware-Hash) und Sammeldatei", StringComparison.Ordinal) >= 0 && !(tip.IndexOf("gemerkt wird nichts", StringComparison.Ordinal) < 0);
                     if (t == 0)
@@ -291,7 +291,7 @@ namespace DeviceTorravo
                     if (n >= 2 && tip.IndexOf("vor dem Neustart als Administrator", StringComparison.Ordinal) < 0) framedTip = false;
                     if (n == 4 && (tip.IndexOf("synchronisiert", StringComparison.Ordinal) >= 0 || tip.IndexOf("Bibliothek", StringComparison.Ordinal) >= 0)) framedTip = false;
                     int wide = 0;
-                    foreach (string tipLine in tip.Replace(checked_, "<Ablage>").Split('\n')) wide = Math.Max(wide, tipLine.Length);
+                    foreach (string tipLine in tip.Replace(store, "<Ablage>").Split('\n')) wide = Math.Max(wide, tipLine.Length);
                     // die längste Zeile ohne den Pfad darf 110 Zeichen nicht überschreiten
                     if (wide > 110) framedTip = false;
                     Line(sb, "    Tipp " + tipRow[t] + " (längste Zeile " + wide.ToString(Inv) + " Zeichen ohne den Pfad): " + tip.Replace("\n", " / ") + (framedTip ? "" : " (FALSCH)"));

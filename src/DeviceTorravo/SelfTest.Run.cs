@@ -77,7 +77,7 @@ namespace DeviceTorravo
                 {
                     if (pair[1].Length < 5) continue;
                     values.Add(new KeyValuePair<string, string>(pair[0], pair[1]));
-                    givenNames.Add(pair[1]);
+                    givenValues.Add(pair[1]);
                 }
                 Line(sb, "  Werte dieses Rechners für die Suche: " + (values.Count == 0 ? "keine" : string.Join(", ", values.ConvertAll(kv => kv.Key).ToArray())));
             }
@@ -275,12 +275,12 @@ namespace DeviceTorravo
         }
 
         /// <summary>
-        /// Replaces this computer's values (givenNames, filled by Run) in report text, the longest
+        /// Replaces this computer's values (givenValues, filled by Run) in report text, the longest
         /// first and ignoring case.
         /// </summary>
         static string Private(string text)
         {
-            var names = new List<string>(givenNames);
+            var names = new List<string>(givenValues);
             names.Sort(delegate (string a, string b) { return b.Length.CompareTo(a.Length); });
             string result = text;
             foreach (string name in names)

@@ -156,7 +156,7 @@ namespace DeviceTorravo
             // An empty device list fails even when the counts agree.
             bool fine = Json.Str(hw, "wmiSerial") == facts.Serial && Json.Str(sw, "computerName") == facts.ComputerName
                 && Json.Array(hw, "devices").Length == facts.Devices.Count && facts.Devices.Count > 0
-                && Json.Str(doc, "schema") == "device-torravo-steckbrief/2";
+                && Json.Str(doc, "schema") == DeviceFacts.Schema;
             Line(sb, "  Mit Computer-Steckbrief (Ordner, gestellter Hardware-Hash mit " + PosedHash.Length + " Zeichen): steckbrief.json " + pj.Length + " Bytes, steckbrief.txt " + pt.Length
                 + " Bytes · Hardware-Hash in keiner Datei der Sicherung: " + (ok ? "ja" : "NEIN" + (inHash.Count > 0 ? " (" + string.Join(", ", inHash.ToArray()) + ")" : ""))
                 + " · Seriennummer, Rechnername und Geräteliste (" + Json.Array(hw, "devices").Length + " Geräte) enthalten: " + (fine ? "ja" : "NEIN"));
@@ -168,24 +168,24 @@ namespace DeviceTorravo
             // wanted is 2, and the search must find exactly those two in steckbrief.json.
             foreach (var kv in values) { if (kv.Key != "Hardware-Hash" && !found.Contains(kv.Key)) found.Add(kv.Key); }
             wanted = found.Count;
-            bool ok2 = wanted > 0 && leak.Count == wanted && !leak.Contains("Hardware-Hash");
+            bool searchOk = wanted > 0 && leak.Count == wanted && !leak.Contains("Hardware-Hash");
             Line(sb, "    Gegenprobe der Suche: im beigelegten steckbrief.json gefunden: " + string.Join(", ", leak.ToArray())
-                + (ok2 ? "" : " (FALSCH, erwartet: " + string.Join(", ", found.ToArray()) + ")"));
-            if (!ok2) failures.Add("Suche nach den Werten dieses Rechners findet sie im Computer-Steckbrief nicht");
+                + (searchOk ? "" : " (FALSCH, erwartet: " + string.Join(", ", found.ToArray()) + ")"));
+            if (!searchOk) failures.Add("Suche nach den Werten dieses Rechners findet sie im Computer-Steckbrief nicht");
             IdentityBackupChecks(target, facts, folder, inJson, sb, failures);
             ManifestChecks("mit Computer-Steckbrief", target, false, values, sb, failures);
-            var content2 = BackupContent.Open(target);
+            var reopened = BackupContent.Open(target);
             // Verify runs only while the checksum state is still 0 after Open.
-            if (content2.Checksums == 0) content2.Verify();
-            content2.Compare(inv, facts, true);
+            if (reopened.Checksums == 0) reopened.Verify();
+            reopened.Compare(inv, facts, true);
             string mark = " · mit Computer-Steckbrief von " + facts.ComputerName;
             // Origin must start with the manufacturer and end with the profile mark naming this
             // computer.
-            bool originOk = content2.HasProfile && content2.ProfileName == facts.ComputerName
-                && content2.Origin.EndsWith(mark, StringComparison.Ordinal)
-                && content2.Origin.IndexOf(facts.Manufacturer, StringComparison.Ordinal) == 0;
-            Line(sb, "    wieder geöffnet: " + content2.Items.Count + " Pakete · " + content2.ChecksumText + " · gleiches Modell: " + (content2.SameModel ? "ja" : "nein") + " · Herkunft endet mit „mit Computer-Steckbrief von <Rechnername>“: " + (originOk ? "ja" : "NEIN"));
-            if (content2.Items.Count != two.Count || content2.Checksums != 1 || !content2.SameModel || !originOk)
+            bool originOk = reopened.HasProfile && reopened.ProfileName == facts.ComputerName
+                && reopened.Origin.EndsWith(mark, StringComparison.Ordinal)
+                && reopened.Origin.IndexOf(facts.Manufacturer, StringComparison.Ordinal) == 0;
+            Line(sb, "    wieder geöffnet: " + reopened.Items.Count + " Pakete · " + reopened.ChecksumText + " · gleiches Modell: " + (reopened.SameModel ? "ja" : "nein") + " · Herkunft endet mit „mit Computer-Steckbrief von <Rechnername>“: " + (originOk ? "ja" : "NEIN"));
+            if (reopened.Items.Count != two.Count || reopened.Checksums != 1 || !reopened.SameModel || !originOk)
                 failures.Add("Sicherung mit Computer-Steckbrief: Wiederöffnen, Prüfsummen, Modellvergleich oder Herkunft");
         }
 
@@ -230,7 +230,7 @@ namespace DeviceTorravo
             old = Regex.Replace(old, "(\"harvestedAtLocal\": \"[0-9T:-]{19})[+-][0-9]{2}:[0-9]{2}\"", "$1\"");
             // The original text must have contained infSha256, so the removal was actually
             // exercised.
-            bool oldOk = cut > 0 && old.IndexOf("device-torravo-drivers/1", StringComparison.Ordinal) > 0
+            bool oldOk = cut > 0 && old.IndexOf(Backup.ManifestSchemaV1, StringComparison.Ordinal) > 0
                 && old.IndexOf("infSha256", StringComparison.Ordinal) < 0
                 && text.IndexOf("infSha256", StringComparison.Ordinal) > 0
                 && Regex.IsMatch(old, "\"harvestedAtLocal\": \"[0-9T:-]{19}\"");
