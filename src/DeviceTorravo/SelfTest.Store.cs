@@ -167,33 +167,33 @@ namespace DeviceTorravo
             bool foundOld = zipStored;
             for (int i = 0; i < oldPlaces.Length; i++)
             {
-                RestoreView.Search ghost = new RestoreView.Search();
-                ghost.Store = MainWindow.DriversIn(inStore);
-                ghost.Key = facts.ModelKey;
-                string showpiece = Path.Combine(folder, oldPlaces[i]);
+                RestoreView.Search single = new RestoreView.Search();
+                single.Store = MainWindow.DriversIn(inStore);
+                single.Key = facts.ModelKey;
+                string place = Path.Combine(folder, oldPlaces[i]);
                 // Only place i is real and every other slot points at a folder that does not
                 // exist. Index 4 is reached through Exe and index 5 through Profile, because their
                 // sub path sits below those bases.
-                ghost.Exe = i == 0 || i == 4 ? showpiece : emptyFolder;
-                ghost.Root = i == 1 ? showpiece : emptyFolder;
-                ghost.Profile = i == 2 || i == 5 ? showpiece : emptyFolder;
-                ghost.Documents = i == 3 ? showpiece : emptyFolder;
-                RestoreView.Look(ghost);
-                bool found = ghost.Done && !ghost.Session && string.Equals(ghost.Path, oldPaths[i], StringComparison.OrdinalIgnoreCase);
+                single.Exe = i == 0 || i == 4 ? place : emptyFolder;
+                single.Root = i == 1 ? place : emptyFolder;
+                single.Profile = i == 2 || i == 5 ? place : emptyFolder;
+                single.Documents = i == 3 ? place : emptyFolder;
+                RestoreView.Look(single);
+                bool found = single.Done && !single.Session && string.Equals(single.Path, oldPaths[i], StringComparison.OrdinalIgnoreCase);
                 spotted.Add(oldNames[i] + " " + (found ? "ja" : "NEIN"));
                 if (!found) foundOld = false;
             }
             // Places 0 and 2 are not reachable here. Of the reachable ones (1, 3, 4, 5), index 5
             // carries the latest stamp, so oldPaths[5] is the expected result.
-            RestoreView.Search skipped = new RestoreView.Search();
-            skipped.Store = MainWindow.DriversIn(inStore);
-            skipped.Key = facts.ModelKey;
-            skipped.Exe = Path.Combine(folder, oldPlaces[4]);
-            skipped.Root = Path.Combine(folder, oldPlaces[1]);
-            skipped.Profile = Path.Combine(folder, oldPlaces[5]);
-            skipped.Documents = Path.Combine(folder, oldPlaces[3]);
-            RestoreView.Look(skipped);
-            bool newest = zipStored && skipped.Done && string.Equals(skipped.Path, oldPaths[5], StringComparison.OrdinalIgnoreCase);
+            RestoreView.Search several = new RestoreView.Search();
+            several.Store = MainWindow.DriversIn(inStore);
+            several.Key = facts.ModelKey;
+            several.Exe = Path.Combine(folder, oldPlaces[4]);
+            several.Root = Path.Combine(folder, oldPlaces[1]);
+            several.Profile = Path.Combine(folder, oldPlaces[5]);
+            several.Documents = Path.Combine(folder, oldPlaces[3]);
+            RestoreView.Look(several);
+            bool newest = zipStored && several.Done && string.Equals(several.Path, oldPaths[5], StringComparison.OrdinalIgnoreCase);
             RestoreView.Search twice = new RestoreView.Search();
             twice.Exe = Path.Combine(folder, "basis-exe");
             twice.Root = Path.Combine(folder, "basis-laufwerk");
@@ -209,7 +209,7 @@ namespace DeviceTorravo
             foundOld = foundOld && !Directory.Exists(inStore) && !Directory.Exists(emptyFolder) && !Directory.Exists(twice.Exe) && !Directory.Exists(twice.Root) && !Directory.Exists(twice.Profile) && !Directory.Exists(twice.Documents);
             Line(sb, "  Vorschlag in „Treiber einspielen“: die Sicherung der Ablage (auch gegen neuere an den früheren Orten): " + (wanted ? "ja" : "NEIN: " + (search.Path.Length > 0 ? search.Path : "keiner")));
             Line(sb, "    ohne Sicherung in der Ablage die an den früheren Orten (je einzeln gestellt): " + string.Join(", ", spotted.ToArray()));
-            Line(sb, "    mehrere frühere Orte zugleich: die jüngste " + (newest ? "ja" : "NEIN: " + (skipped.Path.Length > 0 ? skipped.Path : "keiner")) + " · " + old.Count.ToString(Inv) + " frühere Orte, die Ablage der Sitzung nicht doppelt: " + (oncePerPlace ? "ja" : "NEIN"));
+            Line(sb, "    mehrere frühere Orte zugleich: die jüngste " + (newest ? "ja" : "NEIN: " + (several.Path.Length > 0 ? several.Path : "keiner")) + " · " + old.Count.ToString(Inv) + " frühere Orte, die Ablage der Sitzung nicht doppelt: " + (oncePerPlace ? "ja" : "NEIN"));
             if (!wanted) failures.Add("Ablage: Vorschlag in „Treiber einspielen“ findet die Sicherung der Ablage nicht zuerst");
             if (!foundOld) failures.Add("Ablage: Vorschlag in „Treiber einspielen“ findet eine Sicherung an einem früheren Ort nicht");
             if (!newest || !oncePerPlace) failures.Add("Ablage: Vorschlag in „Treiber einspielen“ nimmt von den früheren Orten nicht die jüngste oder liest die Ablage doppelt (RestoreView.OldPlaces)");
