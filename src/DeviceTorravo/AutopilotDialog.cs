@@ -132,14 +132,14 @@ namespace DeviceTorravo
             double saveWidth = ButtonWidth(Lang.T("CSV speichern"), true);
             double cancelWidth = ButtonWidth(Lang.T("Abbrechen"), false);
             // The message gets the footer width minus margins, both buttons and gaps. For example,
-            // B 720 with buttons 130 and 100 leaves 446.
-            Ui.Place(message, 20, 21, B - 40 - saveWidth - cancelWidth - 24, 22);
+            // W 720 with buttons 130 and 100 leaves 446.
+            Ui.Place(message, 20, 21, W - 40 - saveWidth - cancelWidth - 24, 22);
             foot.Controls.Add(message);
             hint = new FootNote();
             hint.Font = message.Font;
             hint.Visible = false;
             // The hint uses the same slot, placed higher and taller than the message line.
-            Ui.Place(hint, 20, 14, B - 40 - saveWidth - cancelWidth - 24, 36);
+            Ui.Place(hint, 20, 14, W - 40 - saveWidth - cancelWidth - 24, 36);
             foot.Controls.Add(hint);
             btnSave = FootButton(Lang.T("CSV speichern"), "primary", 0, saveWidth, delegate { Save(); });
             FootButton(Lang.T("Abbrechen"), "normal", saveWidth + 8, cancelWidth, delegate { Close(); });
@@ -182,7 +182,7 @@ namespace DeviceTorravo
         // die Gerätevorbereitung mit Hersteller und Modell.
         private void Arrange()
         {
-            double w = B - 40, y = 20;
+            double w = W - 40, y = 20;
             bool h = HashMode;
             // A placeholder width is set, then the control is widened to its preferred width.
             Ui.Place(kind, 20, y, 10, 28); kind.Width = kind.PreferredWidth(); y += 42;

@@ -8,7 +8,7 @@ namespace DeviceTorravo
     internal class SideBar : ZenlaLia.Bar
     {
         public string Caption = "Device-TorraVo";
-        public float Bottom0 = 58f;
+        public float CaptionBottom = 58f;
         public float FontSize = 16f;
         /// <summary>
         /// The whole paint is replaced and base is not called, so the logo drawn by Bar never
@@ -42,9 +42,9 @@ namespace DeviceTorravo
                     // Turning 270 degrees makes the caption read bottom to top. It also swaps the
                     // bitmap's width and height, so layer.Width is now the font height.
                     layer.RotateFlip(RotateFlipType.Rotate270FlipNone);
-                    // The strip is centred horizontally, and its bottom edge sits Bottom0 scaled
+                    // The strip is centred horizontally, and its bottom edge sits CaptionBottom scaled
                     // units above the bar's bottom.
-                    g.DrawImageUnscaled(layer, (Width - layer.Width) / 2, Height - ZenlaLia.Theme.S(Bottom0) - layer.Height);
+                    g.DrawImageUnscaled(layer, (Width - layer.Width) / 2, Height - ZenlaLia.Theme.S(CaptionBottom) - layer.Height);
                 }
             }
         }

@@ -52,7 +52,7 @@ namespace DeviceTorravo
         public InstallConfirmDialog(List<BackupItem> items, bool restorePoint, bool encrypted)
             : base(Title(Lang.T("Treiber einspielen")), WidthFor(items))
         {
-            double y = 20, w = B - 40;
+            double y = 20, w = W - 40;
 
             // Firmware zuerst – sie ist nicht zurückzunehmen.
             List<BackupItem> ordered = items.FindAll(delegate (BackupItem item) { return item.Package.Firmware; });
@@ -164,7 +164,7 @@ namespace DeviceTorravo
             var note = new Note();
             note.Banner = false; note.Strong = true; note.Kind = NoteKind.Info; note.Font = Theme.GetFont(12f);
             note.Text = Lang.T(DemoNote);
-            Ui.Place(note, 20, 21, B - 40 - widthCancel - widthInstall - 28, 22);
+            Ui.Place(note, 20, 21, W - 40 - widthCancel - widthInstall - 28, 22);
             foot.Controls.Add(note);
             // Enter and Escape both close through Abbrechen, so no key press leads to installing.
             AcceptButton = cancel;

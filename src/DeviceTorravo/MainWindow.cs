@@ -118,7 +118,7 @@ namespace DeviceTorravo
             ThemeChoice = value;
             // "dunkel" forces dark, "hell" forces light, and any other value follows the system
             // setting.
-            bool wanted = value == "dunkel" ? true : (value != "hell" && SystemDark());
+            bool wanted = value == "dunkel" || (value != "hell" && SystemDark());
             // Nothing is redrawn when the resolved theme equals the current one.
             if (wanted != Theme.Dark) ApplyTheme(wanted);
         }
@@ -135,14 +135,14 @@ namespace DeviceTorravo
 
         internal void Center(Form f)
         {
-            Rectangle parent = Screen.FromControl(this).WorkingArea;
+            Rectangle work = Screen.FromControl(this).WorkingArea;
             // The form is centred on this window and then pushed inside the work area of this
             // window's screen. A form wider than the work area is aligned to its left edge,
             // because Math.Max is applied last.
             int x = Left + (Width - f.Width) / 2;
             int y = Top + (Height - f.Height) / 2;
-            x = Math.Max(parent.Left, Math.Min(x, parent.Right - f.Width));
-            y = Math.Max(parent.Top, Math.Min(y, parent.Bottom - f.Height));
+            x = Math.Max(work.Left, Math.Min(x, work.Right - f.Width));
+            y = Math.Max(work.Top, Math.Min(y, work.Bottom - f.Height));
             f.StartPosition = FormStartPosition.Manual;
             f.Location = new Point(x, y);
         }
@@ -266,7 +266,7 @@ namespace DeviceTorravo
             Rectangle work = Screen.FromPoint(Cursor.Position).WorkingArea;
             // This first ClientSize is only a probe. Setting it lets the frame (title bar plus
             // borders) be measured as Height minus ClientSize.Height.
-            ClientSize = new Size(Theme.S(1180), Theme.S(100));
+            ClientSize = new Size(Theme.S((float)DesignWidth), Theme.S(100));
             int frame = Height - ClientSize.Height;
             // This is the room left for the client area, in design units. With a work area 1040
             // high, a frame of 39 and scale 1.5, fit is about 667.
@@ -274,15 +274,15 @@ namespace DeviceTorravo
             // The design height is limited to 600..820. A value of 667 stays, while a very small
             // screen still gets 600, even though that can exceed the screen.
             double height = Math.Max(MinHeight, Math.Min(DesignHeight, fit));
-            ClientSize = new Size(Theme.S(1180), Theme.S((float)height));
+            ClientSize = new Size(Theme.S((float)DesignWidth), Theme.S((float)height));
             // Clipping to the work area covers the case where the 600 floor or the width still
             // would not fit.
             Size = new Size(Math.Min(Width, work.Width), Math.Min(Height, work.Height));
             // The minimum size is also capped by the work area, so a high scale cannot force a
             // minimum larger than the screen.
             MinimumSize = new Size(
-                Math.Min(Theme.S(1040), work.Width),
-                Math.Min(Theme.S(600) + frame, work.Height));
+                Math.Min(Theme.S((float)MinWidth), work.Width),
+                Math.Min(Theme.S((float)MinHeight) + frame, work.Height));
 
             // A check run may ask for the minimum width or height, to show the window as on a small screen.
 
@@ -432,7 +432,7 @@ namespace DeviceTorravo
             btnSettings.Tip = Lang.T("Einstellungen (Strg+,)");
             btnSettings.Explanation = Lang.T("Sprache und Design");
             btnSettings.Click += delegate { OpenSettings(); };
-            bar.Bottom0 = (float)(ViewBase.BandHeight + 24);
+            bar.CaptionBottom = (float)(ViewBase.BandHeight + 24);
             bar.Controls.Add(btnSettings);
 
             string[] names = { "geraet", "treiber", "wieder" };
@@ -528,12 +528,12 @@ namespace DeviceTorravo
                 return;
             }
 
-            // Both captures run in parallel; the results are collected on the UI thread on :Tick.
+            // Both captures run in parallel; the results are collected on the UI thread on Tick.
 
             CapturingFacts = true;
             CapturingDrivers = true;
 
-            Thread t1 = new Thread(delegate()
+            Thread factsThread = new Thread(delegate()
             {
                 DeviceFacts f;
                 try { f = DeviceFacts.Capture(); }
@@ -542,19 +542,19 @@ namespace DeviceTorravo
                 // DeviceFacts with the message in Errors.
                 pendingFacts = f;
             });
-            t1.SetApartmentState(ApartmentState.STA);
+            factsThread.SetApartmentState(ApartmentState.STA);
             // Background threads do not keep the process alive when the window closes mid-capture.
-            t1.IsBackground = true;
-            t1.Name = "Facts";
-            t1.Start();
+            factsThread.IsBackground = true;
+            factsThread.Name = "Facts";
+            factsThread.Start();
 
-            Thread t2 = new Thread(delegate()
+            Thread driversThread = new Thread(delegate()
             {
                 pendingInventory = DriverStore.Capture();
             });
-            t2.IsBackground = true;
-            t2.Name = "Drivers";
-            t2.Start();
+            driversThread.IsBackground = true;
+            driversThread.Name = "Drivers";
+            driversThread.Start();
 
             foreach (ViewBase v in views) v.UpdateStatus();
         }
@@ -565,21 +565,21 @@ namespace DeviceTorravo
 
             // Each volatile slot is read once into a local and then cleared. A result handed over
             // by a capture thread is therefore taken over exactly once, on the UI thread.
-            DeviceFacts cf = pendingFacts;
-            if (cf != null)
+            DeviceFacts newFacts = pendingFacts;
+            if (newFacts != null)
             {
                 pendingFacts = null;
-                Facts = cf;
+                Facts = newFacts;
                 CapturingFacts = false;
                 changed = true;
             }
 
-            DriverInventory ci = pendingInventory;
-            if (ci != null)
+            DriverInventory newInventory = pendingInventory;
+            if (newInventory != null)
             {
                 pendingInventory = null;
-                CarrySelection(Inventory, ci);
-                Inventory = ci;
+                CarrySelection(Inventory, newInventory);
+                Inventory = newInventory;
                 CapturingDrivers = false;
                 changed = true;
             }
@@ -781,14 +781,14 @@ namespace DeviceTorravo
             if (o.CheckMode && o.Fallback.Length > 0) return OneDriveCheck.NotAsked(place, "Rückfall gestellt (-Rueckfall): nicht gefragt");
             if (o.CheckMode && o.OneDrive.Length > 0) return OneDriveCheck.Posed(o.OneDrive);
             if (o.Sample) return OneDriveCheck.NotAsked(place, "Beispieldaten: nicht gefragt");
-            OneDriveCheck checked_ = decide(place);
-            if (o.StoreBase.Length == 0 || o.StoreOneDrive.Length == 0) return checked_;
+            OneDriveCheck check = decide(place);
+            if (o.StoreBase.Length == 0 || o.StoreOneDrive.Length == 0) return check;
             // A handed-on "variable" answer is kept even when the folder now reports as synced.
             // Any other handed-on answer yields to a plainly synced folder.
-            bool variable = checked_.Kind == "synchronisiert" && o.StoreOneDrive == "variable";
-            if (!checked_.Synced || variable)
-                return OneDriveCheck.HandedOn(o.StoreOneDrive, checked_);
-            return checked_;
+            bool variable = check.Kind == "synchronisiert" && o.StoreOneDrive == "variable";
+            if (!check.Synced || variable)
+                return OneDriveCheck.HandedOn(o.StoreOneDrive, check);
+            return check;
         }
 
         internal static OneDriveCheck OneDriveOf(Options o)
@@ -948,7 +948,7 @@ namespace DeviceTorravo
         }
 
         // Creates the missing folders of a path from the top down and stops at the first that fails.
-        // The created folders are returned deepest first, so :RemoveEmpty can take them back.
+        // The created folders are returned deepest first, so RemoveEmpty can take them back.
         internal static List<string> CreateFolder(string folder)
         {
             List<string> missing = new List<string>();

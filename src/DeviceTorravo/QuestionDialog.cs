@@ -22,7 +22,7 @@ namespace DeviceTorravo
         public QuestionDialog(string title, string question, string explanation, string[] buttons)
             : base(Title(title), 520)
         {
-            double y = 20; double w = B - 40;
+            double y = 20; double w = W - 40;
             Label q = Paragraph(this, question, "text", ZenlaLia.Theme.GetFont(14, true, false), 20, y, w);
             // The pixel height is divided by Scale to get back to layout units.
             y += q.Height / ZenlaLia.Theme.Scale + 8;

@@ -39,7 +39,7 @@ namespace DeviceTorravo
             y += 40;
 
             Label about = Paragraph(this, Lang.T("„Automatisch“ folgt der Einstellung für Apps in Windows. Die Wahl gilt sofort."),
-                "muted", Theme.GetFont(12.5f), 20, y, B - 40);
+                "muted", Theme.GetFont(12.5f), 20, y, W - 40);
             y += about.Height / Theme.Scale + 20;
 
             string close = Lang.T("Schließen");

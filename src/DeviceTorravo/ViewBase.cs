@@ -144,7 +144,7 @@ namespace DeviceTorravo
             Controls.Add(foot);
             foot.BringToFront();
 
-            statusCard = NewCard(foot, Lang.T("Status")) as Card;
+            statusCard = NewCard(foot, Lang.T("Status"));
             statusCard.TitleTop = 12;
             // the rounded container of the status line
             statusBox = new StatusBox();
@@ -601,7 +601,7 @@ namespace DeviceTorravo
         /// </summary>
         private void BreakResult(List<string> protectedParts, string path, string path2, out string first, out string second)
         {
-            string alwaysClosed = null, alwaysOpen = null;
+            string fallbackFirst = null, fallbackSecond = null;
             first = "";
             second = "";
             foreach (string[] form in PathForms(path, path2))
@@ -612,13 +612,13 @@ namespace DeviceTorravo
                 // The fallback is the first form whose split keeps the whole first path on the
                 // first line, or has no first path. If there is no such form, the split of the
                 // last form tried remains.
-                if (alwaysClosed == null && (form[0].Length == 0 || first.Contains(form[0])))
+                if (fallbackFirst == null && (form[0].Length == 0 || first.Contains(form[0])))
                 {
-                    alwaysClosed = first;
-                    alwaysOpen = second;
+                    fallbackFirst = first;
+                    fallbackSecond = second;
                 }
             }
-            if (alwaysClosed != null) { first = alwaysClosed; second = alwaysOpen; }
+            if (fallbackFirst != null) { first = fallbackFirst; second = fallbackSecond; }
         }
 
         /// <summary>
@@ -717,14 +717,14 @@ namespace DeviceTorravo
             Outcome o = outcome;
             if (o == null) return false;
             List<string> p = o.Parts;
-            // where the full clock form differs from the short one, the parts take the short one
-            string full = Fmt.Clock(o.When, o.When), hour = Fmt.Clock(o.When);
-            if (full != hour)
+            // once the day has changed, the recorded time of day gives way to the clock form with the date
+            string recorded = Fmt.Clock(o.When, o.When), current = Fmt.Clock(o.When);
+            if (recorded != current)
             {
                 // The list is copied so the replacement does not alter the recorded outcome's
                 // parts.
                 p = new List<string>(p);
-                for (int i = 0; i < p.Count; i++) p[i] = p[i].Replace(full, hour);
+                for (int i = 0; i < p.Count; i++) p[i] = p[i].Replace(recorded, current);
             }
             applying = true;
             // The role follows the kind: 4 error, 3 warn, anything else muted.
@@ -832,7 +832,7 @@ namespace DeviceTorravo
 
         protected void AddSeparator(ContextMenuStrip m)
         {
-            m.Items.Add(new ToolStripSeparator { });
+            m.Items.Add(new ToolStripSeparator());
         }
 
         /// <summary>

@@ -117,7 +117,7 @@ namespace DeviceTorravo
       Graphics g = e.Graphics;
       // With UserPaint and AllPaintingInWmPaint no background is erased, so it is filled here
       // first.
-      using (var solidBrush = new SolidBrush(ZenlaLia.Theme.Background(this))) { g.FillRectangle(solidBrush, 0, 0, Width, Height); }
+      using (var back = new SolidBrush(ZenlaLia.Theme.Background(this))) { g.FillRectangle(back, 0, 0, Width, Height); }
       float b = ZenlaLia.Theme.F(16);
       PaintBox(g, new RectangleF(0, (Height - b) / 2f, b, b), isChecked, Enabled);
       // Same offset as the first two terms of WishWidth.
